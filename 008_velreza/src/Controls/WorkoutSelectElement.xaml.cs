@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace velreza.Controls
+{
+    public partial class WorkoutSelectElement : ViewCell
+    {
+        public WorkoutSelectElement()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using velreza.Controls;
+using Galnovik.XamarinForms.Converters;
+using Microsoft.AppCenter.Crashes;
+using Serilog;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using Controls = velreza.Controls;
+using Infrastructure = velreza.Infrastructure;
+using MarkupExtensions = velreza.MarkupExtensions;
+using ViewModels = velreza.ViewModels;
+
+namespace velreza.Views
+{
+    public partial class CommunityChallengeDescription : TopBarPageBase
+    {
+    }
+}

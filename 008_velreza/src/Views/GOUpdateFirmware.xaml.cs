@@ -1,0 +1,16 @@
+using velreza.Controls;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace velreza.Views
+{
+    [XamlFilePath("Views/GOFirmwareUpgrade.xaml")]
+    public partial class GOFirmwareUpgrade : TopBarPageBase
+    {
+        public GOFirmwareUpgrade()
+        {
+            // Builds the XAML tree; Prism autowiring supplies the bound view model.
+            InitializeComponent();
+        }
+    }
+}

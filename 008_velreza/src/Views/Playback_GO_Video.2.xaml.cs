@@ -1,0 +1,77 @@
+using velreza.Controls;
+using velreza.ViewModels;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace velreza.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class Playback_GO_Video : TopBarPageBase
+    {
+        public Playback_GO_Video()
+        {
+            // The named lanes and shieldDisplay are only assigned here, so the bindings must be
+            // set up after this call.
+            InitializeComponent();
+            SetUpLaneBindings();
+        }
+
+        /// <summary>
+        /// Paths carry no source, so every binding resolves against the page's BindingContext and
+        /// follows it when it changes. nameof only keeps the names in step with the view model
+        /// type.
+        /// </summary>
+        private void SetUpLaneBindings()
+        {
+            shieldDisplay.SetBinding(KeepAspectFrame.IsTrainerLedWorkoutProperty,
+                nameof(Playback_GO_VideoViewModel.IsTrainerLedWorkout));
+
+            // Pad indexes map to lanes in this order: 0 top, 1 top left, 2 top right, 3 bottom
+            // left, 4 bottom right.
+            BindLane(TopLane,
+                nameof(Playback_GO_VideoViewModel.Pad0NoteStream),
+                nameof(Playback_GO_VideoViewModel.ResetLane0));
+            BindLane(TopLeftLane,
+                nameof(Playback_GO_VideoViewModel.Pad1NoteStream),
+                nameof(Playback_GO_VideoViewModel.ResetLane1));
+            BindLane(TopRightLane,
+                nameof(Playback_GO_VideoViewModel.Pad2NoteStream),
+                nameof(Playback_GO_VideoViewModel.ResetLane2));
+            BindLane(BottomLeftLane,
+                nameof(Playback_GO_VideoViewModel.Pad3NoteStream),
+                nameof(Playback_GO_VideoViewModel.ResetLane3));
+            BindLane(BottomRightLane,
+                nameof(Playback_GO_VideoViewModel.Pad4NoteStream),
+                nameof(Playback_GO_VideoViewModel.ResetLane4));
+
+            // BottomLane gets only time, pause and length. It has no note stream, pad stream,
+            // reset command or on-moment-stop binding.
+            BottomLane.SetBinding(ThumboxerLane.CurrentDeviceTimeMSProperty,
+                nameof(Playback_GO_VideoViewModel.CurrentDeviceTimeMS));
+            BottomLane.SetBinding(ThumboxerLane.IsPausedProperty,
+                nameof(Playback_GO_VideoViewModel.IsPaused));
+            BottomLane.SetBinding(ThumboxerLane.LaneTimeLegthProperty,
+                nameof(Playback_GO_VideoViewModel.LaneTimeLegth));
+        }
+
+        /// <summary>
+        /// Each lane gets the shared clock, pause, length and note stream, plus its own pad stream
+        /// and reset command.
+        /// </summary>
+        private static void BindLane(ThumboxerLane lane, string padNoteStreamPath, string resetLanePath)
+        {
+            lane.SetBinding(ThumboxerLane.CurrentDeviceTimeMSProperty,
+                nameof(Playback_GO_VideoViewModel.CurrentDeviceTimeMS));
+            lane.SetBinding(ThumboxerLane.IsPausedProperty,
+                nameof(Playback_GO_VideoViewModel.IsPaused));
+            lane.SetBinding(ThumboxerLane.LaneTimeLegthProperty,
+                nameof(Playback_GO_VideoViewModel.LaneTimeLegth));
+            lane.SetBinding(ThumboxerLane.NoteStreamProperty,
+                nameof(Playback_GO_VideoViewModel.NoteStream));
+            lane.SetBinding(ThumboxerLane.PadNoteStreamProperty, padNoteStreamPath);
+            lane.SetBinding(ThumboxerLane.ResetLaneProperty, resetLanePath);
+            lane.SetBinding(ThumboxerLane.UseOnMomentStopProperty,
+                nameof(Playback_GO_VideoViewModel.UseOnMomentStop));
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using BranchXamarinSDK;
+using Prism;
+using Prism.Ioc;
+
+using Xamarin.Forms;
+
+namespace velreza.Droid
+{
+    ///<summary>Custom Application class that implements the Branch 
+    ///Interface for handling user session initialization events.</summary>
+    public class GalnovikBUO : Application, IBranchBUOSessionInterface
+    {
+        public GalnovikBUO() : base()
+        {
+        }
+
+        /// <summary>
+        /// Branch session callbacks are accepted and ignored.
+        /// </summary>
+        public void InitSessionComplete(BranchUniversalObject buo, BranchLinkProperties blp)
+        {
+        }
+
+        public void SessionRequestError(BranchError error)
+        {
+        }
+
+    }
+
+}
