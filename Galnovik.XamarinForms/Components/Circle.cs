@@ -1,0 +1,23 @@
+using Xamarin.Forms;
+
+namespace Galnovik.XamarinForms.Components
+{
+    /// <summary>
+    /// A frame shaped as a circle (corner radius half its smaller side) that clips its content,
+    /// e.g. a round profile picture. It has no padding unless one is set.
+    /// </summary>
+    public class Circle : Frame
+    {
+        public Circle()
+        {
+            Padding = 0;
+            IsClippedToBounds = true;
+        }
+
+        protected override void OnSizeAllocated(double width, double height)
+        {
+            base.OnSizeAllocated(width, height);
+            CornerRadius = (float)(System.Math.Min(width, height) / 2);
+        }
+    }
+}
