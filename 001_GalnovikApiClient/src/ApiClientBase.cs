@@ -20,11 +20,12 @@ namespace Galnovik.Api.Client {
 		protected ApiClientBase() { }
 
 		/// <summary>
-		/// Chosen on each read, so changing PROD affects the next request.
+		/// Chosen on each read, so changing PROD affects the next request. GALNOVIK_API_URL, when
+		/// set, replaces both addresses.
 		/// </summary>
-		private static string apiBaseAddress => PROD
+		private static string apiBaseAddress => Environment.GetEnvironmentVariable("GALNOVIK_API_URL") ?? (PROD
 			? "https://api.prod.service.example/2021_09/api"
-			: "https://api.dev.service.example/2021_09/api";
+			: "https://api.dev.service.example/2021_09/api");
 
 		public static bool PROD { get; set; } = false;
 
@@ -76,7 +77,7 @@ namespace Galnovik.Api.Client {
 			return SendRequestAsync(path, content, HttpMethod.Post, combine, form, 0);
 		}
 
-		protected Task<Stream> PutAsync(string path, object content, bool combine = true, MultipartContent form = null) {
+		protected Task<Stream> PutAsync(string path, object content = null, bool combine = true, MultipartContent form = null) {
 			return SendRequestAsync(path, content, HttpMethod.Put, combine, form, 0);
 		}
 
@@ -209,8 +210,8 @@ namespace Galnovik.Api.Client {
 		protected virtual void OnBadRequest(Exception ex) {
 			if (ex is BadRequestException brEx) {
 				// Bad requests go to crash reporting, with the response body attached as a file.
-				Crashes.TrackError(brEx,
-					errorAttachments: new[] {
+				Crashes.TrackError(brEx, null,
+					new[] {
 						ErrorAttachmentLog.AttachmentWithText("BadRequest Content\n" + brEx.content, "BadRequestContent.json")
 					});
 			} else Log.Error(ex, ex.Message);

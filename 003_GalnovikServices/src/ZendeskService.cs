@@ -19,7 +19,7 @@ namespace Galnovik.Services
         /// constructor go with each request: a JSON Accept header and Basic authorization.
         /// </summary>
         static readonly HttpClient httpClient;
-        static string apiBaseAddress => "https://helpdesk.example/api/v2";
+        static string apiBaseAddress => Environment.GetEnvironmentVariable("GALNOVIK_SUPPORT_URL") ?? "https://helpdesk.example/api/v2";
 
         static ZendeskService()
         {
@@ -106,6 +106,7 @@ namespace Galnovik.Services
         public enum FieldIds : long
         {
             DeviceSerial = 5342762301069,
+            GalnovikVersion_HardwareSerial = DeviceSerial,
         }
 
         readonly public long id;

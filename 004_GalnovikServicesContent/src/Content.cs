@@ -143,7 +143,7 @@ namespace Galnovik.Services.Content
         public string FileSHA1 { get; set; }
         public string WhyRecommended { get; set; } = string.Empty;
 
-        public async Task<List<Note>> GetNotes(bool southpaw, int difficulty, CancellationToken cancellationToken, bool deepCopy = false)
+        public async Task<List<Note>> GetNotes(bool southpaw, int difficulty = 0, CancellationToken cancellationToken = default, bool deepCopy = false)
         {
             // Workout types that do not load notes get a new empty list, and no file is touched.
             if (!HasProperty(WorkoutType, Properties.LoadNotes))

@@ -13,8 +13,8 @@ namespace Galnovik.Services.Content
         /// </summary>
         Task<List<Content>> GetContent(ContentTypes.WorkoutTypes type, bool forceDownload, bool tablet);
         Task<Content> GetContentByID(string contentID, bool forceDownload, bool tablet);
-        Task<List<Artist>> GetTrainers(ContentTypes.WorkoutTypes type, bool forceDownload);
-        Task<List<string>> GetGenres(ContentTypes.WorkoutTypes type, bool forceDownload);
+        Task<List<Artist>> GetTrainers(ContentTypes.WorkoutTypes type, bool forceDownload = false);
+        Task<List<string>> GetGenres(ContentTypes.WorkoutTypes type, bool forceDownload = false);
         Task<List<ContentBucket>> GetHomeScreenBuckets(bool tablet, IUserService userService, bool includeFeatured = false, bool forceUpdate = false);
         Task<List<Content>> GetRecommended(bool tablet);
         /// <summary>

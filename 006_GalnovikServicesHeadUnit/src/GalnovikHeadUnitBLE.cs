@@ -681,9 +681,9 @@ namespace Galnovik.Services.HeadUnit
                     // Writes without response whenever the characteristic allows it. The blocking
                     // Wait keeps the lock held until the library finishes.
                     if (characteristic.CanWriteWithoutResponse())
-                        characteristic.WriteWithoutResponse(() => value.Invoke(false)).Wait();
+                        characteristic.WriteWithoutResponse(value.Invoke(false)).Wait();
                     else
-                        characteristic.Write(() => value.Invoke(false)).Wait();
+                        characteristic.Write(value.Invoke(false)).Wait();
                 }
             }
             return new BehaviorSubject<DeviceResponse>(new DeviceResponse(DeviceResponse.States.Success));

@@ -19,7 +19,9 @@ namespace Galnovik.Services.HeadUnit
         Red,
         Blue,
         White,
-        Black
+        Black,
+        Yellow,
+        Warmup = GalnovikOrange
     }
 
     public interface IGalnovikHeadUnit {
@@ -43,11 +45,11 @@ namespace Galnovik.Services.HeadUnit
         /// </summary>
         Task<DeviceResponse<NoteCollection>> StartPunchTrack(Func<uint> getGameplayMS);
         Task<DeviceResponse<NoteCollection>> StartFreestyle(Func<uint> getGameplayMS);
-        Task<DeviceResponse<NoteCollection>> StartMenu(PuckColor[] colors);
+        Task<DeviceResponse<NoteCollection>> StartMenu(params PuckColor[] colors);
         Task<DeviceResponse> Idle();
         /// <summary>
         /// Progress is reported as notes loaded out of the total. Difficulty defaults to 0.
         /// </summary>
-        Task<DeviceResponse<NoteCollection>> UploadTrack(IList<Note> data, IProgress<LoadProgress> uploadProgress, CancellationToken cancellation, int difficulty = 0);
+        Task<DeviceResponse<NoteCollection>> UploadTrack(IList<Note> data, IProgress<LoadProgress> uploadProgress, CancellationToken cancellation = default, int difficulty = 0);
     }
 }

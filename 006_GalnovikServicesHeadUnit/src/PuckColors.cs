@@ -28,6 +28,8 @@ namespace Galnovik.Services.HeadUnit
                     return new byte[3] { 255, 255, 255 };
                 case PuckColor.Black:
                     return new byte[3] { 0, 0, 0 };
+                case PuckColor.Yellow:
+                    return new byte[3] { 255, 255, 0 };
                     
             }
             // Any colour not listed falls back to three zero bytes, the same as Off.

@@ -11,5 +11,11 @@ namespace Galnovik.Services.User
          ACCEPTED = 4,
          EXPIRED = 5,
          COMPLETED = 6,
+         // Filters and updates the app sends under names of their own (the name is the string
+         // the server gets): matches waiting for the user, matches with final results, and a
+         // match the challenged user has accepted and still has to play.
+         Waiting = 7,
+         ClosedFinalResults = 8,
+         PendingSelf = 9,
     }
 }

@@ -2,7 +2,7 @@ using Galnovik.Api.Models.Workouts;
 using System;
 using System.Collections.Generic;
 
-using Galnovik.Services.Content.ContentTypes;
+using static Galnovik.Services.Content.ContentTypes;
 
 namespace Galnovik.Services.User {
     /// <summary>

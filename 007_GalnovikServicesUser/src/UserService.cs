@@ -1,11 +1,8 @@
 using Galnovik.Api.Client;
 using Galnovik.Api.Models;
-using Galnovik.Api.Models.Dtos;
 using Galnovik.Api.Models.Workouts;
-using Galnovik.Services.Analytics;
 using Galnovik.Services.User.Authentication;
 using Galnovik.Services.User.Properties;
-using Galnovik.Services.Util;
 using Newtonsoft.Json;
 using System;
 using System.IO;
@@ -48,11 +45,14 @@ namespace Galnovik.Services.User {
             // LoadOptions finishes, and an exception thrown inside it is not passed back to
             // whoever raised the event.
             Account.LoggedIn += async(_, args) => {
-                Preferences = new Preferences(Account?.CurrentUser?.Uuid);
-                await Preferences.LoadOptions();
+                // The handler keeps its own instance: a second login while this one loads
+                // replaces Preferences with one that has not loaded yet.
+                var preferences = new Preferences(Account?.CurrentUser?.Uuid);
+                Preferences = preferences;
+                await preferences.LoadOptions();
                 // The version is assigned after LoadOptions, so the value just loaded from disk is
                 // overwritten with the running app's version.
-                Preferences.SavedAppVersion = appVersionNumber;
+                preferences.SavedAppVersion = appVersionNumber;
                 WorkoutHistory = new WorkoutHistory(Account);
                 // EnableGo is a nullable bool here; both null and false give false.
                 PhoneSettings.EnableGo = Account.EnableGo == true ? true : false;

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace Galnovik.Api.Client.Config
 {
-    public class ConfigApi : ApiClientBase
+    public class ConfigApi : ApiClientBase, IConfigApi
     {
         /// <summary>
         /// Returns null when the request failed or the body had no config. Callers must handle a

@@ -1,9 +1,19 @@
 namespace Galnovik.Services.HeadUnit.Data {
     public class DeviceResponse {
+        /// <summary>
+        /// The view models name the same states in their own words: Ready and OK are Success, a
+        /// request (server) failure is Fail, a device response failure is Disconnected.
+        /// </summary>
         public enum States {
             Success,
             Fail,
             Disconnected,
+            Ready = Success,
+            OK = Success,
+            RequestFailure = Fail,
+            AssetTransferError = Fail,
+            ResponseFailure = Disconnected,
+            GATT_Error = Disconnected,
         }
 
         /// <summary>

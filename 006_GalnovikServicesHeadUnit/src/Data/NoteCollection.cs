@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Disposables;
 using System.Threading.Tasks;
 
 namespace Galnovik.Services.HeadUnit.Data {
@@ -16,7 +17,7 @@ namespace Galnovik.Services.HeadUnit.Data {
         ushort nextNoteIndex = 0;
         public ushort NoteCount { get { return nextNoteIndex; } }
 
-        ConcurrentDictionary<IObserver<Note>, Unsubscriber> observers = new ConcurrentDictionary<IObserver<Note>, Unsubscriber>();
+        ConcurrentDictionary<IObserver<Note>, IDisposable> observers = new ConcurrentDictionary<IObserver<Note>, IDisposable>();
 
         bool isDisposed;
         readonly object isDisposedLock = new object();
@@ -49,7 +50,7 @@ namespace Galnovik.Services.HeadUnit.Data {
         }
 
         public IDisposable Subscribe(IObserver<Note> observer) {
-            var unsubscriber = new Unsubscriber(() => {
+            var unsubscriber = Disposable.Create(() => {
                 observers.TryRemove(observer, out var _);
             });
 

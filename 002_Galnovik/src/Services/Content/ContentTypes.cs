@@ -18,22 +18,60 @@ namespace Galnovik.Services.Content
       HasAudio = 1 << 1,
       HasVideo = 1 << 2,
       RespectsDifficulty = 1 << 3,
-      CanChallenge = 1 << 4
+      CanChallenge = 1 << 4,
+
+      // Other names callers use for the same flags.
+      LoadNotes = HasNotes,
+      Video = HasVideo,
+      IsVideo = HasVideo,
+      Terrain = RespectsDifficulty,
+      IsMatch = CanChallenge
     }
 
 
+    /// <summary>
+    /// The callers name the same kinds in several schemes; each name below the first of a group is
+    /// an alias of it. Names the code tells apart from every kind (Community, Tutorial, Punchcode,
+    /// Breath, FourMinuteSprint) have values of their own above HighestWorkoutType.
+    /// </summary>
     public enum WorkoutTypes
     {
       NULL = 0,
+      None = NULL, Unknown = NULL,
       PunchTrack = 1,
+      Song = PunchTrack, PunchTracks = PunchTrack, Quickplay = PunchTrack, QUICKPLAY = PunchTrack, Punchtrack = PunchTrack,
+      Gameplay = PunchTrack, Moonboxer = PunchTrack, Dashboxer = PunchTrack, Musicboxer = PunchTrack, Boxing = PunchTrack,
+      Rounds = PunchTrack, Default = PunchTrack, Burnout = PunchTrack, Core = PunchTrack,
       Thumboxer = 2,
+      Thumb = Thumboxer, Mashup = Thumboxer, AllWorkoutTypes = Thumboxer,
       TrainerClass = 5,
+      Trainer = TrainerClass, Trainers = TrainerClass, TRAINER = TrainerClass, LedTrainer = TrainerClass, Soundboxer = TrainerClass,
+      Restoreboxer = TrainerClass, Strikes = TrainerClass, Endless = TrainerClass, Sprint = TrainerClass, FreePlay = TrainerClass,
+      IntervalTraining = TrainerClass, PathoftheMonkMode = TrainerClass, FourMinuteCountdown = TrainerClass, Handwerk_Random = TrainerClass,
       BuildAndRestore = 6,
+      Builds = BuildAndRestore, BUILD_RESTORE = BuildAndRestore, Strength = BuildAndRestore, Buildboxer = BuildAndRestore,
+      Relayboxer = BuildAndRestore, Boss = BuildAndRestore, Endurance = BuildAndRestore, OfficalStrengthWorkout = BuildAndRestore,
+      FreeFormPractice = BuildAndRestore, PointCali = BuildAndRestore,
       Freestyle = 7,
+      FREESTYLE = Freestyle, Trailboxer = Freestyle, Free_Practice = Freestyle,
       SparringSession = 8,
+      Sparring = SparringSession, SPARRING = SparringSession, TrainerLedSparring = SparringSession, Gunboxer = SparringSession,
+      Mapboxer = SparringSession, Liteboxing = SparringSession, EvenMore = SparringSession, Striker = SparringSession,
+      Freeplay = SparringSession, PerformancePursuit = SparringSession, StepLBX = SparringSession,
+      FourMinuteFlowCountdown = SparringSession, Match = SparringSession,
       IntroVideo = 9,
+      Videos = IntroVideo, Orientation = IntroVideo, Intro = IntroVideo, Introduction = IntroVideo, GettingStarted = IntroVideo,
+      Shadowboxer = IntroVideo, Challenge = IntroVideo, GoVideo = IntroVideo,
       MittDrill = 10,
-      ViewingHistory = int.MaxValue
+      Mitt = MittDrill, MittDrills = MittDrill, MITT = MittDrill, Mobility = MittDrill, RhythmLBX = MittDrill, Dog = MittDrill,
+      Community = 11,
+      Community_Challenge = Community,
+      Tutorial = 12,
+      Punchcode = 13,
+      Breath = 14,
+      FourMinuteSprint = 15,
+      ViewingHistory = int.MaxValue,
+      All = ViewingHistory, Base = ViewingHistory, Undefined = ViewingHistory
 	}
 
     /// <summary>
@@ -58,7 +96,7 @@ namespace Galnovik.Services.Content
     /// </summary>
     public static int HighestWorkoutType = 10;
 
-    public static bool HasProperty(this WorkoutTypes workout, Properties property)
+    public static bool HasProperty(WorkoutTypes workout, Properties property)
     {
       return ((WorkoutProperties[workout] & (int)property) > 0);
     }

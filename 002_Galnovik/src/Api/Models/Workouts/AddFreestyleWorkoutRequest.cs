@@ -28,12 +28,26 @@ namespace Galnovik.Api.Models.Workouts
 	}
 
 	/// <summary>
-	/// deviceType in the requests is a string, not this enum.
+	/// deviceType in the requests is a string, not this enum. The head unit, VR and GO kinds have
+	/// several names (aliases); DesktopApp, Golden, Corin and the device names only sent as strings
+	/// (Android, HS3200, GalnoVik, SENSORBOXER) have values of their own, so ToString gives them.
+	/// None (0) is "not chosen yet".
 	/// </summary>
 	public enum DeviceType
 	{
+		None = 0,
 		LB = 1,
+		Minibox = LB, NorseStriker = LB, Normal = LB,
 		VR = 2,
-		GO = 3
+		HeadUnitNXEN = VR, Quest = VR,
+		GO = 3,
+		Go = GO, LBGo = GO, GalnovikGo = GO, GoPackage = GO, GeometricOmni = GO, Vitality = GO,
+		DesktopApp = 4,
+		Golden = 5,
+		Corin = 6,
+		Android = 7,
+		HS3200 = 8,
+		GalnoVik = 9,
+		SENSORBOXER = 10
 	}
 }

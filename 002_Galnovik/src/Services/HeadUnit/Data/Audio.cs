@@ -83,7 +83,7 @@ namespace Galnovik.Services.HeadUnit.Data
         /// <param name="inPunchSection">True if the note occurs during a punch</param>
         /// <param name="isDataUpdate">True if this note presses for the soul purpose of telling the AGS to update it's state</param>
         /// <param name="blockedByLockout">True if this note cannot be currently be hit by the player</param>
-        public Note(ushort index, uint timeMS, Pad pad, bool sawGreen, byte force, bool didPunch, uint? speed = null, bool? inPunchSection = null, bool? isDataUpdate = null, bool? blockedByLockout = null, object goPunch = null, bool giveaway = false)
+        public Note(ushort index, uint timeMS, Pad pad, bool sawGreen, byte force = 0, bool didPunch = false, uint? speed = null, bool? inPunchSection = null, bool? isDataUpdate = null, bool? blockedByLockout = null, object goPunch = null, bool giveaway = false)
         {
             Index = index;
             TimeMS = timeMS;
@@ -193,18 +193,30 @@ namespace Galnovik.Services.HeadUnit.Data
 
     /// <summary>
     /// Stored in 7 bits when packed, so a new value above 127 would not survive Bytes() and back.
+    /// The other names are aliases: by number (Zero…Seven), by hand for the trackers (left pads
+    /// TopLeft/BottomLeft, right pads TopRight/BottomRight, either hand Top/Bottom/Uppercut), by
+    /// lane, and the two lit menu pads of the calibration prompt (Center declines, Right accepts).
     /// </summary>
     public enum Pad : byte
     {
         Top = 0,
+        Zero = Top, LeftJab = Top, TopLane = Top,
         TopLeft = 1,
+        One = TopLeft, LeftCenter = TopLeft,
         TopRight = 2,
+        Two = TopRight, RightCenter = TopRight,
         BottomLeft = 3,
+        Three = BottomLeft, LeftSweet = BottomLeft, Center = BottomLeft,
         BottomRight = 4,
+        Four = BottomRight, RightSweet = BottomRight, Right = BottomRight,
         Bottom = 5,
+        Five = Bottom, RightJab = Bottom, BottomLane = Bottom,
         Duck = 6,
+        Six = Duck,
         Uppercut = 7,
-        BadData = 255
+        Seven = Uppercut, BothFace = Uppercut,
+        BadData = 255,
+        None = BadData, Off = BadData
     }
     
 }
