@@ -1,4 +1,4 @@
-using Galnovik.Services.Content.ContentTypes;
+using static Galnovik.Services.Content.ContentTypes;
 using velreza.Infrastructure;
 using Galnovik.Services.Gameplay;
 using Galnovik.Services.User;

@@ -17,7 +17,8 @@ namespace Galnovik.XamarinForms.Components
         protected override void OnSizeAllocated(double width, double height)
         {
             base.OnSizeAllocated(width, height);
-            CornerRadius = (float)(System.Math.Min(width, height) / 2);
+            // An unsized frame (-1 × -1) gets no radius.
+            CornerRadius = (float)System.Math.Max(0, System.Math.Min(width, height) / 2);
         }
     }
 }

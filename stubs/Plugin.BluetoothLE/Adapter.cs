@@ -1,18 +1,20 @@
 // Stand-in for Plugin.BluetoothLE (not served here): the members velreza calls.
 // There is no radio here: the adapter advertises the devices put in its Advertisements list
-// (simulated ones), repeating each advertisement every 100 ms while a scan runs.
+// (simulated ones), repeating each advertisement every 100 ms while a scan runs. By default the phone
+// is in range of the user's simulated devices (Simulated/SimulatedDevices.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using Plugin.BluetoothLE.Simulated;
 
 namespace Plugin.BluetoothLE
 {
     public static class CrossBleAdapter
     {
-        public static IAdapter Current { get; set; } = new Adapter();
+        public static IAdapter Current { get; set; } = SimulatedDevices.Adapter;
     }
 
     public enum AdapterStatus

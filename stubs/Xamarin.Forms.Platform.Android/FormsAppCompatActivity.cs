@@ -1,5 +1,6 @@
 // Stand-in for Xamarin.Forms.Platform.Android's FormsAppCompatActivity: keeps the loaded Application as
-// Application.Current and sends it the start, sleep and resume of the activity. Headless: no page is drawn.
+// Application.Current, sends it the start, sleep and resume of the activity, and answers its pages' dialogs
+// (Dialogs). Headless: no page is drawn.
 using Android.App;
 
 namespace Xamarin.Forms.Platform.Android
@@ -14,6 +15,21 @@ namespace Xamarin.Forms.Platform.Android
         {
             this.application = application ?? throw new System.ArgumentNullException(nameof(application));
             Application.SetCurrentApplication(application);
+            Dialogs.Subscribe();
+            // A page that is shown gets its platform (as a renderer gives it): only then are its alerts sent.
+            application.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(Application.MainPage))
+                    Show(application.MainPage);
+            };
+            application.ModalPushing += (sender, e) => Show(e.Modal);
+            Show(application.MainPage);
+        }
+
+        static void Show(Page page)
+        {
+            if (page != null)
+                page.IsPlatformEnabled = true;
         }
 
         protected override void OnStart()

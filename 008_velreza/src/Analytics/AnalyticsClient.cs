@@ -1,5 +1,4 @@
 using Galnovik.Api.Client;
-using Galnovik.Api.Support;
 using Galnovik.Services;
 using Galnovik.Services.Content;
 using Galnovik.Services.User;
@@ -131,7 +130,7 @@ namespace velreza.Analytics
 		/// <summary>
 		/// Strips every "ViewModel" occurrence, so "TrackSelectViewModel" becomes "TrackSelect".
 		/// The two selection screens are then renamed by the current game type, for example
-		/// "PunchTrackSelect" for any type other than FREESTYLE.
+		/// "PunchTrackSelect" for any type other than Thumboxer.
 		/// </summary>
 		public static String GetSegmentScreenName(string name, INavigationParameters parameters)
 		{
@@ -139,7 +138,7 @@ namespace velreza.Analytics
 			switch (name)
 			{
 				case "TrackSelect":
-					name = Galnovik.PlaybackService.gameType != ContentTypes.WorkoutTypes.FREESTYLE ? "PunchTrackSelect" : "ThumboxerTrackSelect";
+					name = Galnovik.PlaybackService.gameType != ContentTypes.WorkoutTypes.Thumboxer ? "PunchTrackSelect" : "ThumboxerTrackSelect";
 					break;
 				case "WorkoutSelect":
 
@@ -764,7 +763,7 @@ namespace velreza.Analytics
 			});
 		}
 
-		internal static void EnteredShareScreen(string previousScreen, SongSelection selectedSong)
+		internal static void EnteredShareScreen(string previousScreen, SongSelection selectedSong = null)
 		{
 			var songDict = SongToMetadata(selectedSong);
 			Track("Entered Share Screen", ConcatProperties(songDict, new Dictionary<string, object>
@@ -1015,7 +1014,7 @@ namespace velreza.Analytics
 			});
 		}
 
-		internal static void SubmitQuestionnaire(string currentScreen, string question, bool existingUser, bool settingsFlow, object answer)
+		internal static void SubmitQuestionnaire(string currentScreen, string question, bool existingUser, bool settingsFlow, object answer = null)
 		{
 			Track("Questionnaire Prompt Answered", new Dictionary<string, object>
 			{

@@ -82,23 +82,23 @@ namespace velreza.Controls
             InitializeComponent();
         }
 
-        private void AutoSuggestBox_TextChanged(AutoSuggestBox sender, AutoSuggestBoxTextChangedEventArgs args)
+        private void AutoSuggestBox_TextChanged(object sender, AutoSuggestBoxTextChangedEventArgs args)
         {
             // Filters only on typing; text set by code or by choosing a suggestion does not
             // refresh the list.
             if (args.Reason == AutoSuggestionBoxTextChangeReason.UserInput)
-                sender.ItemsSource = SearchSource(sender.Text);
+                ((AutoSuggestBox)sender).ItemsSource = SearchSource(((AutoSuggestBox)sender).Text);
         }
 
-        private void AutoSuggestBox_SuggestionChosen(AutoSuggestBox sender, AutoSuggestBoxSuggestionChosenEventArgs args)
+        private void AutoSuggestBox_SuggestionChosen(object sender, AutoSuggestBoxSuggestionChosenEventArgs args)
         {
             if (sender != null)
             {
-                sender.Text = args?.SelectedItem as string;
+                ((AutoSuggestBox)sender).Text = args?.SelectedItem as string;
             }
         }
 
-        private void AutoSuggestBox_QuerySubmitted(AutoSuggestBox sender, AutoSuggestBoxQuerySubmittedEventArgs args)
+        private void AutoSuggestBox_QuerySubmitted(object sender, AutoSuggestBoxQuerySubmittedEventArgs args)
         {
             // Keyboard is dismissed only when a suggestion was picked, not on free text.
             if (args.ChosenSuggestion != null)

@@ -20,8 +20,8 @@ namespace velreza.Controls
             propertyChanged: BottomBarPageContentPropertyChanged);
         public View BottomBarPageContent
         {
-            get => (View)GetValue(TopBarPageBase.TopBarContentProperty);
-            set => SetValue(TopBarPageBase.TopBarContentProperty, value);
+            get => (View)GetValue(BottomBarPageContentProperty);
+            set => SetValue(BottomBarPageContentProperty, value);
         }
 
         /// <summary>

@@ -7,8 +7,6 @@ namespace velreza.Controls
 {
 	public partial class CalendarControl : ContentView
 	{
-		private Calendar calendar;
-		
 		public static BindableProperty DatesProperty = BindableProperty.Create(
 			propertyName: "Dates",
 			returnType: typeof(List<DateTime>),

@@ -16,7 +16,6 @@ using FontAttributes = Xamarin.Forms.FontAttributes;
 
 namespace velreza.Controls
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class CalendarControl : ContentView
     {
         private DateTime currentMonth;

@@ -188,7 +188,7 @@ namespace velreza.Controls
                                 {
                                     var chip = new MaterialChip
                                     {
-                                        Text = filter.FilterGroup == (int)ContentFilter<Content>.FilterGroups.Starred ? "Starred" : filter.Name,
+                                        Text = filter.FilterGroup == (int)ContentFilter<Content>.FilterGroups.Favorite ? "Starred" : filter.Name,
                                         BackgroundColor = DarkTheme.GetXColorByName("PrimaryMain"),
                                         TextColor = DarkTheme.GetXColorByName("TextLightPrimary"),
                                         Padding = new Thickness(0, 4, 8, 4),
@@ -229,7 +229,7 @@ namespace velreza.Controls
                             {
                                 var chip = new MaterialChip
                                 {
-                                    Text = filter.FilterGroup == (int)HistoryFilter<ResultEntry>.FilterGroups.Starred ? "Starred" : filter.Name,
+                                    Text = filter.FilterGroup == (int)HistoryFilter<ResultEntry>.FilterGroups.Favorite ? "Starred" : filter.Name,
                                     BackgroundColor = DarkTheme.GetXColorByName("PrimaryMain"),
                                     TextColor = DarkTheme.GetXColorByName("TextLightPrimary"),
                                     Padding = new Thickness(0, 4, 8, 4),

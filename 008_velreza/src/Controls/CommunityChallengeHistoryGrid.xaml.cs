@@ -1,6 +1,5 @@
 using Galnovik.Services.User;
 using velreza.Infrastructure;
-using Galnovik.XamarinForms.Controls;
 using System.Collections.Generic;
 using System.Windows.Input;
 using Xamarin.Forms;
@@ -57,7 +56,7 @@ namespace velreza.Controls
                         Command = view.TappedCommand,
                         CommandParameter = challenge,
                         EndAt = challenge.EndAt,
-                        Image = challenge.ImageSrc,
+                        Image = challenge.ImageSrc as ImageSource ?? challenge.ImageSrc as string,
                         Results = challenge.Results,
                         WidthRequest = width,
                         HeightRequest = width,

@@ -1,4 +1,4 @@
-using Galnovik.XamarinForms;
+using Galnovik.XamarinForms.Themes;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using Xamarin.Forms;
@@ -19,8 +19,8 @@ namespace velreza.Controls
         public CommunityChallengeProgressRing()
         {
             InitializeComponent();
-            SKColor.TryParse(Themes.DarkTheme.GetColorByName("PrimaryMain"), out fillColor);
-            SKColor.TryParse(Themes.DarkTheme.GetColorByName("NeutralsGray3"), out backgroundColor);
+            SKColor.TryParse(DarkTheme.GetColorByName("PrimaryMain"), out fillColor);
+            SKColor.TryParse(DarkTheme.GetColorByName("NeutralsGray3"), out backgroundColor);
         }
 
         public static BindableProperty ProgressProperty = BindableProperty.Create(nameof(Progress), typeof(int?), typeof(CommunityChallengeProgressRing), default(int?), propertyChanged: ProgressPropertyChanged);

@@ -11,7 +11,6 @@ namespace velreza.Controls
 #if !CSHARPPREVIEW
     [XamlCompilation(XamlCompilationOptions.Compile)]
 #endif
-    [XamlFilePath("Controls/DelaySelector.xaml")]
     public partial class DelaySelector : Pill
     {
         public static BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(DelaySelector), default(ICommand), BindingMode.OneWay, null, CommandPropertyChanged, null, null);

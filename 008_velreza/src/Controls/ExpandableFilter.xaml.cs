@@ -122,7 +122,7 @@ namespace velreza.Controls
                     // See if the active filters change so we can set the pull-down menu accordingly
                     newFilterButton.PropertyChanged += (sender, args) =>
                     {
-                        if (args.PropertyName == nameof(ExpandableFilterButton.ActiveFilters))
+                        if (args.PropertyName == filterProperty.PropertyName)
                         {
                             ExpandIfOn(target, newFilterButton);
                         }
@@ -154,7 +154,7 @@ namespace velreza.Controls
                     // See if the active filters change so we can set the pull-down menu accordingly
                     newFilterButton.PropertyChanged += (sender, args) =>
                     {
-                        if (args.PropertyName == nameof(ExpandableFilterButton.ActiveFilters))
+                        if (args.PropertyName == filterProperty.PropertyName)
                         {
                             ExpandIfOn(target, newFilterButton);
                         }
@@ -176,7 +176,7 @@ namespace velreza.Controls
                         // See if the active filters change so we can set the pull-down menu accordingly
                         newFilterButton2.PropertyChanged += (sender, args) =>
                         {
-                            if (args.PropertyName == nameof(ExpandableFilterButton.ActiveFilters))
+                            if (args.PropertyName == filterProperty.PropertyName)
                             {
                                 ExpandIfOn(target, newFilterButton2);
                             }

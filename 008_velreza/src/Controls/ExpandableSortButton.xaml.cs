@@ -1,4 +1,4 @@
-using velreza.Infrastructure.SortingService;
+using static velreza.Infrastructure.SortingService;
 using Serilog;
 using System;
 using System.ComponentModel;

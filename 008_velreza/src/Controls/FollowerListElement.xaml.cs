@@ -1,8 +1,6 @@
 using System;
 using velreza.Infrastructure;
 using System.Windows.Input;
-using velreza.Repositories;
-using Galnovik.XamarinForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using velreza.Services;

@@ -5,30 +5,8 @@ using Xamarin.Forms.Xaml;
 
 namespace velreza.Controls
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PersonaCard : Grid
     {
-        /// <summary>
-        /// These are plain auto-properties, separate from the bindable properties below. Setting
-        /// one in code bypasses its bindable property, and a bound value reaches one only if its
-        /// changed callback copies it there.
-        /// </summary>
-        public string LongestWeeklyStreak { get; set; }
-        public string TopActivity { get; set; }
-        /// <summary>
-        /// The stats are strings, so the caller supplies numbers already formatted for display.
-        /// </summary>
-        public string TotalPunchesEver { get; set; }
-        public string TopGenre { get; set; }
-        public string Followers { get; set; }
-        public string Following { get; set; }
-        public ICommand ShowFollowersCommand { get; set; }
-        public ICommand ShowFollowingCommand { get; set; }
-        public ICommand SearchCommand { get; set; }
-        public bool Searchable { get; set; }
-        public string MatchWins { get; set; }
-        public string LeaderboardTopTens { get; set; }
-
         /// <summary>
         /// Each registered name must match its property name for XAML bindings to resolve. The
         /// default mode is one-way, and a changed callback runs only when a new value differs from

@@ -4,7 +4,6 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 using velreza.Infrastructure;
-using velreza.Resources;
 
 namespace velreza.Controls
 {

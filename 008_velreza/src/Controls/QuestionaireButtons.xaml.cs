@@ -15,6 +15,7 @@ namespace velreza.Controls
         /// Backing field for Columns. The constructor sets it without adding column definitions.
         /// </summary>
         private uint columns;
+        private Color textSelectedColor, textUnselectedColor, buttonSelectedColor, buttonUnselectedColor;
 
         public QuestionaireButtons()
         {

@@ -1,5 +1,3 @@
-using velreza.Controls.Models;
-using velreza.Converters;
 using Plugin.SimpleAudioPlayer;
 using System.Windows.Input;
 using Xamarin.Forms;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using velreza.Infrastructure.SortingService;
+using static velreza.Infrastructure.SortingService;
 using Galnovik.Services.Content;
 using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Forms;

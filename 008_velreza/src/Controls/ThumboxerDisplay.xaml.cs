@@ -1,8 +1,5 @@
-using Acr.UserDialogs;
-using velreza.Modules.Gameplay;
 using velreza.Utils;
 using Galnovik.Services.Gameplay;
-using Galnovik.Services.Gameplay.Data;
 using Galnovik.Services.HeadUnit.Data;
 using Prism;
 using Serilog;

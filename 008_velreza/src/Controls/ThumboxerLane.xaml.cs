@@ -3,15 +3,11 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Windows.Input;
 using Lottie.Forms;
-using Prism.Events;
 using Prism;
 using Serilog;
-using velreza.Extensions;
-using velreza.Event;
 using Galnovik.Services.HeadUnit;
 using Galnovik.Services.HeadUnit.Data;
 using Xamarin.Forms.Shapes;
-using velreza.ViewModels.Settings;
 using Xamarin.Forms;
 using System.Windows;
 using System.Reactive.Subjects;
@@ -236,14 +232,7 @@ namespace velreza.Controls
                     timeMS: 0,
                     pad: default(Galnovik.Services.HeadUnit.Data.Pad),
                     sawGreen: false,
-                    timingSource: 0,
-                    giveaway: false,
-                    comparedToTimeMS: null,
-                    drum: null,
-                    bd: null,
-                    bg: null,
-                    choreo: null,
-                    false
+                    giveaway: false
                     ));
                 };
 

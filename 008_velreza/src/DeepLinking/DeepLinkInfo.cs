@@ -1,4 +1,4 @@
-using Galnovik.Services.Content.ContentTypes;
+using static Galnovik.Services.Content.ContentTypes;
 
 namespace velreza.DeepLinking
 {

@@ -1,4 +1,5 @@
 using Galnovik;
+using Galnovik.Api.Client;
 using Galnovik.Api.Client.Config;
 using Galnovik.Api.Models;
 using Serilog;

@@ -4,7 +4,6 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using velreza.ViewModels;
 using Galnovik.Services.User;
-using Prism.Commands;
 using Prism.Navigation;
 using ReactiveUI;
 using Serilog;
@@ -110,6 +109,7 @@ namespace velreza.Infrastructure
                             }
                             else NewChallengeDot = false;
                         }
+                        lastChallengeCheck = DateTime.Now;
                     }
                     catch (Exception e)
                     {

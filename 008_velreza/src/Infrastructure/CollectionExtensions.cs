@@ -47,5 +47,14 @@ namespace velreza.Infrastructure
                 }
             });
         }
+
+        /// <summary>
+        /// True when both lists hold the same items in the same order (or both are null).
+        /// </summary>
+        public static bool SameList<T>(this List<T> list, List<T> other)
+        {
+            if (list == null || other == null) return list == other;
+            return list.SequenceEqual(other);
+        }
     }
 }

@@ -32,7 +32,11 @@ namespace velreza.Infrastructure
             Premium,
             Favorite,
             Completed,
-            Expert
+            Expert,
+
+            // Other names callers use for the same groups.
+            Artist = Trainer,
+            Starred = Favorite
         }
     }
 }

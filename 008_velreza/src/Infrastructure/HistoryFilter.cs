@@ -28,7 +28,11 @@ namespace velreza.Infrastructure
             Difficulty,
             Length,
             PersonalBest,
-            Favorite
+            Favorite,
+
+            // Other names callers use for the same groups.
+            Type = WorkoutType,
+            Starred = Favorite
         }
     }
 }

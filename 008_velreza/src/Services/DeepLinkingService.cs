@@ -6,7 +6,7 @@ using velreza.ViewModels;
 using Galnovik;
 using Galnovik.Services;
 using Galnovik.Services.Content;
-using Galnovik.Services.Content.ContentTypes;
+using static Galnovik.Services.Content.ContentTypes;
 using Galnovik.Services.HeadUnit;
 using Galnovik.Services.User;
 using Prism.Ioc;

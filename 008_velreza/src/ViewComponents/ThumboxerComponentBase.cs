@@ -10,7 +10,7 @@ using velreza.ViewModels;
 
 using Xamarin.Forms;
 
-namespace velreza.ViewComponents
+namespace velreza.Controls
 {
     public class ThumboxerComponentBase : Grid
     {

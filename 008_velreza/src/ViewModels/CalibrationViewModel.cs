@@ -1,13 +1,10 @@
-using Acr.UserDialogs;
 using Galnovik.Services.HeadUnit;
 using Galnovik.Services.HeadUnit.Data;
 using Galnovik.Services.User;
 using velreza.Analytics;
-using velreza.Resources;
 using velreza.Infrastructure;
 using Plugin.SimpleAudioPlayer;
 using Prism.Navigation;
-using Prism.Services;
 using ReactiveUI;
 using Serilog;
 using System;
@@ -163,10 +160,10 @@ namespace velreza.ViewModels
                 switch (note.Pad)
                 {
                     case Pad.Center:
-                        DeclineCommand.Execute();
+                        DeclineCommand.Execute().Subscribe();
                         break;
                     case Pad.Right:
-                        AcceptCommand.Execute();
+                        AcceptCommand.Execute().Subscribe();
                         break;
                 }
             });

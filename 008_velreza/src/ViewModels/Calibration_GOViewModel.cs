@@ -1,13 +1,10 @@
 using velreza.Infrastructure;
 using Galnovik.Api.Models;
-using Galnovik.Common.Enums;
 using Galnovik.Services.User;
 using Galnovik.XamarinForms;
-using Galnovik.XamarinForms.Services;
 using Plugin.SimpleAudioPlayer;
 using Prism.Ioc;
 using Prism.Navigation;
-using Prism.Services;
 using ReactiveUI;
 using Serilog;
 using System;

@@ -9,7 +9,6 @@ using Prism.Navigation;
 using ReactiveUI;
 using Xamarin.Forms;
 using Xamarin.Essentials;
-using Xamarin;
 
 namespace velreza.ViewModels
 {

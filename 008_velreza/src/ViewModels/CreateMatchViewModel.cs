@@ -7,7 +7,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Galnovik;
 using Galnovik.Services.Content;
-using Galnovik.Services.Content.ContentTypes;
+using static Galnovik.Services.Content.ContentTypes;
 using Galnovik.Services.User;
 using velreza.Analytics;
 using velreza.Infrastructure;

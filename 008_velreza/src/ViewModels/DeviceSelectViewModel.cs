@@ -277,6 +277,7 @@ namespace velreza.ViewModels
         double successAnimationProgress;
         velreza.Controls.LBHeadunit.DeviceImage lbHeadunitImage;
         readonly System.Reactive.Subjects.ISubject<bool> deviceReady = new System.Reactive.Subjects.Subject<bool>();
+        readonly ObservableAsPropertyHelper<Color> lbIconColor;
         bool stuckOnPairing;
         bool isPairingAnimating;
         readonly object isPairingAnimatingLock = new object();

@@ -1,4 +1,3 @@
-using Acr.UserDialogs;
 using velreza.Analytics;
 using velreza.Infrastructure;
 using Galnovik.Services.User;
@@ -18,7 +17,6 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using static velreza.Analytics.AnalyticsClient;
 using ReactiveUI;
-using velreza.Assets.FontAwesome;
 using Prism.DryIoc;
 
 namespace velreza.ViewModels

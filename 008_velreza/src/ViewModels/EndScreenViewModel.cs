@@ -10,7 +10,6 @@ using Prism.Navigation;
 using ReactiveUI;
 using velreza.Infrastructure;
 using Galnovik;
-using Galnovik.Services.Game;
 using Galnovik.Services.HeadUnit;
 using Galnovik.Services.HeadUnit.Data;
 using Galnovik.Services;
@@ -24,7 +23,7 @@ using System.Reactive.Linq;
 using NAudio.Wave;
 using System.Linq;
 using Galnovik.Services.User.ServerResponses;
-using Galnovik.Services.User.WorkoutHistory;
+using static Galnovik.Services.User.WorkoutHistory;
 using static Galnovik.Services.Content.ContentTypes;
 using static Galnovik.Services.Content.ContentExtensions;
 using System.Reactive.Subjects;
@@ -82,6 +81,8 @@ namespace velreza.ViewModels
 		private string theirWins;
 		private bool matchTab;
 		private bool resultsTab;
+		private readonly ObservableAsPropertyHelper<Color> matchTabColor;
+		private readonly ObservableAsPropertyHelper<Color> resultsTabColor;
 		private readonly ObservableAsPropertyHelper<bool> resultsSpacer;
 		private string proceedText;
 		private string proceedIcon;
@@ -232,7 +233,7 @@ namespace velreza.ViewModels
 
 			if (HasMatchTab)
 			{
-				Analytics.AnalyticsClient.MatchEndScreenToggle(false);
+				Analytics.AnalyticsClient.MatchEndScreenToggle(false, false);
 				MatchTab = true;
 			}
 			else

@@ -10,7 +10,6 @@ using Prism.Navigation;
 using ReactiveUI;
 using Xamarin.Forms;
 using velreza.Analytics;
-using velreza.Background;
 using velreza.Controls;
 using velreza.Infrastructure;
 using velreza.Views;
@@ -18,25 +17,14 @@ using Galnovik;
 using Galnovik.Services.Content.ServerResponses;
 using Galnovik.Services.Content;
 using Galnovik.Services.User;
-using Galnovik.Services.Content.Requests.ServerRequests;
-using Galnovik.Services.Content.Requests;
 using system = System.Windows.Input;
 using MediaManager;
-using MediaManager.Library;
-using MediaManager.Queue;
-using Acr.UserDialogs;
 using Xamarin.Essentials;
 using Serilog;
 using Xamarin.Forms.Xaml;
-using velreza.Helpers;
 using velreza.Services;
-using velreza.Infrastructure.Helpers;
-using velreza.Infrastructure.Messages;
-using Prism.Navigation.Xaml;
 using Galnovik.Services;
-using Prism.Services;
 using System.Linq.Expressions;
-using Xamarin.CommunityToolkit.ObjectModel;
 
 namespace velreza.ViewModels 
 {

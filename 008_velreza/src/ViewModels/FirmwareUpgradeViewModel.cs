@@ -11,7 +11,6 @@ using Galnovik.Services.HeadUnit.Data;
 using Prism.Navigation;
 using ReactiveUI;
 using Serilog;
-using Xamarin.Forms.Internals;
 
 namespace velreza.ViewModels
 {
@@ -48,7 +47,7 @@ namespace velreza.ViewModels
 
             this.headUnitService = headUnitService;
 
-            isUpdating = UpdateCommand.IsExecuting.ToProperty(this, x => x.IsUpdating, false);
+            isUpdating = UpdateCommand.IsExecuting.ToProperty(this, x => x.IsUpdating, initialValue: false);
 
             // StartWith gives the label "0%" before any progress arrives; DistinctUntilChanged
             // skips repeated percentages so the view is not re-notified.

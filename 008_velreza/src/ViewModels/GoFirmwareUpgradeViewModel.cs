@@ -12,7 +12,6 @@ using Prism.Navigation;
 using ReactiveUI;
 using Serilog;
 using Xamarin.Forms;
-using Xamarin.Forms.Internals;
 
 namespace velreza.ViewModels
 {
@@ -45,7 +44,7 @@ namespace velreza.ViewModels
 
             // IsUpdating is true only while UpdateCommand is running, which covers the whole
             // update; Updating stays true until the user goes back.
-            this.isUpdating = UpdateCommand.IsExecuting.ToProperty(this, x => x.IsUpdating, false);
+            this.isUpdating = UpdateCommand.IsExecuting.ToProperty(this, x => x.IsUpdating, initialValue: false);
             DeviceFirmwareVersion leftVersion  = null;
             if (headUnitService.GOTransport?.ConnectedLeft != null)
             {
@@ -253,7 +252,7 @@ namespace velreza.ViewModels
             if (!showingFailPrompt)
             {
                 showingFailPrompt = true;
-                await Device.InvokeOnMainThreadAsync(async () =>
+                await Xamarin.Forms.Device.InvokeOnMainThreadAsync(async () =>
                                                      {
                                                          await Xamarin.Forms.Application.Current.MainPage.DisplayAlert(title, message, "OK");
                                                      });

@@ -14,7 +14,6 @@ using Galnovik.Services.HeadUnit;
 using Galnovik.Services.Gameplay;
 using velreza.Infrastructure;
 using Galnovik.Services.Interfaces;
-using Galnovik.XamarinForms;
 using Galnovik.Services.Content;
 using Galnovik.Services;
 using SkiaSharp;

@@ -1,5 +1,4 @@
 using Prism.Navigation;
-using Prism.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -363,15 +362,15 @@ namespace velreza.ViewModels
                    // Both lists are fetched for the same track and difficulty; the second is
                    // limited to users the current user follows.
                    allLeaderboard = await contentService.GetLeaderboard(trackID, nextContentOnCreated!.Difficulty);
-                   followOnlyLeaderboard = await contentService.GetLeaderboard(trackID, nextContentOnCreated!.Difficulty, followOnly:true, userUUID:userService.Account.CurrentUser.Uuid);
+                   followOnlyLeaderboard = await contentService.GetLeaderboard(trackID, nextContentOnCreated!.Difficulty, followingOnly:true, uuid:userService.Account.CurrentUser.Uuid);
                     if (localEndScreen is { })
                     {
                         // Records which tab the end screen showed before its lists are replaced,
                         // since the reference comparison fails once they are new objects.
                         var showingAll = localEndScreen.DisplayLeaderboard == null || localEndScreen.DisplayLeaderboard == localEndScreen.AllLeaderboard;
                         // The end screen gets shorter lists of 7 entries.
-                        localEndScreen.AllLeaderboard = await contentService.GetLeaderboard(trackID, nextContentOnCreated!.Difficulty, count:7);
-                        localEndScreen.FollowOnlyLeaderboard = await contentService.GetLeaderboard(trackID, nextContentOnCreated!.Difficulty, followOnly: true, count:7, userUUID: userService.Account.CurrentUser.Uuid);
+                        localEndScreen.AllLeaderboard = await contentService.GetLeaderboard(trackID, nextContentOnCreated!.Difficulty, maxResults:7);
+                        localEndScreen.FollowOnlyLeaderboard = await contentService.GetLeaderboard(trackID, nextContentOnCreated!.Difficulty, followingOnly: true, maxResults:7, uuid: userService.Account.CurrentUser.Uuid);
                         localEndScreen.DisplayLeaderboard = showingAll ? localEndScreen.AllLeaderboard : localEndScreen.FollowOnlyLeaderboard;
                     }
                     // Counts are formatted with group separators, e.g. 1234 becomes "1,234" in an

@@ -1,7 +1,6 @@
 using Galnovik.Services.User;
 using velreza.Infrastructure;
 using velreza.Utils;
-using Prism.Commands;
 using Prism.Navigation;
 using ReactiveUI;
 using System;
@@ -120,14 +119,13 @@ namespace velreza.ViewModels
                     } 
                     else if (deviceVersion.IsLegacyDevice() && !userService.Preferences.GetPromptShown(PromptsShown.LegacyDeviceDetected))
                     {
-                        await this.NavigateAsync("LegacyDeviceDetected", useModalNavigation: false);
+                        await this.NavigateAsync("LegacyDeviceDetected");
                     }
                     else
                     {
                         // Navigation to Home is animated on iOS only.
                         await this.NavigateAsync(
                             "Home",
-                            useModalNavigation: false,
                             animated: Device.RuntimePlatform == Device.iOS);
                     }
                 }
@@ -139,8 +137,7 @@ namespace velreza.ViewModels
                        {
                            { "errorTitle", "No Internet" },
                            { "errorBody", $"{noInternetException.Message}" }
-                       },
-                       useModalNavigation: false);
+                       });
 
                     return;
                 }
@@ -165,8 +162,7 @@ namespace velreza.ViewModels
                             {
                             { "errorTitle", "Profile Not Found" },
                             { "errorBody", $"There is no profile associated with {this.Login}. Please check you entered your email correctly or create a new profile." }
-                            },
-                            useModalNavigation: false);
+                            });
                         return;
                     }
 
@@ -178,8 +174,7 @@ namespace velreza.ViewModels
                             {
                             { "errorTitle", "Invalid Password" },
                             { "errorBody", "Please try again or reset your password." }
-                            },
-                            useModalNavigation: false);
+                            });
                         return;
                     }
 
@@ -189,8 +184,7 @@ namespace velreza.ViewModels
                         {
                             { "errorTitle", "Error Logging In" },
                             { "errorBody", $"Invalid email or password." }
-                        },
-                        useModalNavigation: false);
+                        });
                  }
             }
             catch (Exception e)
@@ -202,8 +196,7 @@ namespace velreza.ViewModels
                     {
                         { "errorTitle", "Could Not Log In" },
                         { "errorBody", $"{e.Message}" }
-                    },
-                    useModalNavigation: false);
+                    });
             }
         }
 
@@ -211,16 +204,15 @@ namespace velreza.ViewModels
         {
             var navigationParameter = new NavigationParameters();
             // The email is passed on only when a non-blank login was entered, so the reset screen
-            // gets no "email" parameter otherwise.
+            // gets no "Email" parameter otherwise.
             if (!string.IsNullOrWhiteSpace(this.login))
             {
-                navigationParameter.Add("email", this.login);
+                navigationParameter.Add("Email", this.login);
             }
 
             await this.NavigateAsync(
                 "ResetPassword",
-                navigationParameter,
-                useModalNavigation: false);
+                navigationParameter);
         }
 
         public static bool ValidatePassword(string password)

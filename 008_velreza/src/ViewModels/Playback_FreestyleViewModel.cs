@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using velreza.Analytics;
 using velreza.Infrastructure;
-using velreza.ViewModels.Popups;
 using Galnovik;
 using Galnovik.Api.Client;
 using Galnovik.Api.Models.Workouts;
@@ -18,7 +17,6 @@ using Galnovik.Services.Gameplay;
 using Galnovik.Services.HeadUnit;
 using Galnovik.Services.HeadUnit.Data;
 using Galnovik.Services.User;
-using Prism.Commands;
 using Prism.Navigation;
 using ReactiveUI;
 using Serilog;
@@ -243,7 +241,7 @@ namespace velreza.ViewModels
                         {
                             // Subscribe to GO Notes
                             noteStream.OnNext(new Note((ushort)PunchCount, (uint)(DateTime.Now - start.Value).TotalMilliseconds, 0, true, 0,
-                                indicationPunch: true, null, true, false, false, punch));
+                                true, null, true, false, false, punch));
                         });
 
                     goUpdateSubscription = headUnitService.GOTransport.NoteUpdateStream
@@ -251,7 +249,7 @@ namespace velreza.ViewModels
                         {
                             // Subscribe to GO Note Data Updates
                             noteDataStream.OnNext(new Note((ushort)PunchCount, (uint)(DateTime.Now - start.Value).TotalMilliseconds, 0, true, 0,
-                                indicationPunch: true, (UInt32)punch.Speed, true, true, false, punch));
+                                true, (UInt32)punch.Speed, true, true, false, punch));
                         });
                 }
                 else

@@ -480,7 +480,7 @@ namespace velreza.ViewModels
                 if (!CheckInternet())
                     return;
 
-                if (PlaybackService.deviceRequired && headUnitService.GOTransport.Connected == State.Connected)
+                if (PlaybackService.deviceRequired && headUnitService.GOTransport.Connected == 2)
                 {
                     var track = await ContentSelection.CurrentSong?.Track.GetNotes(userService.Preferences.SouthpawMode, 0, CancellationToken.None, true);
                     LoadingTrack = new List<Note>(track);
@@ -567,9 +567,9 @@ namespace velreza.ViewModels
                     completedAt = completedAt,
                     playTimeSeconds = PlaytimeSeconds
                 };
-                AnalyticsClient.ContentCompleted(ContentTypes.ToString(ContentSelection.CurrentSong?.Track?.WorkoutType ?? default(ContentTypes.WorkoutTypes)), ContentSelection.CurrentSong, PlaytimeSeconds, percentComplete: percentTimeComplete);
+                AnalyticsClient.ContentCompleted(ContentTypes.ToString(ContentSelection.CurrentSong?.Track?.WorkoutType ?? default(ContentTypes.WorkoutTypes)), ContentSelection.CurrentSong, PlaytimeSeconds, percentTimeComplete: percentTimeComplete);
                 await userService.WorkoutHistory.SaveIntroVideo(ContentSelection.CurrentSong?.Track.Id, result);
-                await NavigateAsync("Home", animate: false);
+                await NavigateAsync("Home", animated: false);
             }
             else
             {
@@ -608,7 +608,7 @@ namespace velreza.ViewModels
                         deviceType = DeviceType.Android.ToString(),
                         difficulty = ContentSelection.CurrentSong?.Track.Intensity ?? 0
                     };
-                    AnalyticsClient.ContentCompleted(ContentTypes.ToString(ContentSelection.CurrentSong?.Track?.WorkoutType ?? default(ContentTypes.WorkoutTypes)), ContentSelection.CurrentSong, PlaytimeSeconds, percentComplete: percentTimeComplete);
+                    AnalyticsClient.ContentCompleted(ContentTypes.ToString(ContentSelection.CurrentSong?.Track?.WorkoutType ?? default(ContentTypes.WorkoutTypes)), ContentSelection.CurrentSong, PlaytimeSeconds, percentTimeComplete: percentTimeComplete);
                     uploadResponse = await userService.WorkoutHistory.SaveBuildAndRestoreWorkout(ContentSelection.CurrentSong?.Track?.Id, req);
                     // Round progress is added only when a round is active and the upload returned
                     // a response.
@@ -719,7 +719,7 @@ namespace velreza.ViewModels
                 // Counts as completed content only when more than half the track was played.
                 if (PlaytimeSeconds > ContentSelection.CurrentSong.Track.LengthSeconds / 2f)
                     PlaybackService.completedContentThisSession = true;
-                await NavigateAsync("EndScreen", animate: false);
+                await NavigateAsync("EndScreen", animated: false);
             }
         }
 
@@ -742,7 +742,7 @@ namespace velreza.ViewModels
         /// </summary>
         private async Task SliderDragStarted()
         {
-            AnalyticsClient.ContentSeeked(ContentTypes.ToString(ContentSelection.CurrentSong?.Track?.WorkoutType ?? default(ContentTypes.WorkoutTypes)), ContentSelection.CurrentSong, SliderValue);
+            AnalyticsClient.ContentSeeked(ContentTypes.ToString(ContentSelection.CurrentSong?.Track?.WorkoutType ?? default(ContentTypes.WorkoutTypes)), ContentSelection.CurrentSong, SliderValue, false);
             if (!PlaybackService.paused)
                 await TogglePause();
         }

@@ -273,7 +273,7 @@ namespace velreza.ViewModels
             CrossSimpleAudioPlayer.Current.Play();
             CrossSimpleAudioPlayer.Current.PlaybackEnded += OnSongEnded;
 
-            var notes = await ContentSelection.CurrentSong?.Track.GetNotes(userService.Preferences.SouthpawMode, ContentSelection.CurrentSong?.Difficulty ?? 0, resetNotes: true);
+            var notes = await ContentSelection.CurrentSong?.Track.GetNotes(userService.Preferences.SouthpawMode, ContentSelection.CurrentSong?.Difficulty ?? 0, deepCopy: true);
             LoadingTrack = new List<Note>(notes);
             // The device clock is derived from the player position, so the game is not started
             // until the player actually reports it is playing.
@@ -323,14 +323,14 @@ namespace velreza.ViewModels
 
                 AnalyticsClient.ContentCompleted("PunchTracks",
                     ContentSelection.CurrentSong,
-                    playTime: PlaytimeSeconds,
-                    punchesThrown: TotalPunchesThrown,
-                    percentPunchesCompleted: percentPunchComplete,
+                    playtimeSeconds: PlaytimeSeconds,
+                    totalPunchesThrown: TotalPunchesThrown,
+                    percentPunchComplete: percentPunchComplete,
                     percentTimeComplete: percentTimeComplete,
-                    totalScore: FinalScore,
-                    maxCombo: BestStreak,
-                    totalPossiblePunches: SongNoteCount,
-                    forceRating: AverageForceRating);
+                    finalScore: FinalScore,
+                    bestStreak: BestStreak,
+                    punchCount: SongNoteCount,
+                    averageForceRating: AverageForceRating);
 
                 var weightKg = (await userService.WorkoutHistory.GetProfile()).userInfo.weightKg;
                 int? calsBurned = null;
@@ -412,7 +412,7 @@ namespace velreza.ViewModels
             }
 
             // Runs even after an exception above, so the user always reaches the results screen.
-            await NavigateAsync("EndScreen", callCount: 5000);
+            await NavigateAsync("EndScreen", timeout: 5000);
         }
 
         private void OnDisconnect(object sender, EventArgs args)

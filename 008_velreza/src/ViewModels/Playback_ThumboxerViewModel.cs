@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Input;
 using Galnovik.Api.Models.Workouts;
-using Galnovik.Api.Models.Workouts.PunchTypes;
+using Galnovik.Services;
+using Galnovik.Services.Content;
+using Galnovik.Services.HeadUnit;
 using Galnovik.Services.HeadUnit.Data;
-using Galnovik.Services.Media;
 using Galnovik.XamarinForms;
 using Galnovik.XamarinForms.Themes;
 using Plugin.SimpleAudioPlayer;
@@ -18,16 +20,12 @@ using Xamarin.Forms;
 using velreza.Analytics;
 using Serilog;
 using System.Reactive.Linq;
-using Microsoft.AppCenter.Analytics;
 using System.Reactive.Subjects;
 using System.Reactive;
 using Galnovik;
-using Galnovik.Utilities;
 using velreza.Infrastructure;
 using Galnovik.Services.User;
 using Galnovik.Services.Gameplay;
-using GoBlueToothLibrary.Types;
-using Galnovik.Api.Models.Rounds;
 
 namespace velreza.ViewModels
 {
@@ -226,6 +224,133 @@ namespace velreza.ViewModels
             set => this.RaiseAndSetIfChanged(ref flashWhite, value);
         }
 
+        public Playback_ThumboxerViewModel(INavigationService navigationService, IUserService userService, IBluetoothService headUnitService, IContentService contentService, IVolumeService volumeService) : base(navigationService, userService, headUnitService, contentService, volumeService)
+        {
+            ExitCommand = ReactiveCommand.Create(Exit);
+            PauseButtonCommand = ReactiveCommand.Create(Pause);
+            CountdownDoneCommand = ReactiveCommand.Create(StartGameplay);
+            VolumeSliderDraggedCommand = ReactiveCommand.Create(VolumeSliderDragged);
+
+            scoredNotes = new List<Note>();
+            laneTimeLength = HeadUnitValues.LaneTimeFromDifficulty(ContentSelection.CurrentSong?.Difficulty ?? DifficultyId.EASY);
+
+            // The screen is paused whenever the song is not playing, before the start included.
+            isPaused = this.WhenAnyValue(x => x.Playing).Select(x => !x).ToProperty(this, nameof(IsPaused));
+
+            // Ticks about 30 times a second, and only while Playing. The time is the audio position
+            // in ms less the user's audio delay.
+            frameClock = Observable.Interval(frameTime, RxApp.TaskpoolScheduler).Where(x => Playing);
+            frameClockTime = frameClock.Select(_ => (uint)(CrossSimpleAudioPlayer.Current.CurrentPosition * 1000 - userService.Preferences.AudioDelay));
+            currentDeviceTimeMS = frameClockTime.ToProperty(this, nameof(CurrentDeviceTimeMS), scheduler: RxApp.MainThreadScheduler);
+
+            // Progress only advances while playing and online; a tick while offline pauses.
+            songProgress = interval
+                .Where(x => !IsPaused)
+                .Where(x => CheckInternet())
+                .Select(_ => CrossSimpleAudioPlayer.Current.CurrentPosition.Div(CrossSimpleAudioPlayer.Current.Duration))
+                .ToProperty(this, nameof(SongProgress));
+            timeElapsed = interval
+                .Select(_ => TimeDisplay.SecondsToClockString(CrossSimpleAudioPlayer.Current.CurrentPosition))
+                .ToProperty(this, nameof(TimeElapsed));
+            timeRemaining = interval
+                .Select(_ => TimeDisplay.SecondsToClockString(CrossSimpleAudioPlayer.Current.Duration - CrossSimpleAudioPlayer.Current.CurrentPosition))
+                .ToProperty(this, nameof(TimeRemaining));
+
+            // Notes are sent up to two lane lengths ahead of their time, then split per pad.
+            trackNoteStream = GetNextNote(frameClockTime).Where(x => x != null);
+            Pad0NoteStream = trackNoteStream.Where(x => x.Pad == Pad.Zero).ObserveOn(RxApp.MainThreadScheduler);
+            Pad1NoteStream = trackNoteStream.Where(x => x.Pad == Pad.One).ObserveOn(RxApp.MainThreadScheduler);
+            Pad2NoteStream = trackNoteStream.Where(x => x.Pad == Pad.Two).ObserveOn(RxApp.MainThreadScheduler);
+            Pad3NoteStream = trackNoteStream.Where(x => x.Pad == Pad.Three).ObserveOn(RxApp.MainThreadScheduler);
+            Pad4NoteStream = trackNoteStream.Where(x => x.Pad == Pad.Four).ObserveOn(RxApp.MainThreadScheduler);
+            Pad5NoteStream = trackNoteStream.Where(x => x.Pad == Pad.Five).ObserveOn(RxApp.MainThreadScheduler);
+
+            // The pads report every tap, relayed GO punch and missed note here; these are the
+            // notes that are scored.
+            thumbchStream.Subscribe(noteStream);
+
+            goNoteStream = new Subject<Note>();
+            // Only the GO screen takes punches from the trackers. Each punch is matched to the
+            // nearest unscored note and sent to the pads, which show it and report it back.
+            if (this is Playback_GOViewModel)
+            {
+                goIndicationSubscription = headUnitService.GOTransport.NoteStream.Subscribe(punch =>
+                {
+                    // A punch within validPunchInterval ms of the last accepted one is a double and
+                    // is only logged.
+                    if (CurrentDeviceTimeMS <= lastValidPunchTime + validPunchInterval)
+                    {
+                        PunchData.Add(new Note((ushort)PunchCount, CurrentDeviceTimeMS, Pad.None, false, 0, true, null, true, false, true, punch));
+                        return;
+                    }
+                    lastValidPunchTime = CurrentDeviceTimeMS;
+
+                    var canonPunch = Pad.Zero;
+                    bool isHit = false;
+                    int punchTimingDelta = int.MaxValue;
+                    Note matchedPunch = null;
+                    Note followingDouble = null;
+                    int matchedIndex = 0;
+                    // AllNotes is in time order, so the search stops once the distance grows.
+                    foreach (var note in AllNotes)
+                    {
+                        int deltaTime = Math.Abs((int)(CurrentDeviceTimeMS - note.TimeMS));
+                        if (deltaTime >= punchTimingDelta)
+                            break;
+
+                        if (!scoredNotes.Contains(note))
+                        {
+                            punchTimingDelta = deltaTime;
+                            matchedPunch = note;
+                        }
+                        matchedIndex++;
+                    }
+                    if (matchedPunch != null)
+                    {
+                        canonPunch = matchedPunch.Pad;
+                        isHit = IsHit((int)CurrentDeviceTimeMS, (int)matchedPunch.TimeMS) && IsCorrectPad(punch.Chirality, canonPunch);
+                        // The next note is given away as a double when it is close enough and
+                        // thrown by the same hand.
+                        if (AllNotes.Count > matchedIndex)
+                        {
+                            var nextNote = AllNotes[matchedIndex];
+                            if ((nextNote.TimeMS - matchedPunch.TimeMS) < userService.Preferences.GiveawayGoDoubles &&
+                                Hand(nextNote.Pad) == Hand(matchedPunch.Pad))
+                                followingDouble = nextNote;
+                        }
+                    }
+                    if (isHit)
+                    {
+                        scoredNotes.Add(matchedPunch);
+                        if (followingDouble != null)
+                            scoredNotes.Add(followingDouble);
+                    }
+
+                    goNoteStream.OnNext(new Note((ushort)PunchCount, CurrentDeviceTimeMS, canonPunch, isHit, 0, true, null, true, false, false, punch));
+                    if (followingDouble != null && isHit)
+                    {
+                        // The double is sent to its own pad at its own time, as a hit.
+                        Task.Delay(Math.Max(0, (int)(followingDouble.TimeMS - CurrentDeviceTimeMS))).ContinueWith(t =>
+                        {
+                            goNoteStream.OnNext(new Note((ushort)PunchCount, followingDouble.TimeMS, followingDouble.Pad, true, 0, true, null, true, false, false, null, true));
+                            noteDataStream.OnNext(new Note((ushort)PunchCount, followingDouble.TimeMS, Pad.Zero, false, 0, true, punch.Speed, true, true, false, null));
+                        });
+                    }
+                });
+                // Update packets carry the punch speed.
+                goDataSubscription = headUnitService.GOTransport.NoteUpdateStream.Subscribe(punch =>
+                {
+                    noteDataStream.OnNext(new Note((ushort)PunchCount, CurrentDeviceTimeMS, Pad.None, false, 0, true, punch.Speed, true, true, false, punch));
+                });
+            }
+
+            SongName = ContentSelection.CurrentSong?.Track.Name;
+            Artist = ContentSelection.CurrentSong?.Track.Artist;
+            AlbumArtSource = ContentSelection.CurrentSong?.Track.ImageURL;
+            Difficulty = ContentSelection.WordFromDifficulty(ContentSelection.CurrentSong?.Difficulty ?? DifficultyId.EASY, ContentSelection.CurrentSong?.Track?.WorkoutType ?? ContentTypes.WorkoutTypes.Thumboxer, true);
+            DifficultyColor = DarkTheme.ColorFromDifficulty(ContentSelection.CurrentSong?.Difficulty ?? DifficultyId.EASY);
+        }
+
         public override async void OnNavigatedTo(INavigationParameters parameters)
         {
             base.OnNavigatedTo(parameters);
@@ -271,7 +396,7 @@ namespace velreza.ViewModels
         {
             // This guard keeps an interrupt from unpausing an already paused session, since Pause
             // is a toggle.
-            if (!PlaybackService.paused)
+            if (!IsPaused)
                 this.Pause();
         }
 

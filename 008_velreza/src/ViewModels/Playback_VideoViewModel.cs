@@ -320,7 +320,7 @@ namespace velreza.ViewModels
                 {
                     // The device path uploads notes only on resume through PauseLogic. This list
                     // is kept in LoadingTrack but is not uploaded here.
-                    var sourceTrack = await ContentSelection.CurrentSong?.Track.GetNotes(this.userService.Preferences.SouthpawMode, 0, default, true);
+                    var sourceTrack = await ContentSelection.CurrentSong?.Track.GetNotes(userService.Preferences.SouthpawMode, 0, default, true);
                     this.LoadingTrack = new List<Note>(sourceTrack);
                     await this.PlayVideo();
                     await this.StartGame(this.GetGameplayMS);
@@ -460,10 +460,10 @@ namespace velreza.ViewModels
                     };
 
                     AnalyticsClient.ContentCompleted(ContentTypes.ToString(ContentSelection.CurrentSong?.Track?.WorkoutType ?? ContentTypes.WorkoutTypes.FreePlay), ContentSelection.CurrentSong, PlaytimeSeconds, null, null, percentTimeComplete);
-                    uploadResponse = await this.userService.WorkoutHistory.SaveBuildAndRestoreWorkout(ContentSelection.CurrentSong?.Track?.Id, addRequest);
+                    uploadResponse = await userService.WorkoutHistory.SaveBuildAndRestoreWorkout(ContentSelection.CurrentSong?.Track?.Id, addRequest);
                     if (PlaybackService.currentRound != null && uploadResponse != null)
                     {
-                        await PlaybackService.currentRound.AddProgress(uploadResponse.workoutId, this.userService.WorkoutHistory);
+                        await PlaybackService.currentRound.AddProgress(uploadResponse.workoutId, userService.WorkoutHistory);
                         if (PlaybackService.currentRound.JustCompleted)
                         {
                             AnalyticsClient.FinishRound(PlaybackService.currentRound, userService.Preferences.LastDifficulty);
@@ -502,11 +502,11 @@ namespace velreza.ViewModels
                     };
 
                     AnalyticsClient.ContentCompleted(ContentTypes.ToString(ContentSelection.CurrentSong?.Track?.WorkoutType ?? ContentTypes.WorkoutTypes.FreePlay), ContentSelection.CurrentSong, PlaytimeSeconds, TotalPunchesThrown, percent, percentTimeComplete, FinalScore, BestStreak, SongNoteCount, AverageForceRating);
-                    uploadResponse = await this.userService.WorkoutHistory.SaveSparringSession(ContentSelection.CurrentSong?.Track?.Id, addRequest);
+                    uploadResponse = await userService.WorkoutHistory.SaveSparringSession(ContentSelection.CurrentSong?.Track?.Id, addRequest);
                     result.PersonalBest = uploadResponse?.isPersonalBest ?? false;
                     if (PlaybackService.currentRound != null && uploadResponse != null)
                     {
-                        await PlaybackService.currentRound.AddProgress(uploadResponse.workoutId, this.userService.WorkoutHistory);
+                        await PlaybackService.currentRound.AddProgress(uploadResponse.workoutId, userService.WorkoutHistory);
                         if (PlaybackService.currentRound.JustCompleted)
                         {
                             AnalyticsClient.FinishRound(PlaybackService.currentRound, userService.Preferences.LastDifficulty);
@@ -517,7 +517,7 @@ namespace velreza.ViewModels
                     result.SocialImages = uploadResponse?.socialImages;
                     if (PlaybackService.currentMatch != null)
                     {
-                        PlaybackService.currentMatch = await this.userService.WorkoutHistory.UpdateMatch(new UpdateMatchRequest()
+                        PlaybackService.currentMatch = await userService.WorkoutHistory.UpdateMatch(new UpdateMatchRequest()
                         {
                             id = PlaybackService.currentMatch.id,
                             status = "COMPLETED",
@@ -552,11 +552,11 @@ namespace velreza.ViewModels
                     };
 
                     AnalyticsClient.ContentCompleted(ContentTypes.ToString(ContentSelection.CurrentSong?.Track?.WorkoutType ?? ContentTypes.WorkoutTypes.FreePlay), ContentSelection.CurrentSong, PlaytimeSeconds, TotalPunchesThrown, percent, percentTimeComplete, FinalScore, BestStreak, SongNoteCount, AverageForceRating);
-                    uploadResponse = await this.userService.WorkoutHistory.SaveTrainerWorkout(ContentSelection.CurrentSong?.Track?.Id, addRequest);
+                    uploadResponse = await userService.WorkoutHistory.SaveTrainerWorkout(ContentSelection.CurrentSong?.Track?.Id, addRequest);
                     result.PersonalBest = uploadResponse?.isPersonalBest ?? false;
                     if (PlaybackService.currentRound != null && uploadResponse != null)
                     {
-                        await PlaybackService.currentRound.AddProgress(uploadResponse.workoutId, this.userService.WorkoutHistory);
+                        await PlaybackService.currentRound.AddProgress(uploadResponse.workoutId, userService.WorkoutHistory);
                         if (PlaybackService.currentRound.JustCompleted)
                         {
                             AnalyticsClient.FinishRound(PlaybackService.currentRound, userService.Preferences.LastDifficulty);
@@ -567,7 +567,7 @@ namespace velreza.ViewModels
                     result.SocialImages = uploadResponse?.socialImages;
                     if (PlaybackService.currentMatch != null)
                     {
-                        PlaybackService.currentMatch = await this.userService.WorkoutHistory.UpdateMatch(new UpdateMatchRequest()
+                        PlaybackService.currentMatch = await userService.WorkoutHistory.UpdateMatch(new UpdateMatchRequest()
                         {
                             id = PlaybackService.currentMatch.id,
                             status = "COMPLETED",
@@ -700,7 +700,7 @@ namespace velreza.ViewModels
 
             // Notes are reloaded in full on each resume, then trimmed and rebased below, so the
             // device always receives a track that starts at the current video position.
-            var track = await ContentSelection.CurrentSong?.Track.GetNotes(this.userService.Preferences.SouthpawMode,
+            var track = await ContentSelection.CurrentSong?.Track.GetNotes(userService.Preferences.SouthpawMode,
                 0, default,
                 true);
             LoadingTrack = new List<Note>(track);

@@ -1,11 +1,8 @@
-using Acr.UserDialogs;
 using velreza.Analytics;
 using velreza.Infrastructure;
-using Galnovik.Api.Models.Content;
 using Galnovik.Services;
 using Galnovik.Services.HeadUnit;
 using Galnovik.Services.User;
-using Galnovik.Services.Workouts;
 using Prism.Navigation;
 using ReactiveUI;
 using Serilog;
@@ -19,7 +16,6 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Galnovik.Api.Client;
 using Device = Xamarin.Forms.Device;
-using Galnovik.XamarinForms;
 
 namespace velreza.ViewModels
 {
@@ -32,6 +28,7 @@ namespace velreza.ViewModels
         private ObservableAsPropertyHelper<string> connectText;
         private ObservableAsPropertyHelper<string> batteryText;
         private readonly ObservableAsPropertyHelper<string> lightPunchText;
+        private readonly ObservableAsPropertyHelper<Color> logoColor;
         private float volumeSlider;
         private bool castingDelayNegative;
         private bool loading;
@@ -88,7 +85,7 @@ namespace velreza.ViewModels
                 .CombineLatest(headUnitService.GOTransport.OnConnected('L'), headUnitService.GOTransport.OnConnected('R'), (LB, GoL, GoR) =>
                 {
                     if (LB || (GoL && GoR))
-                        return Themes.DarkTheme.GetXColorByName("PrimaryMain");
+                        return Galnovik.XamarinForms.Themes.DarkTheme.GetXColorByName("PrimaryMain");
                     return Color.White;
 
                 }).ToProperty(this, x => x.LBLogoColor);
@@ -108,7 +105,7 @@ namespace velreza.ViewModels
                 // so analytics receives both the new and the previous state.
                 AnalyticsClient.SettingChanged(value, SouthpawChecked, nameof(SouthpawChecked));
                 userService.Preferences.SouthpawMode = value;
-                RaisePropertyChanged(nameof(SouthpawChecked));
+                this.RaisePropertyChanged(nameof(SouthpawChecked));
             }
         }
         public bool CountdownChecked
@@ -118,7 +115,7 @@ namespace velreza.ViewModels
             {
                 AnalyticsClient.SettingChanged(value, CountdownChecked, nameof(CountdownChecked));
                 userService.Preferences.CountIn = value;
-                RaisePropertyChanged(nameof(CountdownChecked));
+                this.RaisePropertyChanged(nameof(CountdownChecked));
             }
         }
         public bool LightPunch
@@ -128,7 +125,7 @@ namespace velreza.ViewModels
             {
                 AnalyticsClient.SettingChanged(value, LightPunch, nameof(LightPunch));
                 userService.Preferences.LightPunch = value;
-                RaisePropertyChanged(nameof(LightPunch));
+                this.RaisePropertyChanged(nameof(LightPunch));
                 // New thresholds are pushed at once only to a connected head unit.
                 if(headUnitService.HeadUnitTransport.Connected)
                     headUnitService.HeadUnitTransport.SetForceThresholds(userService.Preferences.PunchThresholds);
@@ -141,7 +138,7 @@ namespace velreza.ViewModels
             set
             {
                 userService.Preferences.GOFlash = value;
-                RaisePropertyChanged(nameof(GOFlash));
+                this.RaisePropertyChanged(nameof(GOFlash));
             }
         }
         /// <summary>
@@ -165,7 +162,7 @@ namespace velreza.ViewModels
                     val = parsedVal;
                 }
                 userService.Preferences.PRE_PUNCH_ALLOWANCE = val;
-                RaisePropertyChanged(nameof(PRE_PUNCH_ALLOWANCE));
+                this.RaisePropertyChanged(nameof(PRE_PUNCH_ALLOWANCE));
             }
         }
         public int POST_PUNCH_Placeholder => Playback_ThumboxerViewModel.PUNCH_DETECT_LEEWAY / 4;
@@ -183,7 +180,7 @@ namespace velreza.ViewModels
                     val = parsedVal;
                 }
                 userService.Preferences.POST_PUNCH_ALLOWANCE = val;
-                RaisePropertyChanged(nameof(POST_PUNCH_ALLOWANCE));
+                this.RaisePropertyChanged(nameof(POST_PUNCH_ALLOWANCE));
             }
         }
         public float VolumeSlider { get => volumeSlider; set => this.RaiseAndSetIfChanged(ref volumeSlider, value); }
@@ -209,7 +206,7 @@ namespace velreza.ViewModels
                     return;
                 }
                 userService.Preferences.CastingDelay = val;
-                RaisePropertyChanged(nameof(CastingDelay));
+                this.RaisePropertyChanged(nameof(CastingDelay));
             }
         }
         public bool CastingDelayNegative
@@ -232,7 +229,7 @@ namespace velreza.ViewModels
                     {
                         CastingDelay = "-" + CastingDelay;
                     }
-                    RaisePropertyChanged(nameof(CastingDelayNegative));
+                    this.RaisePropertyChanged(nameof(CastingDelayNegative));
                 }
             }
         }
@@ -247,7 +244,7 @@ namespace velreza.ViewModels
                     val = valInt;
                 }
                 userService.Preferences.GiveawayGoDoubles = val;
-                RaisePropertyChanged(nameof(GiveawayGoDoubles));
+                this.RaisePropertyChanged(nameof(GiveawayGoDoubles));
             }
         }
         public bool GOIgnoreFirmware
@@ -256,7 +253,7 @@ namespace velreza.ViewModels
             set
             {
                 userService.Preferences.GOIgnoreFirmware = value;
-                RaisePropertyChanged(nameof(GOIgnoreFirmware));
+                this.RaisePropertyChanged(nameof(GOIgnoreFirmware));
             }
         }
         public ReactiveCommand<Unit, Unit> CalibrateCommand { get; private set; }

@@ -1,5 +1,3 @@
-using Galnovik.Api.Models.Content;
-using Galnovik.Services.Workouts;
 using velreza.Infrastructure;
 using System.Linq;
 using System.Reactive;

@@ -15,7 +15,6 @@ using Galnovik.Services.Content;
 using Galnovik.Services.Gameplay;
 using Galnovik.Services.User;
 using Galnovik.Services.User.ServerResponses;
-using Galnovik.Services.User.UserResults;
 using Prism.Navigation;
 using ReactiveUI;
 using Serilog;
@@ -690,7 +689,7 @@ namespace velreza.ViewModels
                 // tap for analytics.
                 PerformanceTrends(performanceTrendTab, false);
 
-                TopActivity = userProfile.topActivities == null || !userProfile.topActivities.Any() ? "None" : ContentTypes.ToString(userProfile.topActivities[0].WorkoutType, addSpaces: false);
+                TopActivity = userProfile.topActivities == null || !userProfile.topActivities.Any() ? "None" : ContentTypes.ToString(userProfile.topActivities[0].WorkoutType, forceSingular: false);
             }
             catch (Exception ex)
             {

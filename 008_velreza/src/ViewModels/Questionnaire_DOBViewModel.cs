@@ -20,7 +20,7 @@ namespace velreza.ViewModels
         {
             ContinueCommand = ReactiveCommand.CreateFromTask(Continue);
             PopupAdvanceCommand = ReactiveCommand.CreateFromTask(SkipToNextQuestion);
-            PopupDeclineCommand = ReactiveCommand.Create(() => ShowPopup = false);
+            PopupDeclineCommand = ReactiveCommand.Create(() => { ShowPopup = false; });
             // 1 January 1900 counts as "no date chosen". Until a real date is picked, the Continue
             // button shows the neutral colours.
             continueColor = this.WhenAnyValue(x => x.DateOfBirth)

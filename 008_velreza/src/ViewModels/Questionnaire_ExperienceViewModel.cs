@@ -1,6 +1,7 @@
 using Galnovik.Services.User;
 using Galnovik.Services.User.ResponseClasses;
-using velreza.Controls.QuestionaireButtons;
+using static velreza.Controls.QuestionaireButtons;
+using velreza.Views;
 using velreza.Analytics;
 using Galnovik.XamarinForms.Themes;
 using Prism.Navigation;
@@ -27,7 +28,7 @@ namespace velreza.ViewModels
             ContinueCommand = ReactiveCommand.CreateFromTask(Continue);
             ButtonCommand = ReactiveCommand.Create<(object value, bool add)>(x => AddExperience(x.value, x.add));
             PopupAdvanceCommand = ReactiveCommand.CreateFromTask(SkipToNextQuestion);
-            PopupDeclineCommand = ReactiveCommand.Create(() => ShowPopup = false);
+            PopupDeclineCommand = ReactiveCommand.Create(() => { ShowPopup = false; });
 
             // A null BoxingExperience greys out Continue. Any value, 0 included, gives the primary
             // colour, so the check has to be against null and not zero.

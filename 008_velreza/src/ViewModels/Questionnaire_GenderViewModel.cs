@@ -1,6 +1,7 @@
 using Galnovik.Services.User;
 using Galnovik.Services.User.ResponseClasses;
-using velreza.Controls.QuestionaireButtons;
+using static velreza.Controls.QuestionaireButtons;
+using velreza.Views;
 using velreza.Analytics;
 using Galnovik.XamarinForms.Themes;
 using Prism.Navigation;
@@ -27,7 +28,7 @@ namespace velreza.ViewModels
             ContinueCommand = ReactiveCommand.CreateFromTask(Continue);
             ButtonCommand = ReactiveCommand.Create<(object value, bool add)>(x => SetGender(x.value, x.add));
             PopupAdvanceCommand = ReactiveCommand.CreateFromTask(SkipToNextQuestion);
-            PopupDeclineCommand = ReactiveCommand.Create(() => ShowPopup = false);
+            PopupDeclineCommand = ReactiveCommand.Create(() => { ShowPopup = false; });
 
             continueColor = this.WhenAnyValue(x => x.Gender).Select(g => string.IsNullOrEmpty(g) ? DarkTheme.GetColorByName("NeutralsGray1") : DarkTheme.GetColorByName("PrimaryMain")).ToProperty(this, nameof(ContinueColor));
             continueTextColor = this.WhenAnyValue(x => x.Gender).Select(g => string.IsNullOrEmpty(g) ? DarkTheme.GetColorByName("TextDarkQuaternary") : DarkTheme.GetColorByName("TextLightPrimary")).ToProperty(this, nameof(ContinueTextColor));

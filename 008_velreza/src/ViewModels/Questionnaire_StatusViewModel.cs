@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using velreza.Controls.QuestionaireButtons;
+using static velreza.Controls.QuestionaireButtons;
 using Galnovik.XamarinForms.Themes;
 using Prism.Navigation;
 using ReactiveUI;

@@ -4,7 +4,6 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using velreza.Infrastructure;
-using velreza.Resx;
 using velreza.Views;
 using Galnovik.Services.User;
 using Galnovik.Services.User.ResponseClasses;

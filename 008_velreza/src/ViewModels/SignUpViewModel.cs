@@ -1,10 +1,6 @@
 using Prism.AppModel;
-using Prism.Common;
-using Prism.Events;
 using Prism.Ioc;
-using Prism.Logging;
 using Prism.Navigation;
-using Prism.Services;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
@@ -15,7 +11,6 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using Galnovik.XamarinForms.Helpers;
 using ReactiveUI;
 
 using Galnovik.Services;

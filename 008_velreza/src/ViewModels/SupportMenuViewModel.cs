@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Galnovik.Services.User;
 using Galnovik.Services.HeadUnit;
 using Plugin.SimpleAudioPlayer;
-using Prism.Common;
 using Prism.Navigation;
 using ReactiveUI;
 using Xamarin.Essentials;
@@ -18,7 +17,6 @@ using Galnovik.Services;
 using Galnovik.Services.Content;
 using System.Diagnostics.CodeAnalysis;
 using velreza;
-using Galnovik.XamarinForms;
 using velreza.Infrastructure;
 using velreza.Utils;
 using velreza.Services;
@@ -28,6 +26,8 @@ namespace velreza.ViewModels
 {
     public class SupportMenuViewModel : TopBarViewModelBase, INavigationAware
     {
+        private readonly BrowserLaunchOptions browserOptions;
+
         public SupportMenuViewModel(INavigationService _navigation) : base(_navigation)
         {
             // These options apply to every link opened from this screen.

@@ -8,13 +8,11 @@ using System.Threading.Tasks;
 using System.Timers;
 using Galnovik;
 using Galnovik.Services.Content;
-using Galnovik.Services.Utility;
 using Galnovik.Services.User;
 using Galnovik.XamarinForms.Themes;
 using velreza.Analytics;
 using velreza.Infrastructure;
 using Plugin.SimpleAudioPlayer;
-using Prism.Common;
 using Prism.Navigation;
 using ReactiveUI;
 using Serilog;
@@ -42,6 +40,8 @@ namespace velreza.ViewModels
         private readonly string selectedArtistColor = DarkTheme.GetColorByName("TextDarkPrimary");
         private readonly string textDarkDisabled = DarkTheme.GetColorByName("TextDarkDisabled");
         private readonly string unselectedTimePillColor = DarkTheme.GetColorByName("BackgroundDarkPrimary");
+        private readonly Color enabledPreview;
+        private readonly Color disabledPreview;
 
         private bool isThumboxer;
         public bool IsThumboxer
@@ -168,8 +168,8 @@ namespace velreza.ViewModels
             {
                 unmodifiedWorkoutList = await contentService.GetContent(
                         ContentTypes.WorkoutTypes.Moonboxer,
-                        myPacksCheck: false,
-                        lbOnly: Device.Idiom == TargetIdiom.Tablet);
+                        forceDownload: false,
+                        tablet: Device.Idiom == TargetIdiom.Tablet);
             }
             catch (Exception ex)
             {
@@ -247,8 +247,8 @@ namespace velreza.ViewModels
         {
             var track = (await contentService.GetContent(
                     ContentTypes.WorkoutTypes.Moonboxer,
-                    myPacksCheck: false,
-                    lbOnly: Device.Idiom == TargetIdiom.Tablet).ConfigureAwait(false)).Find(t => t.Id == songStoreId);
+                    forceDownload: false,
+                    tablet: Device.Idiom == TargetIdiom.Tablet).ConfigureAwait(false)).Find(t => t.Id == songStoreId);
 
             track.Favorite = !track.Favorite;
 
@@ -307,8 +307,8 @@ namespace velreza.ViewModels
 
             List<Content> content = await contentService.GetContent(
                     ContentTypes.WorkoutTypes.Moonboxer,
-                    myPacksCheck: false,
-                    lbOnly: Device.Idiom == TargetIdiom.Tablet).ConfigureAwait(false);
+                    forceDownload: false,
+                    tablet: Device.Idiom == TargetIdiom.Tablet).ConfigureAwait(false);
 
             // Exactly one matching track gets the pause icon and the enabled colour. Every other
             // track is dimmed until the preview ends.
@@ -386,8 +386,8 @@ namespace velreza.ViewModels
 
             List<Content> content = await contentService.GetContent(
                     ContentTypes.WorkoutTypes.Moonboxer,
-                    myPacksCheck: false,
-                    lbOnly: Device.Idiom == TargetIdiom.Tablet).ConfigureAwait(false);
+                    forceDownload: false,
+                    tablet: Device.Idiom == TargetIdiom.Tablet).ConfigureAwait(false);
 
             foreach (Content track in content)
             {

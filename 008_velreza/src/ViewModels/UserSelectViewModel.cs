@@ -59,6 +59,8 @@ namespace velreza.ViewModels
         private bool showManageProfiles = true;
 
         private readonly ObservableAsPropertyHelper<bool> showPageArrows;
+        private readonly ObservableAsPropertyHelper<Color> leftArrowColor;
+        private readonly ObservableAsPropertyHelper<Color> rightArrowColor;
 
         public UserSelectViewModel(
             INavigationService navigationService,

@@ -1,6 +1,5 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using XF.Material.Forms.Resources.Typography;
 
 namespace velreza.Views
 {

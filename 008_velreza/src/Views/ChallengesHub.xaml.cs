@@ -7,6 +7,17 @@ namespace velreza.Views
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class ChallengesHub : Controls.BottomBarPage
 	{
+		private CollectionView collectionView;
+		private MaterialSwitch materialSwitch;
+		private Label explainer2;
+		private Label explainer3;
+		private Label explainer4;
+
+		public ChallengesHub()
+		{
+			InitializeComponent();
+		}
+
 		private void InitializeComponent()
 		{
 			var content = new StackLayout();
@@ -66,12 +77,7 @@ namespace velreza.Views
 			var communityLayout = new LinearItemsLayout(ItemsLayoutOrientation.Horizontal);
 			communityLayout.ItemSpacing = 12d;
 			communityChallenges.ItemsLayout = communityLayout;
-			var communityChallengeTemplate = new DataTemplate();
-			var communityChallengeTemplateLoader = new CommunityChallengeTemplate();
-			communityChallengeTemplateLoader.parentValues = new object[] { communityChallengeTemplate, communityChallenges, header, collectionView, content, this };
-			communityChallengeTemplateLoader.root = this;
-			communityChallengeTemplate.LoadTemplate = communityChallengeTemplateLoader.LoadDataTemplate;
-			communityChallenges.ItemTemplate = communityChallengeTemplate;
+			communityChallenges.ItemTemplate = CreateCommunityChallengeTemplate();
 			header.Children.Add(communityChallenges);
 
 			var matchesBar = new StackLayout();
@@ -118,12 +124,7 @@ namespace velreza.Views
 			header.Children.Add(matchesBar);
 			collectionView.Header = header;
 
-			var matchTemplate = new DataTemplate();
-			var matchTemplateLoader = new MatchTemplate();
-			matchTemplateLoader.parentValues = new object[] { matchTemplate, collectionView, content, this };
-			matchTemplateLoader.root = this;
-			matchTemplate.LoadTemplate = matchTemplateLoader.LoadDataTemplate;
-			collectionView.ItemTemplate = matchTemplate;
+			collectionView.ItemTemplate = new DataTemplate(new ChallengeCardTemplate().LoadDataTemplate);
 
 			// Footer: empty state and explainer cards
 			var footer = new Grid();

@@ -14,5 +14,15 @@ namespace velreza.Views
 {
     public partial class CommunityChallengeDescription : TopBarPageBase
     {
+        public CommunityChallengeDescription()
+        {
+            InitializeComponent();
+            activityList.ItemTemplate = CreateActivityItemTemplate();
+        }
+
+        private void OnWorkoutTapped(object sender, ItemTappedEventArgs e)
+        {
+            (BindingContext as ViewModels.CommunityChallengeDescriptionViewModel)?.SelectResult(sender, e);
+        }
     }
 }

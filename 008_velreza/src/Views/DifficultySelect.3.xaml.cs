@@ -9,6 +9,8 @@ namespace velreza.Views
     {
         private sealed partial class af
         {
+            internal object[] parentValues;
+
             internal object LoadDataTemplate()
             {
                 var cell = new ViewCell();

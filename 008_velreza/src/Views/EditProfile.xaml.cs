@@ -1,5 +1,4 @@
 using velreza.Analytics;
-using velreza.Resources;
 using PropertyChanged;
 using System;
 using Xamarin.Essentials;

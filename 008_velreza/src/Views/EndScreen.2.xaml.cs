@@ -20,7 +20,7 @@ namespace velreza.Views
         {
             // The page body is wrapped in a ScrollView so that all sections can still be reached
             // when they are taller than the screen.
-            Content = new ScrollView { Content = CreateLayout() };
+            TopBarPageContent = new ScrollView { Content = CreateLayout() };
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using ReactiveUI;
 using Serilog;
 using System;
 using System.Reactive;
+using System.Reactive.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -22,38 +23,40 @@ namespace velreza.Views
             // Must run before the bindings below, which assign properties on elements it creates.
             InitializeComponent();
 
-            Vm
+            BindingContext
                 .WhenAnyValue(x => x.ShowSuggestedWorkouts)
+                .Select(x => x > 0)
                 .BindTo(this, x => x.SuggestionsList.IsVisible);
 
-            Vm
+            BindingContext
                 .WhenAnyValue(x => x.SuggestionTitle)
                 .BindTo(this, x => x.MoreFromAuthorLabel.Text);
 
-            Vm
+            BindingContext
                 .WhenAnyValue(x => x)
                 .BindTo(this, x => x.SuggestionsList.BindingContext);
 
-            Vm
+            BindingContext
                 .WhenAnyValue(x => x.ShowSuggestedWorkouts)
+                .Select(x => x > 0)
                 .BindTo(this, x => x.Separator.IsVisible);
 
-            Vm
+            BindingContext
                 .WhenAnyValue(x => x)
                 .BindTo(this, x => x.WorkoutTitle.BindingContext);
 
-            Vm
+            BindingContext
                 .WhenAnyValue(x => x.ShowTutorialBlockerCommand)
                 .BindTo(this, x => x.TapToOpenScoreBtn.Command);
 
             // Inverted: blocking endscreen options hides the score button.
-            Vm
+            BindingContext
                 .WhenAnyValue(x => x.BlockEndscreenOptions)
                 .Subscribe(x => TapToOpenScoreBtn.IsVisible = !x);
 
             // Only hides, never re-shows: once a tutorial track is seen, capabilities and badge
             // points stay hidden even if the flag later turns false.
-            Vm
+            BindingContext
                 .WhenAnyValue(x => x.IsTutorialTrack)
                 .Subscribe(x => {
                     if (x)
@@ -66,7 +69,7 @@ namespace velreza.Views
 
         private void OnUnFollowBtnClicked(object sender, EventArgs e)
         {
-            (ConfirmUnFollowButton.BindingContext as EndScreenViewModel)?.UnfollowCommand.Execute(WorkoutTitle.Text);
+            (ConfirmUnFollowButton.BindingContext as EndScreenViewModel)?.UnfollowCommand.Execute(WorkoutTitle.Text).Subscribe();
         }
 
         /// <summary>
@@ -75,7 +78,7 @@ namespace velreza.Views
         /// </summary>
         private void OnLeaderBoardBtnClicked(object sender, EventArgs e)
         {
-            (ConfirmUnFollowButton.BindingContext as EndScreenViewModel)?.InDepthLeaderboardCommand.Execute(WorkoutTitle.Text);
+            (ConfirmUnFollowButton.BindingContext as EndScreenViewModel)?.InDepthLeaderboardCommand.Execute(WorkoutTitle.Text).Subscribe();
         }
     }
 }

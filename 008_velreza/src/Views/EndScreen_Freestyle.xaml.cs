@@ -2,13 +2,7 @@ using System.Reactive.Linq;
 
 using Galnovik.Services;
 
-using velreza.UiState;
-using velreza.Utilities;
 using velreza.ViewModels;
-
-using Microsoft.AppCenter.Analytics;
-
-using Prism.Forms;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

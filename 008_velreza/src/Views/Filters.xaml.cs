@@ -6,7 +6,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace velreza.Views {
-    [XamlFilePath("Views/Filters.xaml")]
     public partial class Filters : TopBarPageBase {
         public Filters() {
             InitializeComponent();

@@ -1,4 +1,3 @@
-using Acr.UserDialogs;
 using velreza.Controls;
 using velreza.ViewModels;
 using Galnovik.Services.Gameplay;

@@ -8,19 +8,12 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ReactiveUI;
 using System.Reactive;
-using FFImageLoading;
 using MaterialFrame = Sharpnado.MaterialFrame.MaterialFrame;
 
 namespace velreza.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class Home : BottomBarPage
     {
-        public Home()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Builds the row template for each content bucket: one horizontal scroller per bucket,
         /// wrapped in a ViewCell so it can serve as a list item template.

@@ -10,6 +10,7 @@ namespace velreza.Views {
         /// </summary>
         public Home() {
             InitializeComponent();
+            contentBucketList.ItemTemplate = CreateContentBucketTemplate();
         }
     }
 }

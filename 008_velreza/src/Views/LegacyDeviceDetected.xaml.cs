@@ -4,8 +4,6 @@ using Lottie.Forms;
 
 using velreza.Controls;
 
-using velreza.Utilities;
-
 namespace velreza.Views
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]

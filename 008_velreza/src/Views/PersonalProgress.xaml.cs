@@ -1,4 +1,4 @@
-using FFImageLoading;
+using Galnovik;
 using Galnovik.Services.User;
 using Prism.Ioc;
 using System.IO;

@@ -5,17 +5,8 @@ using Xamarin.Forms.Xaml;
 
 namespace velreza.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class Playback_GO_Video : TopBarPageBase
     {
-        public Playback_GO_Video()
-        {
-            // The named lanes and shieldDisplay are only assigned here, so the bindings must be
-            // set up after this call.
-            InitializeComponent();
-            SetUpLaneBindings();
-        }
-
         /// <summary>
         /// Paths carry no source, so every binding resolves against the page's BindingContext and
         /// follows it when it changes. nameof only keeps the names in step with the view model
@@ -23,7 +14,7 @@ namespace velreza.Views
         /// </summary>
         private void SetUpLaneBindings()
         {
-            shieldDisplay.SetBinding(KeepAspectFrame.IsTrainerLedWorkoutProperty,
+            shieldDisplay.SetBinding(VisualElement.IsVisibleProperty,
                 nameof(Playback_GO_VideoViewModel.IsTrainerLedWorkout));
 
             // Pad indexes map to lanes in this order: 0 top, 1 top left, 2 top right, 3 bottom
@@ -46,11 +37,11 @@ namespace velreza.Views
 
             // BottomLane gets only time, pause and length. It has no note stream, pad stream,
             // reset command or on-moment-stop binding.
-            BottomLane.SetBinding(ThumboxerLane.CurrentDeviceTimeMSProperty,
+            BottomLane.SetBinding(ThumboxerLane.CurrentTimeProperty,
                 nameof(Playback_GO_VideoViewModel.CurrentDeviceTimeMS));
             BottomLane.SetBinding(ThumboxerLane.IsPausedProperty,
                 nameof(Playback_GO_VideoViewModel.IsPaused));
-            BottomLane.SetBinding(ThumboxerLane.LaneTimeLegthProperty,
+            BottomLane.SetBinding(ThumboxerLane.LaneTimeLengthProperty,
                 nameof(Playback_GO_VideoViewModel.LaneTimeLegth));
         }
 
@@ -60,16 +51,16 @@ namespace velreza.Views
         /// </summary>
         private static void BindLane(ThumboxerLane lane, string padNoteStreamPath, string resetLanePath)
         {
-            lane.SetBinding(ThumboxerLane.CurrentDeviceTimeMSProperty,
+            lane.SetBinding(ThumboxerLane.CurrentTimeProperty,
                 nameof(Playback_GO_VideoViewModel.CurrentDeviceTimeMS));
             lane.SetBinding(ThumboxerLane.IsPausedProperty,
                 nameof(Playback_GO_VideoViewModel.IsPaused));
-            lane.SetBinding(ThumboxerLane.LaneTimeLegthProperty,
+            lane.SetBinding(ThumboxerLane.LaneTimeLengthProperty,
                 nameof(Playback_GO_VideoViewModel.LaneTimeLegth));
             lane.SetBinding(ThumboxerLane.NoteStreamProperty,
                 nameof(Playback_GO_VideoViewModel.NoteStream));
-            lane.SetBinding(ThumboxerLane.PadNoteStreamProperty, padNoteStreamPath);
-            lane.SetBinding(ThumboxerLane.ResetLaneProperty, resetLanePath);
+            lane.SetBinding(ThumboxerLane.NotesProperty, padNoteStreamPath);
+            lane.SetBinding(ThumboxerLane.ResetQueueProperty, resetLanePath);
             lane.SetBinding(ThumboxerLane.UseOnMomentStopProperty,
                 nameof(Playback_GO_VideoViewModel.UseOnMomentStop));
         }

@@ -25,9 +25,10 @@ namespace velreza.Views
       BottomLeftPad.Lane = BottomLeftLane;
       BottomRightPad.Lane = BottomRightLane;
       BottomPad.Lane = BottomLane;
+      SetUpLaneBindings();
 
-      // Screens wider than 0.52 of their height fit the pads by width, narrower ones by height.
-      shieldDisplay.AspectType = Application.Current.MainPage.Width / Application.Current.MainPage.Height > 0.52 ? AspectTypes.AUTOWIDTH : AspectTypes.AUTOHEIGHT;
+      // Screens wider than 0.52 of their height fit the pads by height, narrower ones by width.
+      shieldDisplay.AspectType = Application.Current.MainPage.Width / Application.Current.MainPage.Height > 0.52 ? AspectTypes.HeightControlsWidth : AspectTypes.WidthControlsHeight;
 
       IPlatformVideoPlayer videoPlayer = PlatformVideoPlayer.Instantiate();
       videoLayout.Children.Add(videoPlayer.GetView);

@@ -51,7 +51,7 @@ namespace velreza.Views
 
             // BottomLane gets only the clock, pause and length bindings; it has no note stream,
             // reset command or UseOnMomentStop binding here.
-            BottomLane.SetBinding(ThumboxerLane.CurrentDeviceTimeMSProperty, nameof(Playback_ThumboxerViewModel.CurrentDeviceTimeMS));
+            BottomLane.SetBinding(ThumboxerLane.CurrentTimeProperty, nameof(Playback_ThumboxerViewModel.CurrentDeviceTimeMS));
             BottomLane.SetBinding(ThumboxerLane.IsPausedProperty, nameof(Playback_ThumboxerViewModel.IsPaused));
             BottomLane.SetBinding(ThumboxerLane.LaneTimeLengthProperty, nameof(Playback_ThumboxerViewModel.LaneTimeLegth));
         }
@@ -62,13 +62,13 @@ namespace velreza.Views
         /// </summary>
         private static void BindLane(ThumboxerLane lane, string noteStreamPath, string resetLanePath)
         {
-            lane.SetBinding(ThumboxerLane.CurrentDeviceTimeMSProperty, nameof(Playback_ThumboxerViewModel.CurrentDeviceTimeMS));
+            lane.SetBinding(ThumboxerLane.CurrentTimeProperty, nameof(Playback_ThumboxerViewModel.CurrentDeviceTimeMS));
             lane.SetBinding(ThumboxerLane.IsPausedProperty, nameof(Playback_ThumboxerViewModel.IsPaused));
             lane.SetBinding(ThumboxerLane.LaneTimeLengthProperty, nameof(Playback_ThumboxerViewModel.LaneTimeLegth));
-            lane.SetBinding(ThumboxerLane.NoteStreamProperty, noteStreamPath);
-            // TwoWay lets the lane write its own reset command back into the view model's
+            lane.SetBinding(ThumboxerLane.NotesProperty, noteStreamPath);
+            // OneWayToSource lets the lane write its own reset command into the view model's
             // ResetLane property, so the view model can trigger a reset of this lane.
-            lane.SetBinding(ThumboxerLane.ResetCommandProperty, new Binding(resetLanePath, BindingMode.TwoWay));
+            lane.SetBinding(ThumboxerLane.ResetQueueProperty, new Binding(resetLanePath, BindingMode.OneWayToSource));
             // TwoWay, so a value set on the lane flows back to the view model as well as the other
             // way.
             lane.SetBinding(ThumboxerLane.UseOnMomentStopProperty, new Binding(nameof(Playback_ThumboxerViewModel.UseOnMomentStop), BindingMode.TwoWay));

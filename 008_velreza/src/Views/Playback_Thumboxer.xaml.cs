@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 
 namespace velreza.Views
 {
-  [XamlFilePath("Views/Playback_Thumboxer.xaml")]
   [XamlCompilation(XamlCompilationOptions.Compile)]
   public partial class Playback_Thumboxer : GalnovikPageBase
   {
@@ -22,6 +21,8 @@ namespace velreza.Views
       BottomLeftPad.Lane = BottomLeftLane;
       BottomRightPad.Lane = BottomRightLane;
       BottomPad.Lane = BottomLane;
+      ApplyLaneBindings();
+      songHeader.Content = CreateSongHeader();
 
       // Ratio above 0.52 selects aspect type 2, otherwise 1; read once at construction, so later
       // size changes don't update it. Zero height makes the ratio infinity or NaN.

@@ -1,5 +1,4 @@
 using velreza.Controls;
-using velreza.Models;
 using velreza.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -42,6 +41,41 @@ namespace velreza.Views
         private CollectionView historyListView;
         private ChipFilter chipFilter;
 
+        public Profile()
+        {
+            InitializeComponent();
+
+            historyListView.SetBinding(ItemsView.ItemsSourceProperty, nameof(ProfileViewModel.ResultsDisplay));
+            historyListView.ItemTemplate = new DataTemplate(() =>
+            {
+                var grid = new Grid();
+                var resultView = new ProfileResult
+                {
+                    Margin = new Thickness(10, 0, 10, 24),
+                };
+                // Delete and tap commands come from the nearest ancestor whose binding context is
+                // a ProfileViewModel and are read once, so each row shares the page's commands
+                // while ResultEntry is the row item itself.
+                resultView.SetBinding(ProfileResult.DeleteCommandProperty, new Binding("DeleteWorkoutCommand", BindingMode.OneTime, source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestorBindingContext, typeof(ProfileViewModel))));
+                resultView.SetBinding(ProfileResult.ResultEntryProperty, new Binding("."));
+                resultView.SetBinding(ProfileResult.TapCommandProperty, new Binding("TapWorkoutCommand", BindingMode.OneTime, source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestorBindingContext, typeof(ProfileViewModel))));
+                grid.Children.Add(resultView);
+                // A fixed row height lets the list skip measuring each row; it has to fit the
+                // result view plus its 24 bottom margin.
+                grid.HeightRequest = 148;
+                // Headless layout removes the wrapping grid from the native view tree; the grid
+                // then cannot carry its own background or gestures.
+                CompressedLayout.SetIsHeadless(grid, true);
+                return grid;
+            });
+
+            chipFilter.SetBinding(ChipFilter.ChipCommandProperty, nameof(ProfileViewModel.FilterChipCommand));
+            // Two-way, so chips the user selects are written back to ActiveFilters and changes
+            // from the view model reselect chips.
+            chipFilter.SetBinding(ChipFilter.ActiveFiltersProperty, nameof(ProfileViewModel.ActiveFilters), BindingMode.TwoWay);
+            chipFilter.SetBinding(ChipFilter.FilterButtonCommandProperty, nameof(ProfileViewModel.FilterButtonCommand));
+        }
+
         private void InitializeComponent()
         {
             var topTabs = new Grid
@@ -73,7 +107,7 @@ namespace velreza.Views
             };
             historySection.Triggers.Add(CreateTopTabTrigger(1, true));
 
-            Content = new ScrollView
+            BottomBarPageContent = new ScrollView
             {
                 Content = new StackLayout
                 {

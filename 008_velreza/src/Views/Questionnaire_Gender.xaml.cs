@@ -1,4 +1,3 @@
-using Galnovik.ViewModels.OnBoarding.Questionnaire;
 using System.Reactive.Linq;
 
 using Xamarin.Forms;

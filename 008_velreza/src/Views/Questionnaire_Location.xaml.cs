@@ -1,4 +1,3 @@
-using Acr.UserDialogs;
 using velreza.ViewModels;
 using Galnovik.XamarinForms.Converters;
 using Prism.Navigation;

@@ -1,6 +1,5 @@
 using velreza.ViewModels;
 using velreza.Controls;
-using Microsoft.AppCenter.Analytics;
 using Xamarin.Forms;
 
 namespace velreza.Views

@@ -12,14 +12,10 @@ namespace velreza.Views
 {
     public partial class TrackSelect : TopBarPageBase
     {
-        /// <summary>
-        /// Builds the whole page in code; the view model is wired by Prism's locator, not passed
-        /// in.
-        /// </summary>
-        public TrackSelect()
-        {
-            InitializeComponent();
-        }
+        private AbsoluteLayout mainLayout;
+        private BottomPillLayout bottomPillLayout;
+        private ContentView trackListFooter;
+        private ChipFilter chipFilter;
 
         /// <summary>
         /// Chip bar overlays the list, so an equal-height header keeps the first song visible
@@ -65,8 +61,6 @@ namespace velreza.Views
                     grid.Children.Add (img_frame);
 
                     var title = new SongTitle ();
-                    title.SetBinding (BindableObject.BindingContextProperty, new Binding { Source = BindingContext });
-                    title.SetBinding (ItemsView.ItemsSourceProperty, ".");
                     title.SetValue (Grid.ColumnProperty, 1);
                     grid.Children.Add (title);
 

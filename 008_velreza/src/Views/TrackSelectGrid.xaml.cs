@@ -1,10 +1,8 @@
 using System;
 using velreza.Controls;
 using Galnovik.XamarinForms.Components;
-using velreza.Views.MeatballMenu;
 using Forms9Patch;
 using velreza.ViewModels;
-using velreza.Constants;
 using Galnovik.Services.Content;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

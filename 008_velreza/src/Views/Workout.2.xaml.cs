@@ -9,11 +9,6 @@ namespace velreza.Views
 {
     public partial class Workout : BottomBarPage
     {
-        public Workout()
-        {
-            InitializeComponent();
-        }
-
         private void InitializeComponent()
         {
             Title = "Workout";
@@ -56,7 +51,7 @@ namespace velreza.Views
             return new Image
             {
                 Aspect = Aspect.AspectFit,
-                Source = (ImageSource)extension.ProvideValue(null)
+                Source = ImageSource.FromFile((string)extension.ProvideValue(null))
             };
         }
 

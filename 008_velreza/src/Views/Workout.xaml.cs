@@ -4,6 +4,12 @@ namespace velreza.Views
 {
     public partial class Workout : BottomBarPage
     {
+        /// <summary>
+        /// Holds one star-height row per option, so the six options share the height equally in the
+        /// order they are added.
+        /// </summary>
+        private Grid workoutGrid;
+
         public Workout()
         {
             InitializeComponent();

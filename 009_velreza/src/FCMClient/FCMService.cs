@@ -2,7 +2,6 @@ using System;
 
 using Android.App;
 using Firebase.Iid;
-using Android.Util;
 using Firebase.Messaging;
 
 namespace FCMClient

@@ -18,7 +18,7 @@ namespace velreza
             // Control is null when the element is detached, so there is no list to change.
             if (Control is null)
                 return;
-            ListView listView = Control as ListView;
+            Android.Widget.ListView listView = Control as Android.Widget.ListView;
             // A divider height of zero hides the separator lines between table rows.
             listView.DividerHeight = 0;
         }

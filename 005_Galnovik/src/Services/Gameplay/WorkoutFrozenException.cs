@@ -1,7 +1,7 @@
 using System;
 using System.Text.Json;
 using Galnovik.Services.Content;
-using Galnovik.Services.Content.ContentTypes;
+using static Galnovik.Services.Content.ContentTypes;
 using Microsoft.AppCenter.Crashes;
 
 namespace Galnovik.Services.Gameplay

@@ -1,6 +1,5 @@
 using BranchXamarinSDK;
 using Prism;
-using Prism.Ioc;
 
 using Xamarin.Forms;
 
@@ -8,9 +7,9 @@ namespace velreza.Droid
 {
     ///<summary>Custom Application class that implements the Branch 
     ///Interface for handling user session initialization events.</summary>
-    public class GalnovikBUO : Application, IBranchBUOSessionInterface
+    public class GalnovikBUO : App, IBranchBUOSessionInterface
     {
-        public GalnovikBUO() : base()
+        public GalnovikBUO(IPlatformInitializer initializer) : base(initializer)
         {
         }
 

@@ -6,7 +6,6 @@ using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms.Platform.Android.AppCompat;
 using ACR = Xamarin.Forms.Platform.Android.AppCompat;
 
-using P42.Utils;
 using Xamarin.Forms;
 
 namespace velreza.Droid

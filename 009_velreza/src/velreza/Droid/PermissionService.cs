@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Android.Content;
-using Android.Locations;
 using Android.Provider;
 using Android.Widget;
 using Galnovik.Services;

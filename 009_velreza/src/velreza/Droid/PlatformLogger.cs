@@ -15,7 +15,7 @@ namespace velreza.Droid
             // the Android log until LogSwitch is raised.
             LogSwitch = new LoggingLevelSwitch(LogEventLevel.Warning);
             config.WriteTo.Logger(
-                lc => lc.WriteTo.AndroidLog(outputTemplate: "[{Level}] {Message:l{NewLine:l}{Exception:l}")
+                lc => lc.WriteTo.AndroidLog(outputTemplate: "[{Level}] {Message:l}{NewLine:l}{Exception:l}")
                     .MinimumLevel.ControlledBy(LogSwitch)
                 );
         }

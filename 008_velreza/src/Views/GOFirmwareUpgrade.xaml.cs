@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 
 namespace velreza.Views
 {
-    [XamlFilePath("Views/GOFirmwareUpgrade.xaml")]
     public partial class GOFirmwareUpgrade : TopBarPageBase
     {
         public GOFirmwareUpgrade()

@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using velreza.Infrastructure;
 using Galnovik;
 using Galnovik.Services.Content;
-using Galnovik.XamarinForms;
+using Galnovik.XamarinForms.Themes;
 using Serilog;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -56,11 +56,11 @@ namespace velreza.Controls
 			private set {
 				state = value;
 				frame1.BackgroundColor = state == 1
-					? Themes.DarkTheme.GetXColorByName ("PrimaryMain")
-					: Themes.DarkTheme.GetXColorByName ("BackgroundDarkSecondary");
+					? DarkTheme.GetXColorByName ("PrimaryMain")
+					: DarkTheme.GetXColorByName ("BackgroundDarkSecondary");
 				frame2.BackgroundColor = state == 2
-					? Themes.DarkTheme.GetXColorByName ("PrimaryMain")
-					: Themes.DarkTheme.GetXColorByName ("BackgroundDarkSecondary");
+					? DarkTheme.GetXColorByName ("PrimaryMain")
+					: DarkTheme.GetXColorByName ("BackgroundDarkSecondary");
 			}
 		}
 

@@ -1,7 +1,5 @@
 namespace velreza.Controls
 {
-    [global::Xamarin.Forms.Xaml.XamlFilePath("Controls/ChallengeCard.xaml")]
-    [global::Xamarin.Forms.Xaml.XamlCompilation(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
     public partial class ChallengeCard : global::Xamarin.Forms.Frame
     {
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
@@ -66,27 +64,6 @@ namespace velreza.Controls
         global::Xamarin.Forms.Button viewResultButton;
 
         public ChallengeCard() => InitializeComponent();
-        public bool Completed { get => (bool)base.GetValue(CompletedProperty); set => base.SetValue(CompletedProperty, value); }
-        public int? ChallengeId { get => (int?)base.GetValue(ChallengeIdProperty); set => base.SetValue(ChallengeIdProperty, value); }
-        public bool? ChallengedIsWinner { get => (bool?)base.GetValue(ChallengedIsWinnerProperty); set => base.SetValue(ChallengedIsWinnerProperty, value); }
-        public global::Xamarin.Forms.ImageSource AlbumArt { get => (global::Xamarin.Forms.ImageSource)base.GetValue(AlbumArtProperty); set => base.SetValue(AlbumArtProperty, value); }
-        public string WorkoutTitle { get => (string)base.GetValue(WorkoutTitleProperty); set => base.SetValue(WorkoutTitleProperty, value); }
-        public string WorkoutArtist { get => (string)base.GetValue(WorkoutArtistProperty); set => base.SetValue(WorkoutArtistProperty, value); }
-        public global::Xamarin.Forms.ImageSource ChallengerProfilePicture { get => (global::Xamarin.Forms.ImageSource)base.GetValue(ChallengerProfilePictureProperty); set => base.SetValue(ChallengerProfilePictureProperty, value); }
-        public global::Xamarin.Forms.ImageSource ChallengedProfilePicture { get => (global::Xamarin.Forms.ImageSource)base.GetValue(ChallengedProfilePictureProperty); set => base.SetValue(ChallengedProfilePictureProperty, value); }
-        public string ChallengerUsername { get => (string)base.GetValue(ChallengerUsernameProperty); set => base.SetValue(ChallengerUsernameProperty, value); }
-        public string ChallengedUsername { get => (string)base.GetValue(ChallengedUsernameProperty); set => base.SetValue(ChallengedUsernameProperty, value); }
-        public string Location { get => (string)base.GetValue(LocationProperty); set => base.SetValue(LocationProperty, value); }
-        public int? ChallengerScore { get => (int?)base.GetValue(ChallengerScoreProperty); set => base.SetValue(ChallengerScoreProperty, value); }
-        public int? ChallengedScore { get => (int?)base.GetValue(ChallengedScoreProperty); set => base.SetValue(ChallengedScoreProperty, value); }
-        public bool IsNew { get => (bool)base.GetValue(IsNewProperty); set => base.SetValue(IsNewProperty, value); }
-        public int? Difficulty { get => (int?)base.GetValue(DifficultyProperty); set => base.SetValue(DifficultyProperty, value); }
-        public string ContentType { get => (string)base.GetValue(ContentTypeProperty); set => base.SetValue(ContentTypeProperty, value); }
-        public global::System.TimeSpan? DaysLeft { get => (global::System.TimeSpan?)base.GetValue(DaysLeftProperty); set => base.SetValue(DaysLeftProperty, value); }
-        public global::System.Windows.Input.ICommand DeclineCommand { get => (global::System.Windows.Input.ICommand)base.GetValue(DeclineCommandProperty); set => base.SetValue(DeclineCommandProperty, value); }
-        public global::System.Windows.Input.ICommand ViewMatchCommand { get => (global::System.Windows.Input.ICommand)base.GetValue(ViewMatchCommandProperty); set => base.SetValue(ViewMatchCommandProperty, value); }
-        public global::System.Windows.Input.ICommand ViewResultCommand { get => (global::System.Windows.Input.ICommand)base.GetValue(ViewResultCommandProperty); set => base.SetValue(ViewResultCommandProperty, value); }
-        public global::System.DateTime? CompletedDate { get => (global::System.DateTime?)base.GetValue(CompletedDateProperty); set => base.SetValue(CompletedDateProperty, value); }
         private static void CompletedPropertyChanged(global::Xamarin.Forms.BindableObject bindable, object oldValue, object newValue)
         {
             var control = (ChallengeCard)bindable;
