@@ -1,5 +1,6 @@
 // Stand-in for Xamarin.Forms.Platform.Android's platform services: the main thread is the main Looper;
-// timers and the animation ticker run on it; sizes are estimated, since nothing is drawn.
+// timers and the animation ticker run on it; sizes are estimated, since nothing is drawn; the app's file store
+// is a folder under VELREZA_APP_DATA.
 using System;
 using System.IO;
 using System.Net.Http;
@@ -84,8 +85,7 @@ namespace Xamarin.Forms.Platform.Android
             return await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
         }
 
-        /// <summary>Only image handlers cache through the store, and nothing is drawn here.</summary>
-        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
+        public IIsolatedStorageFile GetUserStoreForApplication() => new AppFileStore();
 
         /// <summary>Headless: no browser opens.</summary>
         public void OpenUriAction(Uri uri)
@@ -110,6 +110,31 @@ namespace Xamarin.Forms.Platform.Android
             }
             return new SizeRequest(new Size(width, lines * fontSize * 1.2));
         }
+    }
+
+    /// <summary>The app's private file store (UriImageSource caches downloads in it): a folder under VELREZA_APP_DATA.</summary>
+    sealed class AppFileStore : IIsolatedStorageFile
+    {
+        readonly string root = Path.Combine(Environment.GetEnvironmentVariable("VELREZA_APP_DATA") is string data && data.Length > 0
+            ? data : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "velreza"), "IsolatedStorage");
+
+        string Full(string path) => Path.Combine(root, path);
+
+        public Task CreateDirectoryAsync(string path)
+        {
+            Directory.CreateDirectory(Full(path));
+            return Task.CompletedTask;
+        }
+
+        public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+
+        public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => Task.FromResult<Stream>(new FileStream(Full(path), mode, access));
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
     }
 
     /// <summary>The animation ticker: about 60 signals a second on the main Looper while enabled.</summary>

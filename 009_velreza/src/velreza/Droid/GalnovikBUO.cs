@@ -1,8 +1,6 @@
 using BranchXamarinSDK;
 using Prism;
 
-using Xamarin.Forms;
-
 namespace velreza.Droid
 {
     ///<summary>Custom Application class that implements the Branch 
