@@ -37,6 +37,12 @@ static class PageText
         if (element is ItemsView items && items.ItemsSource != null && items.ItemTemplate != null)
             foreach (var item in items.ItemsSource)
                 Collect(Item(items.ItemTemplate, item, items), texts);
+        // A ListView's header view is no logical child of it: it shows above the items.
+        if (element is ListView { Header: View header } headed)
+        {
+            header.Parent ??= headed;
+            Collect(header, texts);
+        }
         if (element is ListView list && list.ItemsSource != null && list.ItemTemplate != null)
             foreach (var item in list.ItemsSource)
                 Collect(Item(list.ItemTemplate, item, list), texts);

@@ -20,6 +20,8 @@ if (string.IsNullOrEmpty(apiUrl))
 var origin = new Uri(apiUrl).GetLeftPart(UriPartial.Authority);
 if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GALNOVIK_SUPPORT_URL")))
     Environment.SetEnvironmentVariable("GALNOVIK_SUPPORT_URL", origin + "/support/api/v2");
+if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GALNOVIK_AVATAR_URL")))
+    Environment.SetEnvironmentVariable("GALNOVIK_AVATAR_URL", origin + "/media/avatar");
 
 try
 {

@@ -335,9 +335,9 @@ namespace Galnovik.Services.HeadUnit
                     // commit.
                     await Task.WhenAll(WriteCharacteristicNoExceptions(UUID_FIRMWARE_DATA, sendBytes), Task.Delay(5 * backoffCount)).ConfigureAwait(false);
                     
-                    // Counts the bytes before segment i, so the report trails the write by one
-                    // segment and never reaches 100 within the loop.
-                    int downloaded = i * segmentSize;
+                    // Counts the bytes up to and including segment i, capped at the page size, so
+                    // the last segment of the last page reports 100.
+                    int downloaded = (i + 1) * segmentSize;
                     if (downloaded > 2048)
                         downloaded = 2048;
                     // Percentage of the padded total. For example, page 3 of 25 with 950 bytes

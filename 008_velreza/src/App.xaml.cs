@@ -13,6 +13,7 @@ using Prism.Ioc;
 using ReactiveUI;
 using Serilog;
 using velreza.Analytics;
+using velreza.DeepLinking;
 using velreza.ExceptionHandling;
 using velreza.Infrastructure;
 using velreza.Services;
@@ -62,10 +63,19 @@ namespace velreza
             AnalyticsClient.InitalizeClient();
             AnalyticsClient.SubscribeToAppSleep(Asleep);
 
-            Container.Resolve<IPlatformDeepLinker>().LinkReady += (sender, link) => DeepLinkingService.Instance.HandleLink(link);
+            // The platform's link event outlives this App (a new activity makes a new App), so
+            // it keeps one handler.
+            var deepLinker = Container.Resolve<IPlatformDeepLinker>();
+            deepLinker.LinkReady -= OnLinkReady;
+            deepLinker.LinkReady += OnLinkReady;
 
+            // The back stack is static too: a new App starts it again, at UserSelect.
+            GalnovikViewModelBase.NavigationStack.Clear();
+            GalnovikViewModelBase.NavigationStack.Push("UserSelect");
             await NavigationService.NavigateAsync("/UserSelect");
         }
+
+        static void OnLinkReady(object sender, DeepLinkInfo link) => DeepLinkingService.Instance.HandleLink(link);
 
         protected override void RegisterTypes(IContainerRegistry containerRegistry)
         {

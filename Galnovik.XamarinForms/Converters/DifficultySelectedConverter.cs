@@ -7,7 +7,8 @@ namespace Galnovik.XamarinForms.Converters
 {
     /// <summary>
     /// The selected index (the bound value) and an item's index (the ConverterParameter) to the
-    /// item's colour: PrimaryMain when they are equal, NeutralsGray2 otherwise.
+    /// item's colour: PrimaryMain when they are equal, NeutralsGray2 otherwise. A colour bound two
+    /// way (SVGImage.Color) gives nothing back.
     /// </summary>
     public class DifficultySelectedConverter : IValueConverter
     {
@@ -20,7 +21,7 @@ namespace Galnovik.XamarinForms.Converters
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            throw new NotSupportedException();
+            return Binding.DoNothing;
         }
     }
 }

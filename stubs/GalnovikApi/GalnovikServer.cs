@@ -11,7 +11,8 @@ public static class GalnovikServer
     public const string Base = "/2021_09/api";
 
     /// <summary>Starts the server on url (127.0.0.1 only; port 0 picks a free one, read it from app.Urls).
-    /// dataDir: where db.json persists (null = in memory only). testHooks: enables SetPremium, for tests only.</summary>
+    /// dataDir: where db.json persists (null = in memory only). testHooks: enables SetPremium, SetAppVersion and
+    /// ExpireAccessTokens, for tests only.</summary>
     public static WebApplication Start(string url = "http://127.0.0.1:5080", string dataDir = null, bool testHooks = false)
     {
         if (!IPAddress.TryParse(new Uri(url).Host, out var ip) || !ip.Equals(IPAddress.Loopback))
@@ -44,6 +45,34 @@ public static class GalnovikServer
         lock (s)
         {
             s.UserByEmail(email).Premium = premium;
+            s.Save();
+        }
+    }
+
+    /// <summary>Test hook: the app version the config names as current (Android and iOS, e.g. "2_0_0 (1)");
+    /// an older app asks its user to update. Only on a server started with testHooks.</summary>
+    public static void SetAppVersion(WebApplication app, string version)
+    {
+        var s = app.Services.GetRequiredService<Store>();
+        if (!s.TestHooks) throw new InvalidOperationException("Only a server started with testHooks may change its config.");
+        lock (s)
+        {
+            s.Config["appVersionAndroid"] = version;
+            s.Config["appVersionIos"] = version;
+        }
+    }
+
+    /// <summary>Test hook: the user's access tokens expire, so the app's next call is refused (401) and it
+    /// refreshes. Only on a server started with testHooks.</summary>
+    public static void ExpireAccessTokens(WebApplication app, string email)
+    {
+        var s = app.Services.GetRequiredService<Store>();
+        if (!s.TestHooks) throw new InvalidOperationException("Only a server started with testHooks may end sessions.");
+        lock (s)
+        {
+            var uuid = s.UserByEmail(email).Uuid;
+            foreach (var token in s.Db.Tokens.Where(x => x.Value == uuid).Select(x => x.Key).ToList())
+                s.Db.Tokens.Remove(token);
             s.Save();
         }
     }

@@ -67,7 +67,7 @@ public static class Media
             }
             foreach (var (time, pad) in notes)
             {
-                Event(time, 0x90, (byte)(60 + pad), 100);
+                Event(time, 0x90, (byte)(60 + pad), 4);   // velocity: the note's force, on the app's rating of 0–5
                 Event(time + 100, 0x80, (byte)(60 + pad), 0);
             }
             Event(last, 0xFF, 0x2F, 0);
@@ -167,6 +167,8 @@ public static class Media
         app.MapGet("/media/video/{id}.mp4", (string id) => s.ItemById(id) is { } item ? Results.File(Mp4(item.Length), "video/mp4") : Results.NotFound());
         app.MapGet("/media/images/{name}", () => Results.File(BlankPng, "image/png"));
         app.MapGet("/media/social/{id}.png", () => Results.File(BlankPng, "image/png"));
+        // The avatar service (GALNOVIK_AVATAR_URL points here): a blank picture stands for the one drawn from the initials.
+        app.MapGet("/media/avatar", () => Results.File(BlankPng, "image/png"));
         app.MapGet("/media/pictures/{uuid}.png", (string uuid) =>
         {
             lock (s) return s.UserByUuid(uuid)?.Picture is { } png ? Results.File(png, "image/png") : Results.NotFound();

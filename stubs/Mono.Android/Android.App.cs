@@ -1,5 +1,6 @@
 // Stand-in for Mono.Android's Android.App: Activity (with the system's side of its lifecycle, for the
-// host program), Application.Context, AlertDialog/Dialog (headless: nothing is shown), the manifest attributes.
+// host program), Application.Context, AlertDialog/Dialog (headless: a shown dialog is handed to Dialog.Shown, where
+// the Xamarin.Forms platform lists it with the pages' dialogs), the manifest attributes.
 using System;
 using Android.Content;
 using Android.Content.PM;
@@ -52,39 +53,69 @@ namespace Android.App
 
     public class Dialog : Java.Lang.Object
     {
+        /// <summary>Headless: raised when a dialog is shown, for the platform to list it.</summary>
+        public static event Action<Dialog> Shown;
+
         public Dialog(Context context)
         {
         }
 
-        /// <summary>Headless: nothing is shown.</summary>
-        public void Show()
-        {
-        }
+        public void Show() => Shown?.Invoke(this);
     }
 
     public class AlertDialog : Dialog
     {
-        AlertDialog(Context context)
-            : base(context)
+        readonly EventHandler<DialogClickEventArgs> positive;
+
+        AlertDialog(Builder builder)
+            : base(builder.context)
         {
+            Title = builder.title;
+            Message = builder.message;
+            PositiveButton = builder.positiveText;
+            positive = builder.positive;
         }
+
+        public string Title { get; }
+
+        public string Message { get; }
+
+        public string PositiveButton { get; }
+
+        /// <summary>The user taps the positive button.</summary>
+        public void ClickPositive() => positive?.Invoke(this, new DialogClickEventArgs(-1));
 
         public class Builder : Java.Lang.Object
         {
-            readonly Context context;
+            internal readonly Context context;
+            internal string title, message, positiveText;
+            internal EventHandler<DialogClickEventArgs> positive;
 
             public Builder(Context context)
             {
                 this.context = context;
             }
 
-            public Builder SetTitle(string title) => this;
+            public Builder SetTitle(string title)
+            {
+                this.title = title;
+                return this;
+            }
 
-            public Builder SetMessage(string message) => this;
+            public Builder SetMessage(string message)
+            {
+                this.message = message;
+                return this;
+            }
 
-            public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) => this;
+            public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler)
+            {
+                positiveText = text;
+                positive = handler;
+                return this;
+            }
 
-            public AlertDialog Create() => new AlertDialog(context);
+            public AlertDialog Create() => new AlertDialog(this);
         }
     }
 

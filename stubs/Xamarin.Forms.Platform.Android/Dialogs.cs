@@ -1,5 +1,6 @@
-// Stand-in for the Android platform's alert dialogs (Page.DisplayAlert, DisplayPromptAsync, DisplayActionSheet):
-// headless, each dialog is printed to the console and stays open until Answer is called, as the user's tap.
+// Stand-in for the Android platform's alert dialogs (Page.DisplayAlert, DisplayPromptAsync, DisplayActionSheet, and
+// Android's own AlertDialog): headless, each dialog is printed to the console and stays open until Answer is called,
+// as the user's tap.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,7 +33,7 @@ namespace Xamarin.Forms.Platform.Android
             top.Answer(button, text);
         }
 
-        /// <summary>Answers the page messages that ask for a dialog, as the Android platform does (once, however many activities load).</summary>
+        /// <summary>Answers the page messages that ask for a dialog, and lists the Android dialogs shown, as the Android platform does (once, however many activities load).</summary>
         internal static void Subscribe()
         {
             MessagingCenter.Unsubscribe<Page, AlertArguments>(subscriber, Page.AlertSignalName);
@@ -47,6 +48,14 @@ namespace Xamarin.Forms.Platform.Android
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(subscriber, Page.ActionSheetSignalName, (page, args) =>
                 Open(new PendingDialog("ActionSheet", args.Title, null, (args.Buttons ?? Enumerable.Empty<string>()).Concat(new[] { args.Destruction, args.Cancel }),
                     (button, text) => args.SetResult(button))));
+            global::Android.App.Dialog.Shown -= OnAndroidDialogShown;
+            global::Android.App.Dialog.Shown += OnAndroidDialogShown;
+        }
+
+        static void OnAndroidDialogShown(global::Android.App.Dialog dialog)
+        {
+            if (dialog is global::Android.App.AlertDialog alert)
+                Open(new PendingDialog("Alert", alert.Title, alert.Message, new[] { alert.PositiveButton }, (button, text) => alert.ClickPositive()));
         }
 
         static void Open(PendingDialog dialog)

@@ -116,7 +116,8 @@ namespace Galnovik.Services.User.Authentication
                 }
             }
             // An empty letters string still produces a URL, just with an empty name parameter.
-            return "https://ui-avatars.com/api/?name="+letters+"&background=ffffff&color=010101&rounded=false&size=512&bold=true";
+            // GALNOVIK_AVATAR_URL, when set, is the avatar service's address instead of the public one.
+            return (Environment.GetEnvironmentVariable("GALNOVIK_AVATAR_URL") ?? "https://ui-avatars.com/api/") + "?name="+letters+"&background=ffffff&color=010101&rounded=false&size=512&bold=true";
         }
     }
 

@@ -698,6 +698,8 @@ namespace velreza.Infrastructure
         {
             if (blockNavigation)
             {
+                // A blocker whose 5 seconds have passed has run and no longer holds navigation.
+                timerOrLeaves.RemoveAll(b => b.called);
                 if (this.timerOrLeaves.Count == 0) blockNavigation = false;
                 if (timerOrLeaves.Count > 0)
                 {

@@ -1226,9 +1226,8 @@ namespace velreza.ViewModels
 			else
 			{
 				// With at most one unplayed random track left, both picks come from the selection
-				// history. This needs at least two selected songs; a single entry leaves
-				// maintainHistory empty and Random.Next(0, 0) returns 0, which indexes an empty
-				// list.
+				// history and that track; the raw pool had at least two, so there are two to pick.
+				maintainHistory.AddRange(potentialRandomContent);
 				var first = maintainHistory[new Random().Next(0, maintainHistory.Count)];
 				suggestedContent.Add(first);
 				maintainHistory.Remove(first);

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Reactive;
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -109,7 +110,10 @@ namespace velreza.ViewModels
 
                 try
                 {
+                    // The user's preferences are read below; they are there once the login's loading is done.
+                    var loaded = this.userService.DoneLoading.FirstAsync().ToTask();
                     await this.userService.Account.Login(this.Login, this.Password);
+                    await loaded;
 
                     // The out-of-date check runs after a successful login and takes priority over
                     // both the legacy-device prompt and Home.

@@ -960,6 +960,7 @@ namespace velreza.ViewModels
             lock (tabLock)
             {
                 ShowingResults = false;
+                TopTab = 0;
                 resultsChoice = String.Empty;
             }
         }
@@ -1074,6 +1075,7 @@ namespace velreza.ViewModels
                     });
                 }
                 ShowingResults = true;
+                TopTab = 1;
                 // "All" is remembered statically, so a new profile instance reopens this tab.
                 resultsChoice = "All";
             }
@@ -1148,7 +1150,7 @@ namespace velreza.ViewModels
 
                 if (choice)
                 {
-                    await userService.WorkoutHistory.WorkoutVisibility(workoutId).ConfigureAwait(false);
+                    await userService.WorkoutHistory.WorkoutVisibility(workoutId);
                     var entries = ResultsDisplay.Where(x => x.WorkoutID == workoutId);
                     if (entries.Count() > 0)
                     {

@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -178,7 +179,10 @@ namespace velreza.ViewModels
 
                 try
                 {
+                    // The user's preferences are read below; they are there once the login's loading is done.
+                    var loaded = userService.DoneLoading.FirstAsync().ToTask();
                     await userService.Account.SignUp(request);
+                    await loaded;
 
                     // This flag is set before the app version check, so it stays true even when
                     // the out-of-date path returns early.

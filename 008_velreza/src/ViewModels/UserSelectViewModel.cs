@@ -19,6 +19,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Reactive;
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -382,7 +383,10 @@ namespace velreza.ViewModels
 
             try
             {
+                // The user's preferences are read below; they are there once the login's loading is done.
+                var loaded = userService.DoneLoading.FirstAsync().ToTask();
                 await userService.Account.RefreshLogin(savedUser.Email, savedUser.Refresh);
+                await loaded;
 
                 // An outdated app stops the login after the refresh; finally still stops the
                 // animation and clears LoggingIn.

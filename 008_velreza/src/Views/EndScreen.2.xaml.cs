@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using velreza.Controls;
 using velreza.ViewModels;
+using Galnovik.XamarinForms.Converters;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -43,7 +44,7 @@ namespace velreza.Views
             forceChart.Children.Add(Bind(new Label(), VisualElement.IsVisibleProperty, nameof(EndScreenViewModel.DashForce)));
 
             // Score
-            var scoreSection = Bind(new StackLayout(), VisualElement.IsVisibleProperty, nameof(EndScreenViewModel.IsBuildAndRestore));
+            var scoreSection = Bind(new StackLayout(), VisualElement.IsVisibleProperty, nameof(EndScreenViewModel.IsBuildAndRestore), new BoolInverseConverter());
             var scoreLabel = Bind(new Label(), Label.TextProperty, nameof(EndScreenViewModel.Score));
 
             // Personal best

@@ -352,10 +352,11 @@ namespace velreza.Views
 
             var trendsTabs = new Grid
             {
-                ColumnDefinitions = { new ColumnDefinition(), new ColumnDefinition() }
+                ColumnDefinitions = { new ColumnDefinition(), new ColumnDefinition(), new ColumnDefinition() }
             };
             trendsTabs.Children.Add(CreateTabButton(nameof(ProfileViewModel.TrendsTabText), nameof(ProfileViewModel.TrendsTabCommands), 0), 0, 0);
             trendsTabs.Children.Add(CreateTabButton(nameof(ProfileViewModel.TrendsTabText), nameof(ProfileViewModel.TrendsTabCommands), 1), 1, 0);
+            trendsTabs.Children.Add(CreateTabButton(nameof(ProfileViewModel.TrendsTabText), nameof(ProfileViewModel.TrendsTabCommands), 2), 2, 0);
             grid.Children.Add(trendsTabs, 0, 1);
             Grid.SetColumnSpan(trendsTabs, 2);
 

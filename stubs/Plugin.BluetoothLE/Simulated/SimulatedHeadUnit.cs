@@ -29,10 +29,46 @@ namespace Plugin.BluetoothLE.Simulated
         /// </summary>
         public int SerialNumber { get; set; } = 27310;
 
+        /// <summary>
+        /// False: the unit is at the edge of the phone's range; its advertisements still get
+        /// through, but nothing over a connection does, so it never answers.
+        /// </summary>
+        public bool InRange { get; set; } = true;
+
+        /// <summary>
+        /// The pads' force thresholds, as the app last set them (07 01 t0 … t5).
+        /// </summary>
+        public byte[] ForceThresholds { get; private set; }
+
+        /// <summary>
+        /// How long after each beat its user punches in freestyle (what calibration measures).
+        /// </summary>
+        public int LateMs { get; set; }
+
+        /// <summary>
+        /// False while the unit is switched off: its connection drops and it doesn't advertise.
+        /// </summary>
+        public bool SwitchedOn
+        {
+            get => switchedOn;
+            set
+            {
+                lock (gate)
+                {
+                    switchedOn = value;
+                    if (!switchedOn)
+                        advert = SimulatedDevices.Advertise(adapter, advert, null);
+                }
+                if (!value)
+                    device.CancelConnection();
+            }
+        }
+
         enum Mode { Idle, Menu, PunchTrack, Freestyle }
 
         const int AnswerMs = 50;
         const int BeatMs = 750;
+        const byte PunchForce = 4;      // the user's freestyle punches, on the app's force rating of 0–5
 
         readonly Adapter adapter;
         readonly Device device = new Device("Litebox", new Guid("60000000-0000-0000-0000-0000000000a1"));
@@ -40,6 +76,7 @@ namespace Plugin.BluetoothLE.Simulated
         readonly Stopwatch clock = Stopwatch.StartNew();
         readonly object gate = new object();
         IScanResult advert;
+        bool switchedOn = true;
         byte punchedPad;
         IDisposable ticker;
         int session;
@@ -72,12 +109,12 @@ namespace Plugin.BluetoothLE.Simulated
             var firmwareData = service.Add(new Guid("BEF225B3-9ADE-4F64-B9C3-923B301E5E27"), CharacteristicProperties.WriteWithoutResponse);
             device.Services.Add(service);
 
-            controlPoint.WhenWritten().Subscribe(x => OnControlPoint(x.Data));
-            dataLoadSend.WhenWritten().Subscribe(x => OnNotePacket(x.Data));
-            playbackStatus.WhenWritten().Subscribe(x => { lock (gate) playing = x.Data[0] == 1; });
-            timeSyncSend.WhenWritten().Subscribe(x => OnTimeSync(x.Data));
-            firmwareControlPoint.WhenWritten().Subscribe(x => OnFirmwareControlPoint(x.Data));
-            firmwareData.WhenWritten().Subscribe(x => OnFirmwareData(x.Data));
+            Heard(controlPoint).Subscribe(x => OnControlPoint(x.Data));
+            Heard(dataLoadSend).Subscribe(x => OnNotePacket(x.Data));
+            Heard(playbackStatus).Subscribe(x => { lock (gate) playing = x.Data[0] == 1; });
+            Heard(timeSyncSend).Subscribe(x => OnTimeSync(x.Data));
+            Heard(firmwareControlPoint).Subscribe(x => OnFirmwareControlPoint(x.Data));
+            Heard(firmwareData).Subscribe(x => OnFirmwareData(x.Data));
             device.WhenStatusChanged().Subscribe(OnStatus);
             // Pairing: the user punches the next pad every 500 ms, and the unit advertises it.
             Observable.Interval(TimeSpan.FromMilliseconds(500)).Subscribe(_ =>
@@ -93,8 +130,12 @@ namespace Plugin.BluetoothLE.Simulated
 
         long Now => clock.ElapsedMilliseconds;
 
+        IObservable<CharacteristicGattResult> Heard(GattCharacteristic characteristic) => characteristic.WhenWritten().Where(_ => InRange);
+
         void Advertise()
         {
+            if (!switchedOn)
+                return;
             // Company id (0xFFFF), four bytes, the punched pad at 6, the serial number (LE) at 7, one byte.
             var data = new byte[12];
             data[0] = data[1] = 0xFF;
@@ -151,6 +192,7 @@ namespace Plugin.BluetoothLE.Simulated
                         ResetPlay();
                         break;
                     case 7:     // force thresholds
+                        ForceThresholds = command.Skip(2).Take(6).ToArray();
                         SimulatedDevices.Send(controlPoint, AnswerMs, 7, 1);
                         break;
                     case 8:     // 01 menu with six RGB colours, 00 idle
@@ -237,9 +279,9 @@ namespace Plugin.BluetoothLE.Simulated
                 {
                     if (nextBeat == 0)
                         nextBeat = (gameplay / BeatMs + 1) * BeatMs;
-                    if (gameplay >= nextBeat)
+                    if (gameplay >= nextBeat + LateMs)
                     {
-                        Punch(punches, gameplay, (byte)(punches % 6), 64);
+                        Punch(punches, gameplay, (byte)(punches % 6), PunchForce);
                         punches++;
                         nextBeat += BeatMs;
                     }

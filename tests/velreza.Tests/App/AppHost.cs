@@ -40,6 +40,7 @@ namespace velreza.Tests.App
             var origin = Server.Urls.First();
             Environment.SetEnvironmentVariable("GALNOVIK_API_URL", origin + GalnovikServer.Base);
             Environment.SetEnvironmentVariable("GALNOVIK_SUPPORT_URL", origin + "/support/api/v2");
+            Environment.SetEnvironmentVariable("GALNOVIK_AVATAR_URL", origin + "/media/avatar");
 
             using var ready = new ManualResetEventSlim();
             mainThread = new Thread(() =>

@@ -18,9 +18,12 @@ namespace velreza.Tests.Devices
     /// firmware comes from the replacement server.
     /// </summary>
     [Collection("Backend")]
-    public class HeadUnitTests
+    public class HeadUnitTests : IDisposable
     {
         static readonly BluetoothService Phone = new BluetoothService { permissionService = new GrantedPermissions() };
+
+        /// <summary>Each test leaves the unit free for the next (the app's tests pair it through DeviceSelect).</summary>
+        public void Dispose() => Phone.HeadUnitTransport.Disconnect();
 
         /// <summary>Pairs as DeviceSelect does: the unit whose punched pad is pad (255: any), then its setup.</summary>
         static async Task<IHeadUnitTransport> Pair(int pad)
