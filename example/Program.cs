@@ -22,6 +22,8 @@ if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GALNOVIK_SUPPORT_UR
     Environment.SetEnvironmentVariable("GALNOVIK_SUPPORT_URL", origin + "/support/api/v2");
 if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GALNOVIK_AVATAR_URL")))
     Environment.SetEnvironmentVariable("GALNOVIK_AVATAR_URL", origin + "/media/avatar");
+if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GALNOVIK_RECAP_URL")))
+    Environment.SetEnvironmentVariable("GALNOVIK_RECAP_URL", origin + GalnovikServer.Base + "/profiles/recap/2021");
 
 try
 {

@@ -169,6 +169,8 @@ public static class Media
         app.MapGet("/media/social/{id}.png", () => Results.File(BlankPng, "image/png"));
         // The avatar service (GALNOVIK_AVATAR_URL points here): a blank picture stands for the one drawn from the initials.
         app.MapGet("/media/avatar", () => Results.File(BlankPng, "image/png"));
+        // The yearly recap image Home shows in December (GALNOVIK_RECAP_URL points here): a blank picture.
+        app.MapGet(GalnovikServer.Base + "/profiles/recap/{year}", () => Results.File(BlankPng, "image/png"));
         app.MapGet("/media/pictures/{uuid}.png", (string uuid) =>
         {
             lock (s) return s.UserByUuid(uuid)?.Picture is { } png ? Results.File(png, "image/png") : Results.NotFound();

@@ -416,7 +416,7 @@ namespace velreza.ViewModels
                         PersonalProgressViewModel.BackLocation = "Home";
                         // The recap image is fetched before navigating, so PersonalProgress opens
                         // with ImageStream already set.
-                        PersonalProgressViewModel.ImageStream = await userService.WorkoutHistory.GetSocialImage($"https://api.{(ApiClientBase.PROD ? "prod" : "dev")}.recap-host.example/2021_09/api/profiles/recap/2021");
+                        PersonalProgressViewModel.ImageStream = await userService.WorkoutHistory.GetSocialImage(Environment.GetEnvironmentVariable("GALNOVIK_RECAP_URL") ?? $"https://api.{(ApiClientBase.PROD ? "prod" : "dev")}.recap-host.example/2021_09/api/profiles/recap/2021");
                         await NavigateAsync("PersonalProgress");
                         break;
                     }

@@ -41,6 +41,7 @@ namespace velreza.Tests.App
             Environment.SetEnvironmentVariable("GALNOVIK_API_URL", origin + GalnovikServer.Base);
             Environment.SetEnvironmentVariable("GALNOVIK_SUPPORT_URL", origin + "/support/api/v2");
             Environment.SetEnvironmentVariable("GALNOVIK_AVATAR_URL", origin + "/media/avatar");
+            Environment.SetEnvironmentVariable("GALNOVIK_RECAP_URL", origin + GalnovikServer.Base + "/profiles/recap/2021");
 
             using var ready = new ManualResetEventSlim();
             mainThread = new Thread(() =>
