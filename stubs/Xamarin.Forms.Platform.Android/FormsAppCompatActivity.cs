@@ -1,6 +1,6 @@
 // Stand-in for Xamarin.Forms.Platform.Android's FormsAppCompatActivity: keeps the loaded Application as
 // Application.Current, sends it the start, sleep and resume of the activity, and answers its pages' dialogs
-// (Dialogs). Headless: no page is drawn.
+// (Dialogs). Headless: no page is drawn; a page that is shown is laid out at the screen's size, as its renderer does.
 using Android.App;
 
 namespace Xamarin.Forms.Platform.Android
@@ -23,13 +23,20 @@ namespace Xamarin.Forms.Platform.Android
                     Show(application.MainPage);
             };
             application.ModalPushing += (sender, e) => Show(e.Modal);
+            application.DescendantAdded += (sender, e) =>
+            {
+                if (e.Element is Page page)
+                    Device.BeginInvokeOnMainThread(() => Show(page));
+            };
             Show(application.MainPage);
         }
 
         static void Show(Page page)
         {
-            if (page != null)
-                page.IsPlatformEnabled = true;
+            if (page == null)
+                return;
+            page.IsPlatformEnabled = true;
+            page.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
         }
 
         protected override void OnStart()

@@ -43,9 +43,8 @@ namespace velreza.ViewModels
                 .CombineLatest(this.WhenAnyValue(x => x.DefaultsRestored), (tapCount, defaultsRestored) =>
                   {
                       // Runs inside the projection, so saving the delay happens as a side effect
-                      // each time TapCount or DefaultsRestored emits while the count is at or
-                      // above PunchesRequired.
-                      if (tapCount >= PunchesRequired)
+                      // once the count reaches PunchesRequired, unless the defaults were restored.
+                      if (tapCount >= PunchesRequired && !defaultsRestored)
                       {
                           OnCalibrationComplete();
                       }

@@ -46,6 +46,7 @@ namespace velreza.Views
             // Score
             var scoreSection = Bind(new StackLayout(), VisualElement.IsVisibleProperty, nameof(EndScreenViewModel.IsBuildAndRestore), new BoolInverseConverter());
             var scoreLabel = Bind(new Label(), Label.TextProperty, nameof(EndScreenViewModel.Score));
+            var goodHitsButton = Bind(new Button(), Button.CommandProperty, nameof(EndScreenViewModel.GoodHitsFractionPercentCommand));
 
             // Personal best
             var personalBestBadge = Bind(new Frame(), VisualElement.IsVisibleProperty, nameof(EndScreenViewModel.PersonalBest));
@@ -158,6 +159,13 @@ namespace velreza.Views
             Bind(suggestionTitle, BindingContextProperty, Self);
             var suggestionsList = Bind(new StackLayout(), VisualElement.IsVisibleProperty, nameof(EndScreenViewModel.ShowSuggestedWorkouts), hasSuggestions);
             Bind(suggestionsList, BindingContextProperty, Self);
+            // Each suggestion's button plays its track: the command receives the suggested content.
+            foreach (var suggestion in new[] { nameof(EndScreenViewModel.SuggestedContent1), nameof(EndScreenViewModel.SuggestedContent2) })
+            {
+                var suggestionButton = Bind(new Button(), Button.TextProperty, suggestion + "." + nameof(Galnovik.Services.Content.Content.Name));
+                Bind(suggestionButton, Button.CommandParameterProperty, suggestion);
+                suggestionsList.Children.Add(Bind(suggestionButton, Button.CommandProperty, nameof(EndScreenViewModel.PlaySuggetedContentCommand)));
+            }
             var suggestionsFooter = Bind(new BoxView(), VisualElement.IsVisibleProperty, nameof(EndScreenViewModel.ShowSuggestedWorkouts), hasSuggestions);
             Bind(suggestionsFooter, BindingContextProperty, Self);
             suggestionsSection.Children.Add(suggestionTitle);
@@ -165,6 +173,7 @@ namespace velreza.Views
             suggestionsSection.Children.Add(suggestionsFooter);
 
             scoreSection.Children.Add(scoreLabel);
+            scoreSection.Children.Add(goodHitsButton);
             scoreSection.Children.Add(personalBestBadge);
 
             // Children are stacked top to bottom in the order they are added. Reordering these

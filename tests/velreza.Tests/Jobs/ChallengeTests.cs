@@ -84,7 +84,8 @@ namespace velreza.Tests.Jobs
         async Task<Home> LogIn(string email)
         {
             await host.Launch();
-            var users = await host.WaitForPage<UserSelect>(p => PageText.Texts(p).Contains("Add Profile"));
+            var users = await host.WaitForPage<UserSelect>();
+            await host.WaitUntil(() => Ui.PageTo(users, "Add Profile"), () => "Add Profile");
             await host.OnMain(() => Ui.Find<Picker>(users).SelectedItem = "Galnovik");
             await host.OnMain(() => Ui.TapText(users, "Add Profile"));
             await host.WaitUntil(() => PageText.Texts(users).Contains("LOG IN"));
@@ -293,8 +294,7 @@ namespace velreza.Tests.Jobs
             {
                 var askedForReview = PlaybackService.completedContentThisSession;
                 var home = await LogIn(a.Email);
-                // The member pairs the head unit first, from a track's preplay. (Headless, a page is never laid out: one that shows
-                // "Pair Galnovik" can't turn its button into a playlist's "Play 2 Tracks" with its time, which reads the button's height.)
+                // The member pairs the head unit first, from a track's preplay.
                 await host.WaitUntil(() => Ui.ItemView(home, d => d is ContentBucketItem i && i.Content.Name == "Opening Bell") != null, () => "Opening Bell on Home", Play);
                 await host.OnMain(() => Ui.Tap(Ui.Find<Button>(Ui.ItemView(home, d => d is ContentBucketItem i && i.Content.Name == "Opening Bell"))));
                 var select = await host.WaitForPage<DifficultySelect>(p => PageText.Texts(p).Contains("Pair Galnovik"));

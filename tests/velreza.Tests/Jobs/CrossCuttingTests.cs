@@ -92,7 +92,8 @@ namespace velreza.Tests.Jobs
             {
                 GalnovikServer.SetAppVersion(host.Server, "999_0_0 (1)");
                 await host.Launch();
-                var users = await host.WaitForPage<UserSelect>(p => PageText.Texts(p).Contains(name));
+                var users = await host.WaitForPage<UserSelect>();
+                await host.WaitUntil(() => Ui.PageTo(users, name), () => name);
                 await host.OnMain(() => Ui.TapText(users, name));
                 Assert.Equal("App Update Required", (await host.WaitForDialog()).Title);
                 await host.Answer("View In Store");
@@ -121,7 +122,8 @@ namespace velreza.Tests.Jobs
         async Task<Home> LogIn(string name)
         {
             await host.Launch();
-            var users = await host.WaitForPage<UserSelect>(p => PageText.Texts(p).Contains(name));
+            var users = await host.WaitForPage<UserSelect>();
+            await host.WaitUntil(() => Ui.PageTo(users, name), () => name);
             await host.OnMain(() => Ui.TapText(users, name));
             var home = await host.WaitForPage<Home>();
             var vm = (HomeViewModel)home.BindingContext;

@@ -175,10 +175,6 @@ namespace velreza.Tests.Jobs
         {
             await host.OnMain(() =>
             {
-                // Headless, DifficultySelect's time pill is sized from a height no layout has set (-1): the app reports it in an alert
-                // and goes on; the user closes it.
-                while (Dialogs.Pending.LastOrDefault()?.Title == "Something Went Wrong...")
-                    Dialogs.Answer("OK");
                 if (Devices.HeadUnitTransport.Connected)
                     Devices.HeadUnitTransport.Disconnect();
                 if (Devices.GOTransport.ConnectedLeft != null)
@@ -409,6 +405,18 @@ namespace velreza.Tests.Jobs
                 await host.WaitUntil(() => vm.DisplayLeaderboard == vm.FollowOnlyLeaderboard && vm.DisplayLeaderboard.Count == 2, () => "the FOLLOWING board");
                 await host.OnMain(() => Ui.Tap(Ui.Find<Button>(end, b => b.Command == vm.LeaderboardAllCommand)));
                 await host.WaitUntil(() => vm.DisplayLeaderboard == vm.AllLeaderboard, () => "the ALL board");
+
+                // The good-hits toggle flips the member's preference; a suggested track opens DifficultySelect with it, back returns here.
+                var fraction = vm.GoodHitsFraction;
+                await host.OnMain(() => Ui.Tap(Ui.Find<Button>(end, b => b.Command == vm.GoodHitsFractionPercentCommand)));
+                Assert.NotEqual(fraction, vm.GoodHitsFraction);
+                await host.WaitUntil(() => vm.SuggestedContent1 != null && ((System.Windows.Input.ICommand)vm.PlaySuggetedContentCommand).CanExecute(null), () => "a suggested track");
+                var suggested = vm.SuggestedContent1.Name;
+                await host.OnMain(() => Ui.Tap(Ui.Find<Button>(end, b => b.Command == vm.PlaySuggetedContentCommand && b.Text == suggested)));
+                var chosen = await host.WaitForPage<DifficultySelect>(p => PageText.Texts(p).Contains("Start Workout"));
+                Assert.Equal(suggested, ContentSelection.SelectedSongs.Single().Track.Name);
+                await host.OnMain(() => Ui.Tap(Ui.Find<Button>(chosen, x => x.Command == ((TopBarViewModelBase)chosen.BindingContext).BackCommand)));
+                await host.WaitForPage<EndScreen>(p => p == end);
 
                 await host.WaitUntil(() => vm.ShowPlayAgainButton);
                 await TapEndScreen(end, vm.PlayAgainCommand);
