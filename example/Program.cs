@@ -60,5 +60,11 @@ Console.CancelKeyPress += (sender, e) =>
     e.Cancel = true;
     Looper.MainLooper?.Quit();
 };
+// A stop from outside (SIGTERM) ends the main loop the same way.
+using var terminate = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, signal =>
+{
+    signal.Cancel = true;
+    Looper.MainLooper?.Quit();
+});
 ui.Start();
 ui.Join();
