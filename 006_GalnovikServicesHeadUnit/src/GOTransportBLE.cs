@@ -39,7 +39,6 @@ namespace Galnovik.Services.HeadUnit
         public IObservable<int> OnBatteryLeft { get => batteryLeft; }
         public IObservable<int> OnBatteryRight { get => batteryRight; }
         #endregion public_properties
-        private object targetDeviceLock = new object();
         private System.Collections.ObjectModel.ObservableCollection<IGalnovikGO> scannedDevices = new System.Collections.ObjectModel.ObservableCollection<IGalnovikGO>();
         /// <summary>
         /// -1 is the starting value seen by subscribers before any battery reading arrives.
@@ -127,7 +126,8 @@ namespace Galnovik.Services.HeadUnit
                 if (result.AdvertisementData?.LocalName?.StartsWith("BX100") == true || result.AdvertisementData?.LocalName?.StartsWith("LB Go") == true)
                 {
                     {
-                        lock(targetDeviceLock)
+                        // The list itself is the lock: GOConnect removes a connected sensor from it.
+                        lock(ScannedDevices)
                         {
                             // Devices are keyed by their Uuid, so a sensor that advertises
                             // repeatedly is added and reported only once per collection.

@@ -82,6 +82,7 @@ namespace velreza.ViewModels
                         SubtitleText = "Press the button on the LEFT sensor to connect.";
                         // Connect ignores further calls while AttemptingConnection is set, so only
                         // the first matching sensor is actually tried.
+                        lock (DeviceList)
                         foreach (IGalnovikGO go in DeviceList)
                         {
                             if (go.Left)
@@ -100,6 +101,7 @@ namespace velreza.ViewModels
                     case Layout.ConnectRight:
                         HeaderText   = "Connect LB Go (R)";
                         SubtitleText = "Press the button on the RIGHT sensor to connect.";
+                        lock (DeviceList)
                         foreach (IGalnovikGO go in DeviceList)
                         {
                             if (go.Right)
@@ -297,7 +299,8 @@ namespace velreza.ViewModels
 
             // Taking the sensor out of the scan list stops it from being connected again at the
             // next step.
-            DeviceList.Remove(newConnection);
+            lock (DeviceList)
+                DeviceList.Remove(newConnection);
             AttemptingConnection = false;
             onDeviceReadyRunning = false;
 
