@@ -301,7 +301,7 @@ namespace velreza.ViewModels
 				info.lbStatus = GalnovikStatus;
 
 				await userService.Account.PostQuestionnaire(info);
-				RefreshProfileInfo();
+				await RefreshProfileInfo();
 
 				// The comparison ignores case, so any casing of "back" pops the page rather than
 				// navigating.
@@ -476,9 +476,10 @@ namespace velreza.ViewModels
 		}
 
 		/// <summary>
-		/// This is fire-and-forget, so a refresh failure is not caught by Submit's handler.
+		/// Submit waits for it, so the next step loads the answers just stored rather than the
+		/// cached profile from before them.
 		/// </summary>
-		async void RefreshProfileInfo()
+		async Task RefreshProfileInfo()
 		{
 			await userService.WorkoutHistory.GetProfile(true);
 		}

@@ -328,19 +328,12 @@ namespace velreza.Tests.Jobs
             var gender = await Answer<Questionnaire_Gender>(dob);
             var weight = await Answer<Questionnaire_Weight>(gender, "Female");
             await Loaded(weight);
-            // The answers are entered again until the step's view model still holds them at the next look (its load sets its fields once).
-            var entered = (Questionnaire_WeightViewModel)weight.BindingContext;
-            await host.WaitUntil(() =>
+            await host.OnMain(() =>
             {
-                var held = entered.HeightFeet == "5 ft" && entered.HeightInches == "9 in" && entered.Weight == "150";
-                if (!held)
-                {
-                    weight.FindByName<Picker>("heightFeetInput").SelectedItem = "5 ft";
-                    weight.FindByName<Picker>("heightInchesInput").SelectedItem = "9 in";
-                    Ui.Find<Entry>(weight).Text = "150";
-                }
-                return held;
-            }, () => "the height and weight entered");
+                weight.FindByName<Picker>("heightFeetInput").SelectedItem = "5 ft";
+                weight.FindByName<Picker>("heightInchesInput").SelectedItem = "9 in";
+            });
+            await host.OnMain(() => Ui.Find<Entry>(weight).Text = "150");
             var genre = await Answer<Questionnaire_Genre>(weight);
             var experience = await Answer<Questionnaire_Experience>(genre, "Hip Hop", "Latin");
             var plan = await Answer<Questionnaire_UsePlan>(experience, "I’ve boxed a few times, but I’m still a beginner.");
