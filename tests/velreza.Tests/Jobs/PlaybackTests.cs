@@ -20,7 +20,6 @@ using velreza.Tests.App;
 using velreza.ViewModels;
 using velreza.Views;
 using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace velreza.Tests.Jobs
