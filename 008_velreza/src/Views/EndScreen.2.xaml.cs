@@ -57,6 +57,7 @@ namespace velreza.Views
                 nameof(EndScreenViewModel.ProceedCommand),
                 iconPath: nameof(EndScreenViewModel.ProceedIcon),
                 textPath: nameof(EndScreenViewModel.ProceedText));
+            Bind(proceedButton, HeightRequestProperty, nameof(EndScreenViewModel.ProceedHeight));
             var shareToSocialButton = CreateActionButton(
                 nameof(EndScreenViewModel.ShareToSocialCommand),
                 visiblePath: nameof(EndScreenViewModel.ShowShareToSocialButton));

@@ -384,6 +384,8 @@ namespace velreza.Tests.Jobs
                 var first = await host.WaitForPage<Playback_PunchTracks>(null, Play);
                 var firstEnd = await host.WaitForPage<EndScreen>(p => PageText.Texts(p).Contains("Up Next"), Play);
                 Assert.Equal("Opening Bell", ((EndScreenViewModel)firstEnd.BindingContext).TrackName);
+                View Proceed(Page page) => Ui.Find<View>(page, v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any(t => t.Command == ((EndScreenViewModel)page.BindingContext).ProceedCommand));
+                await host.WaitUntil(() => Proceed(firstEnd).HeightRequest > 0, () => "the proceed button mid-playlist");
                 await host.WaitForPage<Playback_PunchTracks>(p => p != first, Play);
                 var end = await host.WaitForPage<EndScreen>(p => p != firstEnd, Play);
                 var vm = (EndScreenViewModel)end.BindingContext;
@@ -392,6 +394,7 @@ namespace velreza.Tests.Jobs
                 // The member alone is no FOLLOWING board; the rival is followed from the in-depth leaderboard, back on EndScreen both rank there.
                 await host.WaitUntil(() => PageText.Texts(end) is var t && t.Contains("ALL (2)") && t.Contains("FOLLOWING (0)"), () => "ALL (2) and FOLLOWING (0)", Play);
                 Assert.Equal(new[] { rival.Name, me.Name }, vm.DisplayLeaderboard.Select(u => u.profileDisplayName));
+                Assert.Equal(0, Proceed(end).HeightRequest);
                 await host.OnMain(() => Ui.Tap(Ui.Find<Button>(end, b => b.Command == vm.InDepthLeaderboardCommand)));
                 var board = await host.WaitForPage<InDepthLeaderboard>(p => Ui.All(p).OfType<LeaderboardEntry>().Any(e => e.Entry.profileDisplayName == rival.Name));
                 await host.OnMain(() => Ui.Tap(Ui.All(board).OfType<LeaderboardEntry>().Single(e => e.Entry.profileDisplayName == rival.Name).FindByName<Button>("followButton")));
