@@ -44,12 +44,15 @@ namespace Galnovik.Services.User {
             // The handler is async void from the event's side, so LoggedIn returns before
             // LoadOptions finishes, and an exception thrown inside it is not passed back to
             // whoever raised the event.
-            Account.LoggedIn += async(_, args) => {
-                // The handler keeps its own instance: a second login while this one loads
-                // replaces Preferences with one that has not loaded yet.
+            Account.LoggedIn += async(sender, args) => {
+                // LoggedIn is static: every UserService ever built hears it, but only its own
+                // account's logins are its to load.
+                if (sender != Account) return;
+                // The handler keeps its own instance and swaps it in once loaded, so the settings
+                // loaded before stay readable while a token refresh loads them again.
                 var preferences = new Preferences(Account?.CurrentUser?.Uuid);
-                Preferences = preferences;
                 await preferences.LoadOptions();
+                Preferences = preferences;
                 // The version is assigned after LoadOptions, so the value just loaded from disk is
                 // overwritten with the running app's version.
                 preferences.SavedAppVersion = appVersionNumber;

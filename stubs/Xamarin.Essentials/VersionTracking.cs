@@ -1,14 +1,18 @@
 // Stand-in for Xamarin.Essentials (replaces the served package, whose platform calls throw): the members velreza calls.
-// The installed version is the entry assembly's (major.minor.build, the fourth part as the build
-// number), or 1.0.0 (build 0) when there is none.
-using System.Reflection;
+// The installed version is the app package's, as Android gives it: versionName and versionCode (the build number) of
+// the AndroidManifest.xml that the Android head's assembly (the activity's) carries.
+using System.Xml.Linq;
 
 namespace Xamarin.Essentials
 {
     public static class VersionTracking
     {
-        public static string CurrentVersion => Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "1.0.0";
+        static readonly XNamespace android = "http://schemas.android.com/apk/res/android";
 
-        public static string CurrentBuild => Assembly.GetEntryAssembly()?.GetName().Version?.Revision.ToString() ?? "0";
+        static XElement Manifest => XElement.Load(Platform.CurrentActivity.GetType().Assembly.GetManifestResourceStream("AndroidManifest.xml"));
+
+        public static string CurrentVersion => (string)Manifest.Attribute(android + "versionName");
+
+        public static string CurrentBuild => (string)Manifest.Attribute(android + "versionCode");
     }
 }

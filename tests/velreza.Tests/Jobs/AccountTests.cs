@@ -385,15 +385,17 @@ namespace velreza.Tests.Jobs
             await host.WaitUntil(() => !vm.ShowWelcomePopup, () => "the popup closed");
         }
 
-        /// <summary>J8: on an Android below 10 the legacy-device notice follows the login; ticked "don't show again" and OK, it opens Home and is not shown at the next login.</summary>
+        /// <summary>J8: on an Android below 10 the legacy-device notice follows the login; ticked "don't show again" and OK, it opens Home and is not shown at the next login.
+        /// The app reopened between two members' logins, each keeps their own setting: the other, who never ticked it, sees it; the first still doesn't.</summary>
         [Fact]
         public async Task LegacyDeviceNoticeShowsOnceThenHome()
         {
             var user = await Saved();
+            var other = await Saved();
             Environment.SetEnvironmentVariable("VELREZA_ANDROID_SDK", "28");
             try
             {
-                async Task<Page> TapProfile()
+                async Task<Page> TapProfile(UserAccount user)
                 {
                     await host.Launch();
                     var users = await host.WaitForPage<UserSelect>(p => PageText.Texts(p).Contains(user.DisplayName));
@@ -402,7 +404,7 @@ namespace velreza.Tests.Jobs
                     return await host.CurrentPage();
                 }
 
-                var notice = Assert.IsType<LegacyDeviceDetected>(await TapProfile());
+                var notice = Assert.IsType<LegacyDeviceDetected>(await TapProfile(user));
                 await host.OnMain(() =>
                 {
                     Ui.Find<CheckBox>(notice).IsChecked = true;
@@ -410,7 +412,19 @@ namespace velreza.Tests.Jobs
                 });
                 await host.WaitForPage<Home>();
 
-                Assert.IsType<Home>(await TapProfile());
+                Assert.IsType<Home>(await TapProfile(user));
+
+                // The other member's settings, saved meanwhile on another phone, are newer than this phone's: after they log in here the
+                // first member's are still their own.
+                using var elsewhere = new HttpClient();
+                var api = Environment.GetEnvironmentVariable("GALNOVIK_API_URL");
+                var token = (await (await elsewhere.PostAsJsonAsync(api + "/auth/refresh", new { email = other.Email, refreshToken = other.Refresh })).Content.ReadFromJsonAsync<JsonObject>())["accessToken"];
+                elsewhere.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", (string)token);
+                (await elsewhere.PutAsJsonAsync(api + "/profiles/preferences", new { SavedTime = DateTime.UtcNow.ToString("o"), ShownPrompts = new string[0] })).EnsureSuccessStatusCode();
+                notice = Assert.IsType<LegacyDeviceDetected>(await TapProfile(other));
+                await host.OnMain(() => Ui.TapText(notice, "OK"));
+                await host.WaitForPage<Home>();
+                Assert.IsType<Home>(await TapProfile(user));
             }
             finally
             {

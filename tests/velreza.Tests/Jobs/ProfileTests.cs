@@ -191,7 +191,7 @@ namespace velreza.Tests.Jobs
             Assert.Empty(left["workouts"].AsArray());
         }
 
-        /// <summary>J23: a new daily punch goal is stored (with the settings on the server) and shown, the weekly goal 7 × daily.</summary>
+        /// <summary>J23: a new daily punch goal is stored (with the settings on the server) and shown, the weekly goal 7 × daily, and kept at the next login.</summary>
         [Fact]
         public async Task SetDailyPunchGoalStoresAndShowsGoal()
         {
@@ -205,6 +205,16 @@ namespace velreza.Tests.Jobs
             profile = await host.WaitForPage<Profile>(p => PageText.Texts(p).Contains("Daily goal: 1500"));
             Assert.Contains("Weekly goal: 10500", await host.Texts(profile));
             await ServerUntil(async () => (await Stored(me.Http, "profiles/preferences"))["DailyPunchGoal"]?.GetValue<int>() == 1500, "the goal");
+
+            // Logged in again from the saved profile, the goal is kept, on the phone and on the server.
+            await host.Launch();
+            var users = await host.WaitForPage<UserSelect>();
+            await host.WaitUntil(() => Ui.PageTo(users, me.Name), () => me.Name);
+            await host.OnMain(() => Ui.TapText(users, me.Name));
+            profile = await OpenProfile(await host.WaitForPage<Home>());
+            Assert.Contains("Daily goal: 1500", await host.Texts(profile));
+            var stored = await Stored(me.Http, "profiles/preferences");
+            Assert.Equal((1500, "2.5.275"), (stored["DailyPunchGoal"].GetValue<int>(), (string)stored["SavedAppVersion"]));
         }
 
         /// <summary>J24: the user name and name are changed on the server and shown; a user name the server rejects shows the app's alert.</summary>
