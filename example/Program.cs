@@ -2,6 +2,7 @@
 // reachable at GALNOVIK_API_URL, then on a UI thread with a main Looper creates MainActivity, runs its
 // create/start/resume and the main loop, printing the page that is showing whenever it changes.
 // Dialogs are printed by the platform (Xamarin.Forms.Platform.Android.Dialogs). Runs until Ctrl+C.
+// A link on the command line opens the app from that link: it is the data of the intent the activity starts with.
 using System;
 using System.Net.Http;
 using System.Threading;
@@ -41,18 +42,23 @@ var ui = new Thread(() =>
 {
     Looper.Prepare();
     var activity = new MainActivity();
+    if (args.Length > 0)
+        activity.Intent = new Android.Content.Intent(Android.Content.Intent.ActionView, Android.Net.Uri.Parse(args[0]));
     activity.PerformCreate(null);
     activity.PerformStart();
     activity.PerformResume();
 
     string shown = null;
-    Device.StartTimer(TimeSpan.FromMilliseconds(500), () =>
+    bool Print()
     {
         var page = PageText.Describe(PageText.Showing(Application.Current));
         if (page != shown)
             Console.WriteLine($"Page {shown = page}");
         return true;
-    });
+    }
+    // The first page as the app opens, then each change.
+    Print();
+    Device.StartTimer(TimeSpan.FromMilliseconds(500), Print);
     Looper.Loop();
 }) { Name = "main" };
 Console.CancelKeyPress += (sender, e) =>

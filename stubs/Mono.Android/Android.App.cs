@@ -10,6 +10,9 @@ namespace Android.App
 {
     public class Activity : Context
     {
+        /// <summary>The intent the activity was started with: the host program sets it before the create.</summary>
+        public Intent Intent { get; set; }
+
         protected virtual void OnCreate(Bundle savedInstanceState)
         {
         }

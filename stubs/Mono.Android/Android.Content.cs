@@ -31,9 +31,19 @@ namespace Android.Content
 
     public class Intent : Java.Lang.Object
     {
+        public const string ActionView = "android.intent.action.VIEW";
+
         public Intent(string action)
         {
         }
+
+        public Intent(string action, Android.Net.Uri uri)
+        {
+            Data = uri;
+        }
+
+        /// <summary>The address the intent acts on: the link an activity opened from a link was given.</summary>
+        public Android.Net.Uri Data { get; }
 
         public Intent AddFlags(ActivityFlags flags) => this;
     }

@@ -56,12 +56,15 @@ namespace velreza.Tests.App
             ready.Wait();
         }
 
-        /// <summary>Opens the app as the phone does: a new MainActivity is created, started and resumed (the one before, if any, is paused and stopped).</summary>
-        public Task Launch() => OnMain(() =>
+        /// <summary>Opens the app as the phone does: a new MainActivity is created, started and resumed (the one before, if any, is paused and stopped);
+        /// opened from <paramref name="link"/>, the link is the data of the intent it starts with.</summary>
+        public Task Launch(string link = null) => OnMain(() =>
         {
             activity?.PerformPause();
             activity?.PerformStop();
             activity = new MainActivity();
+            if (link != null)
+                activity.Intent = new Android.Content.Intent(Android.Content.Intent.ActionView, Android.Net.Uri.Parse(link));
             activity.PerformCreate(null);
             activity.PerformStart();
             activity.PerformResume();

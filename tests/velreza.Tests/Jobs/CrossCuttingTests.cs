@@ -11,8 +11,6 @@ using GalnovikApi;
 using Plugin.BluetoothLE.Simulated;
 using Prism.Ioc;
 using velreza.Controls;
-using velreza.DeepLinking;
-using velreza.Droid;
 using velreza.Infrastructure;
 using velreza.Tests.App;
 using velreza.ViewModels;
@@ -20,7 +18,6 @@ using velreza.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
-using static Galnovik.Services.Content.ContentTypes;
 
 namespace velreza.Tests.Jobs
 {
@@ -49,15 +46,10 @@ namespace velreza.Tests.Jobs
             return (name, email);
         }
 
-        /// <summary>Opens the app and hands it a link, as the Android head does once it has read one.</summary>
-        async Task OpenLink(DeepLinkInfo link)
-        {
-            await host.Launch();
-            await host.WaitForPage<UserSelect>();
-            await host.OnMain(() => AndroidDeepLinker.Instance.OnLinkReady(link));
-        }
+        /// <summary>Opens the app from a link, as Android starts it: the link's query names the screen and what it shows.</summary>
+        Task OpenLink(string query) => host.Launch("velreza://open?" + query);
 
-        /// <summary>J40: the app opened without a link lets the user tap a profile; a link the Android head hands in logs
+        /// <summary>J40: the app opened without a link lets the user tap a profile; opened from a link, it logs
         /// the first saved user in and opens its screen: a track's preplay, a game type's list, a community challenge
         /// (an unknown one opens the challenges hub).</summary>
         [Fact]
@@ -67,18 +59,18 @@ namespace velreza.Tests.Jobs
             await host.Launch();
             await host.WaitForPage<UserSelect>(p => !((UserSelectViewModel)p.BindingContext).DeepLinkBlocker);
 
-            await OpenLink(new DeepLinkInfo { Link = true, TargetScreen = "Preplay", ContentId = "102", GameType = WorkoutTypes.Rounds });
+            await OpenLink("TargetScreen=Preplay&ContentId=102&GameType=Rounds");
             await host.WaitForPage<DifficultySelect>(p => PageText.Texts(p).Contains("Jab Street"));
             Assert.Equal(email, await host.OnMain(() => ContainerLocator.Container.Resolve<IUserService>().Account.CurrentUser.Email));
 
-            await OpenLink(new DeepLinkInfo { Link = true, TargetScreen = "ContentSelect", GameType = WorkoutTypes.Rounds });
+            await OpenLink("TargetScreen=ContentSelect&GameType=Rounds");
             await host.WaitForPage<TopBarPageBase>(p => p is TrackSelect || p is TrackSelectGrid);
 
-            await OpenLink(new DeepLinkInfo { Link = true, TargetScreen = "CommunityChallengeDescription", ChallengeId = 1 });
+            await OpenLink("TargetScreen=CommunityChallengeDescription&ChallengeId=1");
             await Back(await host.WaitForPage<CommunityChallengeDescription>(p => PageText.Texts(p).Contains("Two-Track Round")));
             await host.WaitForPage<UserSelect>();
 
-            await OpenLink(new DeepLinkInfo { Link = true, TargetScreen = "CommunityChallengeDescription", ChallengeId = 999 });
+            await OpenLink("TargetScreen=CommunityChallengeDescription&ChallengeId=999");
             await host.WaitForPage<ChallengesHub>();
         }
 

@@ -12,6 +12,7 @@ using velreza.Infrastructure;
 using Xamarin.CommunityToolkit.Initializer;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
+using static Galnovik.Services.Content.ContentTypes;
 
 namespace velreza.Droid
 {
@@ -52,8 +53,17 @@ namespace velreza.Droid
 
             LoadApplication(new GalnovikBUO(new AndroidInitializer()));
 
-            // Opened without a link: the deep linker says so, and UserSelect stops blocking taps.
-            AndroidDeepLinker.Instance.OnLinkReady(new DeepLinkInfo());
+            // Opened from a link, the launching intent's data is that link: the deep linker gets its query's fields.
+            // Opened without one, the deep linker says so, and UserSelect stops blocking taps.
+            var link = Intent?.Data;
+            AndroidDeepLinker.Instance.OnLinkReady(link == null ? new DeepLinkInfo() : new DeepLinkInfo
+            {
+                Link = true,
+                TargetScreen = link.GetQueryParameter(nameof(DeepLinkInfo.TargetScreen)),
+                ContentId = link.GetQueryParameter(nameof(DeepLinkInfo.ContentId)),
+                ChallengeId = int.TryParse(link.GetQueryParameter(nameof(DeepLinkInfo.ChallengeId)), out var challengeId) ? challengeId : (int?)null,
+                GameType = Enum.TryParse(link.GetQueryParameter(nameof(DeepLinkInfo.GameType)), out WorkoutTypes gameType) ? gameType : WorkoutTypes.None,
+            });
         }
 
         /// <summary>
