@@ -1,6 +1,7 @@
 // Stand-in for Xamarin.Forms.Platform.Android's FormsAppCompatActivity: keeps the loaded Application as
 // Application.Current, sends it the start, sleep and resume of the activity, and answers its pages' dialogs
-// (Dialogs). Headless: no page is drawn; a page that is shown is laid out at the screen's size, as its renderer does.
+// (Dialogs). Headless: no page is drawn; a page that is shown is laid out at the screen's size, with its views, as its
+// renderers do.
 using Android.App;
 
 namespace Xamarin.Forms.Platform.Android
@@ -27,6 +28,8 @@ namespace Xamarin.Forms.Platform.Android
             {
                 if (e.Element is Page page)
                     Device.BeginInvokeOnMainThread(() => Show(page));
+                else if (e.Element is VisualElement view)
+                    view.IsPlatformEnabled = true;
             };
             Show(application.MainPage);
         }
@@ -36,7 +39,20 @@ namespace Xamarin.Forms.Platform.Android
             if (page == null)
                 return;
             page.IsPlatformEnabled = true;
+            Render(page);
             page.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
+        }
+
+        /// <summary>Each view of a page that is shown gets its platform, as its renderer gives it (so does a view added
+        /// later): only then does Xamarin.Forms lay it out, and lay it out again whenever its layout is invalidated.</summary>
+        static void Render(Element element)
+        {
+            foreach (var child in ((IElementController)element).LogicalChildren)
+            {
+                if (child is VisualElement view)
+                    view.IsPlatformEnabled = true;
+                Render(child);
+            }
         }
 
         protected override void OnStart()

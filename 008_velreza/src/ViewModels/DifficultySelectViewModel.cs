@@ -730,6 +730,8 @@ namespace velreza.ViewModels
                     this.RaisePropertyChanged(nameof(SelectedSongs));
                     this.RaisePropertyChanged(nameof(MultiStack));
                     this.RaisePropertyChanged(nameof(ShowLeaderboard));
+                    // Fetches the leaderboard of the track left; while several are queued there is none.
+                    ToggleLeaderboardUpdate = !ToggleLeaderboardUpdate;
 
                     AnalyticsClient.TrackSelected(ContentSelection.SelectedSongs, SelectionTime, !(alreadyIn == -1));
                 }

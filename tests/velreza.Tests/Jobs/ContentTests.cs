@@ -17,6 +17,7 @@ using velreza.Tests.App;
 using velreza.ViewModels;
 using velreza.Views;
 using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace velreza.Tests.Jobs
@@ -424,8 +425,9 @@ namespace velreza.Tests.Jobs
             return await host.WaitForPage<DifficultySelect>();
         }
 
-        /// <summary>J15: on DifficultySelect the member sets the delay, drags a track above another, removes it, sets the
-        /// difficulty (the compact leaderboard of the track loads), and with no device connected is sent to DeviceSelect.</summary>
+        /// <summary>J15: on DifficultySelect the member sets the delay, drags a track above another, pairs the head unit (with no
+        /// error), sets the difficulty, removes a track (the track left and its compact leaderboard show), and with no device
+        /// connected is sent to DeviceSelect.</summary>
         [Fact]
         public async Task DifficultySelectEditsThePlaylistAndLoadsTheLeaderboard()
         {
@@ -448,13 +450,23 @@ namespace velreza.Tests.Jobs
             });
             Assert.Equal(new[] { "Opening Bell", "Jab Street" }, ContentSelection.SelectedSongs.Select(x => x.Track.Name));
 
+            // Pairing with the two tracks queued opens a new DifficultySelect, with no error; the unit is then let go.
+            await host.OnMain(() => Ui.TapText(select, "Pair Galnovik"));
+            await host.WaitForPage<DeviceSelect>();
+            select = await host.WaitForPage<DifficultySelect>(p => PageText.Texts(p).Contains("Play 2 Tracks"), TimeSpan.FromSeconds(60));
+            vm = (DifficultySelectViewModel)select.BindingContext;
+            await host.OnMain(() => Devices.HeadUnitTransport.Disconnect());
+            await host.WaitUntil(() => PageText.Texts(select).Contains("Pair Galnovik"), () => "Pair Galnovik");
+            Assert.Empty(Dialogs.Pending);
+
+            await host.OnMain(() => Ui.TapText(select, "Medium"));
             await host.OnMain(() => TapOnCard(select, "Opening Bell", vm.RemoveContentCommand));
             Assert.Equal("Jab Street", Assert.Single(ContentSelection.SelectedSongs).Track.Name);
-            await host.OnMain(() => Ui.TapText(select, "Medium"));
             Assert.Equal(1, ContentSelection.CurrentSong.Difficulty);
             Assert.Equal(1, vm.UserService.Preferences.LastDifficulty);
+            // With no further tap, the single track's view (no delay picker) and its leaderboard show.
             var name = email.Split('@')[0];
-            await host.WaitUntil(() => PageText.Texts(select).Contains(name), () => "the member on the track's leaderboard");
+            await host.WaitUntil(() => PageText.Texts(select) is var t && t.Contains("Jab Street") && !t.Contains("10 sec") && t.Contains(name), () => "the track and the member on its leaderboard");
 
             // The member's unit is off: Advance goes to DeviceSelect; back returns.
             SimulatedDevices.HeadUnit.SwitchedOn = false;
