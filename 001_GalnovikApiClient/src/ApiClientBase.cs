@@ -144,13 +144,15 @@ namespace Galnovik.Api.Client {
 						}
 
 						if (!lockFailed) {
-							await TryRefreshingToken();
-							if (DeviceType != Models.Workouts.DeviceType.Quest) {
-								OnVersionCallback();
-							}
-
-							lock (refreshLock) {
-								refreshing = false;
+							try {
+								await TryRefreshingToken();
+								if (DeviceType != Models.Workouts.DeviceType.Quest) {
+									OnVersionCallback();
+								}
+							} finally {
+								lock (refreshLock) {
+									refreshing = false;
+								}
 							}
 						} else {
 							// This busy-waits on the flag without yielding, and it ends only when
