@@ -155,11 +155,12 @@ namespace Galnovik.Services.Content
             {
                 // Only one southpaw/difficulty pair is cached at a time. Asking for a different
                 // pair replaces the cache and reloads.
-                if (notes == null || !notes.Valid(southpaw, difficulty))
+                var loaded = notes;
+                if (loaded == null || !loaded.Valid(southpaw, difficulty))
                 {
-                    notes = new LoadedNotes();
-                    notes.southpaw = southpaw;
-                    notes.difficulty = difficulty;
+                    loaded = new LoadedNotes();
+                    loaded.southpaw = southpaw;
+                    loaded.difficulty = difficulty;
 
                     if (HasProperty(WorkoutType, Properties.HasAudio))
                     {
@@ -168,20 +169,23 @@ namespace Galnovik.Services.Content
                         // MIDI loader.
                         if (lava == null)
                         {
-                            lava = new FileProcessing.LAVA();
+                            var loadedLava = new FileProcessing.LAVA();
                             var filePath = await GetFilePath(false);
-                            lava.Load(filePath);
+                            loadedLava.Load(filePath);
+                            lava = loadedLava;
                         }
 
                         RyansMIDILibrary library = new RyansMIDILibrary();
-                        notes.notes = library.LoadMIDI(lava.midiData, difficulty, southpaw, cancellationToken);
+                        loaded.notes = library.LoadMIDI(lava.midiData, difficulty, southpaw, cancellationToken);
                     }
                     else
                     {
                         var filePath = await GetFilePath(false);
                         RyansMIDILibrary library = new RyansMIDILibrary();
-                        notes.notes = library.LoadMIDI(filePath, difficulty, southpaw, cancellationToken);
+                        loaded.notes = library.LoadMIDI(filePath, difficulty, southpaw, cancellationToken);
                     }
+
+                    notes = loaded;
                 }
 
                 // Without deepCopy the caller gets the cached list itself, so changes to those
@@ -190,7 +194,7 @@ namespace Galnovik.Services.Content
                 {
                     var deepCopyNotes = new List<Note>();
 
-                    foreach (var note in notes.notes)
+                    foreach (var note in loaded.notes)
                     {
                         deepCopyNotes.Add(new Note(note));
                     }
@@ -198,7 +202,7 @@ namespace Galnovik.Services.Content
                     return deepCopyNotes;
                 }
                 else
-                    return notes.notes;
+                    return loaded.notes;
             }
             catch (NullReferenceException e)
             {
@@ -219,9 +223,10 @@ namespace Galnovik.Services.Content
             {
                 if (lava == null)
                 {
-                    lava = new FileProcessing.LAVA();
+                    var loadedLava = new FileProcessing.LAVA();
                     var filePath = await GetFilePath(false);
-                    lava.Load(filePath);
+                    loadedLava.Load(filePath);
+                    lava = loadedLava;
                 }
 
                 // Each call returns a new stream over the same in-memory ogg bytes, so each caller
