@@ -71,9 +71,8 @@ namespace Galnovik.Services.HeadUnit.Data {
         }
 
         public IEnumerable<Note> ToEnumerable() {
-            // Take on a ConcurrentDictionary does not follow key order; this only gives the first
-            // NoteCount entries in dictionary order.
-            return notes.Take(nextNoteIndex).Select(x => x.Value);
+            // Gives the released notes, the first NoteCount indices, in index order.
+            return Enumerable.Range(0, nextNoteIndex).Select(i => notes[(uint)i]);
         }
 
         public void Dispose() {
