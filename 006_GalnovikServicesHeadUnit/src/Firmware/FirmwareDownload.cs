@@ -120,8 +120,8 @@ namespace Galnovik.Services.HeadUnit.Firmware
         //IEquatable members
         public override bool Equals(object other)
         {
-            // Uses the == operator on object, so this compares references, not versions.
-            return this == other;
+            // Uses the DeviceFirmwareVersion == operator, so this compares versions.
+            return other is DeviceFirmwareVersion v && this == v;
         }
 
         public bool Equals(DeviceFirmwareVersion other)
