@@ -282,7 +282,7 @@ namespace Galnovik.Services.HeadUnit
         private async Task<IGalnovikGO> ConnectDFU(CancellationToken cancellation)
         {
             IGalnovikGO retVal = null;
-            var doneLoading = new Subject<bool>();
+            var doneLoading = new ReplaySubject<bool>(1);
             EventHandler<IGalnovikGO> detectedHandler = (sender, args) =>
             {
                 retVal = args;
@@ -293,15 +293,20 @@ namespace Galnovik.Services.HeadUnit
             DeviceDetected += detectedHandler;
             StartScan();
 
-            while (retVal == null)
+            try
             {
-                // The loop repeats until the detected handler has stored a device; it does not
-                // observe the cancellation token, so it only ends once a matching device is
-                // detected.
-                await doneLoading.FirstAsync().PublishLast().GetAwaiter() ;
+                while (retVal == null)
+                {
+                    // The loop repeats until the detected handler has stored a device or the
+                    // cancellation token is cancelled.
+                    await doneLoading.FirstAsync().ToTask(cancellation);
+                }
             }
-            StopScan();
-            DeviceDetected -= detectedHandler;
+            finally
+            {
+                StopScan();
+                DeviceDetected -= detectedHandler;
+            }
             Connect(retVal);
             
 
