@@ -114,7 +114,7 @@ namespace Galnovik.Services.HeadUnit
 				// names leave Chirality as '\0', and Left and Right are then both false.
 				if (localName.Length > "Heat L".Length)
 				{
-					Chirality = localName["Heat L".Length];
+					Chirality = localName["Heat ".Length];
 				}
 
 				// The name is split on the chirality letter itself. For "Heat L12" this gives
@@ -518,6 +518,11 @@ namespace Galnovik.Services.HeadUnit
 								else
 								{
 									Serilog.Log.Information($"CRC received for firmware block {firmwareBlockNumber}");
+									if (CRC != expectedCRC)
+									{
+										firmwareBlockCrcSequence.OnError(new InvalidOperationException($"CRC mismatch for firmware block {firmwareBlockNumber}"));
+										break;
+									}
 									firmwareBlockCrcSequence.OnNext(firmwareBlockNumber);
 								}
 							}
@@ -614,11 +619,15 @@ namespace Galnovik.Services.HeadUnit
 			// Calculate CRC (0x03)
 			await bxDFUChar.Write(new byte[] { 0x03 });
 
-			await new[] {
+			var initPacketCrcMatches = await new[] {
 				initPacketConfirmedObservable
 					.Amb(Observable.Never<bool>().Timeout(TimeSpan.FromMilliseconds(2000), Observable.Throw<bool>(new TimeoutException("Failed to get init packet CRC in time"))))
 					.FirstAsync() }
 				.Concat();
+			if (!initPacketCrcMatches)
+			{
+				throw new InvalidOperationException("Init packet CRC mismatch");
+			}
 
 			await bxDFUChar.Write(new byte[] { 0x4 });
 
@@ -661,8 +670,8 @@ namespace Galnovik.Services.HeadUnit
 
 				// send packets
 				int delay = 30;
-				// When a write throws, i is moved back so the same chunk is retried, and the gap
-				// grows by 10 ms each time. The loop has no retry limit.
+				// When a write throws while the device is still connected, i is moved back so the
+				// same chunk is retried, and the gap grows by 10 ms each time. The loop has no retry limit.
 				for (int i = 0; i < firmwarePacket.Length; i += mtu)
 				{
 					byte[] packet = firmwarePacket.Skip(i).Take(mtu).ToArray();
@@ -672,6 +681,10 @@ namespace Galnovik.Services.HeadUnit
 					}
 					catch
 					{
+						if (bleDevice?.Status != ConnectionStatus.Connected)
+						{
+							throw;
+						}
 						// write failed, reset loop and slow down
 						i -= mtu;
 						// The larger delay also applies to every later chunk of this block.

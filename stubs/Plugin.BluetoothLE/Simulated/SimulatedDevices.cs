@@ -9,8 +9,8 @@ namespace Plugin.BluetoothLE.Simulated
     {
         public static readonly Adapter Adapter = new Adapter();
         public static readonly SimulatedHeadUnit HeadUnit = new SimulatedHeadUnit(Adapter);
-        public static readonly SimulatedGO LeftGO = new SimulatedGO(Adapter, "LB Go L1", new Guid("60000000-0000-0000-0000-000000000010"));
-        public static readonly SimulatedGO RightGO = new SimulatedGO(Adapter, "LB Go R1", new Guid("60000000-0000-0000-0000-000000000020"));
+        public static readonly SimulatedGO LeftGO = new SimulatedGO(Adapter, "LB GoL1", new Guid("60000000-0000-0000-0000-000000000010"));
+        public static readonly SimulatedGO RightGO = new SimulatedGO(Adapter, "LB GoR1", new Guid("60000000-0000-0000-0000-000000000020"));
 
         /// <summary>
         /// Replaces a device's advertisement (old) in the adapter's list by advert (null: stops
