@@ -342,7 +342,7 @@ namespace Galnovik.Services.HeadUnit
                         downloaded = 2048;
                     // Percentage of the padded total. For example, page 3 of 25 with 950 bytes
                     // sent gives 100 * (6144 + 950) / 51200 = 13.
-                    progress.Report(100 * (currentPage * 2048 + downloaded) / totalBytes);
+                    progress?.Report(100 * (currentPage * 2048 + downloaded) / totalBytes);
                 }
                 if (cancellation.IsCancellationRequested)
                 {
@@ -517,6 +517,7 @@ namespace Galnovik.Services.HeadUnit
                 // run while the lock is held.
                 bleDevice?.CancelConnection();
                 resultsCancellation?.Cancel();
+                runningResultsLoop = false;
                 foreach (var disposable in disposables)
                     disposable.Dispose();
                 OnDisconnectEvent?.Invoke(this, null);
@@ -1021,10 +1022,11 @@ namespace Galnovik.Services.HeadUnit
         /// <param name="data">Upload the whole track, if supplied</param>
         public async Task<DeviceResponse<NoteCollection>> UploadTrack(IList<Note> data, IProgress<LoadProgress> uploadProgress, CancellationToken cancellation, int difficulty = 0)
         {
-            // Resets all upload state and replaces the cancellation source. The old source is not
-            // cancelled here, so an earlier results loop keeps running until Idle or Disconnect.
+            // Resets all upload state and replaces the cancellation source. The old source is
+            // cancelled first, so an earlier results loop stops.
             await Task.Run(() =>
             {
+                resultsCancellation?.Cancel();
                 resultsCancellation = new CancellationTokenSource();
                 runningResultsLoop = true;
                 nextSendIndex = 0;
