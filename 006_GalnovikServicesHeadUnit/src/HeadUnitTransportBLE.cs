@@ -26,6 +26,7 @@ namespace Galnovik.Services.HeadUnit
 
         private IObservable<IScanResult> scanResults;
         private GalnovikHeadUnitBLE targetDevice;
+        private readonly Task adapterReady = Task.CompletedTask;
         #region Observable Events
 
         /// <summary>
@@ -56,11 +57,11 @@ namespace Galnovik.Services.HeadUnit
 
         /// <summary>
         /// The adapter is set on a background task only after permissions are granted, so Adapter
-        /// stays null until then and a scan started earlier would throw.
+        /// stays null until then and scans wait for that task first.
         /// </summary>
         public HeadUnitTransportBLE(IPermissionService permissionService)
         {
-            Task.Run(async () =>
+            adapterReady = Task.Run(async () =>
             {
                 await permissionService.EnsureBluetoothPermissions();
                 Adapter = CrossBleAdapter.Current;
@@ -85,6 +86,7 @@ namespace Galnovik.Services.HeadUnit
                 }
             }
 
+            await adapterReady.ConfigureAwait(false);
             while (!cancellationToken.IsCancellationRequested)
             {
                 lock (targetDeviceLock)
@@ -176,9 +178,10 @@ namespace Galnovik.Services.HeadUnit
                             // Clears the connected state only if this device is still the current
                             // one, so a late disconnect from an old device cannot clear a newer
                             // connection.
+                            var connectedUnit = targetDevice;
                             var disconnectSubscription = targetDevice.WhenDisconnected().Subscribe(device =>
                             {
-                                if (ConnectedDevice == targetDevice)
+                                if (ConnectedDevice == connectedUnit)
                                 {
                                     Log.Information("Setting device to null");
                                     connectedDevice.OnNext(null);
@@ -231,6 +234,7 @@ namespace Galnovik.Services.HeadUnit
                 }
             }
             
+            await adapterReady.ConfigureAwait(false);
             while (!cancellationToken.IsCancellationRequested)
             {
                 targetDevice = null;
