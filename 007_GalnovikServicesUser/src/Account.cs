@@ -92,6 +92,8 @@ namespace Galnovik.Services.User
             string json = await SerializeJson(loginRequest);
             try
             {
+                httpEx = null;
+                requestEx = null;
                 var stream = await PostAsync("auth/login", json, true);
                 var response = await DeserializeJsonAsync<LoginResponse>(stream);
                 // A null response means the request failed. A stored bad request means the server
@@ -156,6 +158,8 @@ namespace Galnovik.Services.User
             string json = await SerializeJson(refreshToken2);
             try
             {
+                httpEx = null;
+                requestEx = null;
                 var stream = await PostAsync("auth/refresh", json, true);
                 var deserializedResponse = await DeserializeJsonAsync<RefreshTokenResponse>(stream);
                 // A null body with a recorded HTTP error is a connection problem; without one the
@@ -248,7 +252,14 @@ namespace Galnovik.Services.User
 
             try
             {
-                await PostAsync("auth/reset", json, true);
+                var stream = await PostAsync("auth/reset", json, true);
+                if (stream == null)
+                {
+                    httpEx = null;
+                    requestEx = null;
+                    Log.Logger.Error("Error resetting password");
+                    return false;
+                }
                 return true;
             }
             catch (Exception e)
@@ -267,6 +278,8 @@ namespace Galnovik.Services.User
             string json = await SerializeJson(signupRequest);
             try
             {
+                httpEx = null;
+                requestEx = null;
                 var stream = await PostAsync("auth/signup", json, true);
                 LoginResponse response = await DeserializeJsonAsync<LoginResponse>(stream);
                 if (response == null)
@@ -474,6 +487,8 @@ namespace Galnovik.Services.User
         {
             string routeSearch = $"profiles";
 
+            httpEx = null;
+            requestEx = null;
             await PutAsync(routeSearch, Newtonsoft.Json.JsonConvert.SerializeObject(info), true).ConfigureAwait(false);
             if (httpEx != null)
             {
