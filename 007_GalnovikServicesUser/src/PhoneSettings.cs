@@ -102,6 +102,7 @@ namespace Galnovik.Services.User
                     {
                         LastWorld = DeviceType.NorseStriker
                     };
+                    ApiClientBase.DeviceType = settingsFile.LastWorld;
                     SaveOptions();
                 }
             }
