@@ -564,12 +564,12 @@ namespace Galnovik.Services.User
 			{
 				SettingsFile fromServer = null;
 
-				// The server copy is fetched before the disk copy. A response that fails to
-				// deserialize is swallowed and leaves fromServer null, so loading carries on from
-				// disk alone.
-				var sr = await GetAsync(serverPrefsPath).ConfigureAwait(false);
+				// The server copy is fetched before the disk copy. A request that fails or a
+				// response that fails to deserialize is swallowed and leaves fromServer null, so
+				// loading carries on from disk alone.
 				try
 				{
+					var sr = await GetAsync(serverPrefsPath).ConfigureAwait(false);
 
 
 					fromServer =
@@ -583,7 +583,8 @@ namespace Galnovik.Services.User
 
 
 				// The per-account file is preferred. The shared file is only read when no
-				// per-account file exists; the next save writes to the per-account path.
+				// per-account file exists; the next save writes to the per-account path. With
+				// neither, a server copy that was saved (has a SavedTime) is taken as is.
 				if (Files.Exists(specificOptionsFilePath))
 				{
 					LoadOptionsFromDisk(specificOptionsFilePath);
@@ -591,6 +592,10 @@ namespace Galnovik.Services.User
 				else if (Files.Exists(sharedOptionsFilePath))
 				{ //old way (move to new way)
 					LoadOptionsFromDisk(sharedOptionsFilePath);
+				}
+				else if (DateTime.TryParse(fromServer?.SavedTime, out _))
+				{
+					settingsFile = fromServer;
 				}
 				else
 				{
@@ -704,9 +709,12 @@ namespace Galnovik.Services.User
 			catch (Exception e)
 			{
 				Log.Error(e, e.Message);
-				// A failed save replaces all preferences with defaults. ResetDefaults is called
-				// while the semaphore is still held.
-				await ResetDefaults();
+				// A failed save replaces preferences with defaults only when none are loaded.
+				// ResetDefaults is called while the semaphore is still held.
+				if (settingsFile == null)
+				{
+					await ResetDefaults();
+				}
 			}
 			finally
 			{
