@@ -459,7 +459,7 @@ namespace Galnovik.Services.User
                             results = mittResults;
                             break;
                     }
-                    var w = results.Find((WorkoutResult a) =>
+                    var w = results?.Find((WorkoutResult a) =>
                   {
                       return a.workoutId == workoutId;
                   });
