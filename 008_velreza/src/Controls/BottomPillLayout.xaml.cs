@@ -70,6 +70,19 @@ namespace velreza.Controls
             animationTimer.Elapsed -= SpinnerUpdate;
         }
 
+        protected override void OnParentSet()
+        {
+            base.OnParentSet();
+            if (Parent == null)
+            {
+                animationTimer.Stop();
+            }
+            else if (ToggleLoading)
+            {
+                animationTimer.Start();
+            }
+        }
+
         #region Dependency Properties
 
         public static readonly BindableProperty ButtonCommandProperty = BindableProperty.Create(
@@ -466,7 +479,7 @@ namespace velreza.Controls
 
         void StopAnimating()
         {
-            pillButton.BackgroundColor = DarkTheme.GetXColorByName("PrimaryMain");
+            pillButton.BackgroundColor = ButtonColor;
             this.spinnerCircle.IsVisible = false;
             this.spinner.IsVisible =false;
             animationTimer.Stop();
