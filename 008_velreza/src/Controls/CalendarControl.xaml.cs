@@ -258,18 +258,18 @@ namespace velreza.Controls
 
             var thisweekvalue = 0;
 
-            // The set is keyed by week number alone, using the same Sunday-first rule as getWeek.
-            // The year is not part of the key.
-            var divisions = dates.Select(f => calendar.GetWeekOfYear(f.Key, CalendarWeekRule.FirstDay, DayOfWeek.Sunday)).Distinct().ToDictionary(f => f, f => f);
+            // The set is keyed by the Sunday that starts each week, using the same Sunday-first
+            // rule as getWeek. The key carries the year.
+            var divisions = dates.Select(f => f.Key.Date.AddDays(-(int)f.Key.DayOfWeek)).Distinct().ToDictionary(f => f, f => f);
 
-            if (divisions.ContainsKey(calendar.GetWeekOfYear(DateTime.Today, CalendarWeekRule.FirstDay, DayOfWeek.Sunday)))
+            if (divisions.ContainsKey(DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek)))
                 thisweekvalue++;
 
             var checknext = DateTime.Today;
 
-            // This steps back seven days at a time while the week number of the earlier date is in
+            // This steps back seven days at a time while the week of the earlier date is in
             // the set. It stops at the first week with no training.
-            for (int i = -1; divisions.ContainsKey(calendar.GetWeekOfYear(checknext.AddDays(-7), CalendarWeekRule.FirstDay, DayOfWeek.Sunday)); i--)
+            for (int i = -1; divisions.ContainsKey(checknext.AddDays(-7 - (int)checknext.DayOfWeek)); i--)
             {
                 thisweekvalue++;
                 checknext = checknext.AddDays(-7);
