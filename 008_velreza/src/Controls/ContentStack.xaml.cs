@@ -37,9 +37,10 @@ namespace velreza.Controls
             var obj = (ContentStack)bindable;
             if (obj != null)
             {
-                // Existing children are never removed, so assigning a new list appends its cards
-                // after the old ones. A null list throws here.
-                foreach (var content in (List<Content>)newValue)
+                // Existing children are removed, so assigning a new list replaces the old cards.
+                // A null list leaves the stack empty.
+                obj.Children.Clear();
+                foreach (var content in (List<Content>)newValue ?? new List<Content>())
                 {
                     // Width is read when each card is created, so set ContentWidth before
                     // ItemSource; changing it afterwards leaves existing cards unchanged.
