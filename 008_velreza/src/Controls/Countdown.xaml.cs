@@ -173,6 +173,7 @@ namespace velreza.Controls
             audioPlayer.Load(GetStreamFromFile("Audio.Countdown.wav"));
 
             //Make the animation visible
+            countdownLayout.Opacity = 1;
             countdownLayout.IsVisible = true;
 
             //Setup the animation timers
@@ -186,6 +187,8 @@ namespace velreza.Controls
 
             //Reset the progress display such that it would display "3"
             displayedCountdownProgress = CountdownLength;
+            countdownLabel.Text = displayedCountdownProgress.ToString();
+            countdownProgress = 0;
 
             //Start the timer
             animationTimer.Start();
