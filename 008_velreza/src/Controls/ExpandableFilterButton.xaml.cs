@@ -224,7 +224,7 @@ namespace velreza.Controls
             {
                 if (newValue != oldValue)
                 {
-                    if (control.Toggled)
+                    if (!control.Toggled)
                         control.BackgroundColor = (Color)newValue;
                 }
             }
