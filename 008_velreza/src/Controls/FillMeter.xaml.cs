@@ -298,8 +298,8 @@ namespace velreza.Controls
 		private static void TextPropertyChanged(BindableObject bindable, object oldValue, object newValue)
 		{
 			var fillMeter = (FillMeter)bindable;
-			// Caption is always shown in upper case; a null Text throws here.
-			fillMeter.text.Text = ((string)newValue).ToUpper();
+			// Caption is always shown in upper case; a null Text clears the caption.
+			fillMeter.text.Text = ((string)newValue)?.ToUpper();
 		}
 
 		public double TextFontSize
