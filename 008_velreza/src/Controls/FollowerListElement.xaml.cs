@@ -143,6 +143,7 @@ namespace velreza.Controls
                 follower.followImage.ResourceId = newButton.isFollowing ? follower.FollowingSVGId : follower.FollowSVGId;
                 follower.followButton.Command = newButton.isFollowing ? follower.UnfollowCommand : follower.FollowCommand;
                 follower.isFollowing = newButton.isFollowing;
+                CurrentUsernamePropertyChanged(follower, follower.CurrentUsername, follower.CurrentUsername);
             }
     }
 
@@ -213,12 +214,13 @@ namespace velreza.Controls
             var follower = bindable as FollowerListElement;
             var currentUser = (string)newValue;
 
-            // This only hides the control and never shows it again. It acts only if User is
-            // already set when CurrentUsername changes, and it matches against displayName.
-            if (follower != null && follower.User != null && currentUser == follower.User.displayName)
+            // This hides the control for the current user and shows it for anyone else. It runs
+            // when CurrentUsername or User changes, and it matches against displayName.
+            if (follower != null && follower.User != null)
             {
-                follower.followImage.IsVisible = false;
-                follower.followButton.IsVisible = false;
+                bool isSelf = currentUser == follower.User.displayName;
+                follower.followImage.IsVisible = !isSelf;
+                follower.followButton.IsVisible = !isSelf;
             }
         }
     }
