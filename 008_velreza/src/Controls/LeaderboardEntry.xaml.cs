@@ -53,14 +53,15 @@ namespace velreza.Controls
                 return highlighted;
             }
             set {
+                double factor = value == highlighted ? 1 : (value ? 2.66 : 1 / 2.66);
                 highlighted = value;
                 bottomSeperator.BackgroundColor = value ? DarkTheme.GetXColorByName("PrimaryMain") : DarkTheme.GetXColorByName("NeutralsDark3");
                 topSeperator.BackgroundColor = value ? DarkTheme.GetXColorByName("PrimaryMain") : DarkTheme.GetXColorByName("NeutralsDark3");
                 // The factor is applied to the row's current height, so it compounds with the
                 // tablet scaling: 0.75 becomes about 2.0 on phones, and 1.125 becomes about 3.0 on
                 // tablets.
-                bottomSeperatorRow.Height = new GridLength(2.66 * bottomSeperatorRow.Height.Value, bottomSeperatorRow.Height.GridUnitType);
-                topSeperatorRow.Height = new GridLength(2.66 * topSeperatorRow.Height.Value, topSeperatorRow.Height.GridUnitType);
+                bottomSeperatorRow.Height = new GridLength(factor * bottomSeperatorRow.Height.Value, bottomSeperatorRow.Height.GridUnitType);
+                topSeperatorRow.Height = new GridLength(factor * topSeperatorRow.Height.Value, topSeperatorRow.Height.GridUnitType);
                 rankLabel.TextColor = value ? DarkTheme.GetXColorByName("PrimaryMain") : DarkTheme.GetXColorByName("TextLightPrimary");
             }
         }
