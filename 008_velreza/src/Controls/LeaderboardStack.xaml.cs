@@ -123,8 +123,8 @@ namespace velreza.Controls
         }
         
         /// <summary>
-        /// Turns on the highlight for existing rows whose Name equals the new value. When the list
-        /// is rebuilt, highlighting is recomputed from profileDisplayName instead.
+        /// Turns on the highlight for existing rows whose user's display name equals the new value
+        /// and turns it off for the others, by the same rule as when the list is rebuilt.
         /// </summary>
         private static void HighlightedUserPropertyChanged(BindableObject bindable, object oldValue, object newValue)
         {
@@ -136,10 +136,7 @@ namespace velreza.Controls
                 {
                     // This cast assumes every child is a LeaderboardEntry. The other handlers
                     // check with 'is' before using a child.
-                    if (((LeaderboardEntry) child).Name == (string) newValue)
-                    {
-                        ((LeaderboardEntry) child).Highlighted = true;
-                    }
+                    ((LeaderboardEntry) child).Highlighted = !string.IsNullOrEmpty((string) newValue) && ((LeaderboardEntry) child).Entry?.profileDisplayName == (string) newValue;
                 }
             }
         }
