@@ -63,6 +63,12 @@ namespace velreza.Controls
                         };
                         // The replacement label needs the same handler, or it would never scroll.
                         label.SizeChanged += marqueeLabel.lab_SizeChanged;
+                        var oldLabel = marqueeLabel.Content as Label;
+                        if (oldLabel != null)
+                        {
+                            oldLabel.SizeChanged -= marqueeLabel.lab_SizeChanged;
+                            oldLabel.CancelAnimations();
+                        }
                         // Clearing Content first makes the ScrollView drop the old label before
                         // the new one is set.
                         marqueeLabel.Content = null;
@@ -99,7 +105,7 @@ namespace velreza.Controls
 
                 // Runs only while the label is wider than the viewport; a label that fits stays at
                 // TranslationX 0 and never animates.
-                while (sv.Width - label.Width < 0)
+                while (label.Parent != null && sv.Width - label.Width < 0)
                 {
                     label.TranslationX = 0;
 
