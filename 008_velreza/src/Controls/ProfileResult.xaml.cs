@@ -126,7 +126,7 @@ namespace velreza.Controls
             {
                 // A null command is ignored, so the button keeps its previous command.
                 control.deleteButton.Command = (ICommand)newValue;
-                control.deleteButton.CommandParameter = control.ResultEntry.WorkoutID;
+                control.deleteButton.CommandParameter = control.ResultEntry?.WorkoutID;
             }
         }
 
