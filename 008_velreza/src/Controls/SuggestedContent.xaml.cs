@@ -90,10 +90,11 @@ namespace velreza.Controls
                 control.subtext.Text = subtext;
                 control.subtext.FontSize = 11 * (Device.Idiom == TargetIdiom.Tablet ? 1.5f : 1);
 
-                // Content fills the button's parameter only while none is set, so an explicit
-                // CommandParameter always wins, even one bound before Content. Setting
-                // CommandParameter to null later lets the next Content change fill it again.
-                if (control.button.CommandParameter == null)
+                // Content fills the button's parameter only while the control has no
+                // CommandParameter, so an explicit CommandParameter always wins, even one bound
+                // before Content. Setting CommandParameter to null later lets the next Content
+                // change fill it again.
+                if (control.CommandParameter == null)
                 {
                     control.button.CommandParameter = content;
                 }
