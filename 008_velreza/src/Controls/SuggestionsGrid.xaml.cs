@@ -28,8 +28,8 @@ namespace velreza.Controls
         {
             var suggestionsGrid = (SuggestionsGrid) bindable;
             // newValue and oldValue are boxed ints, so != compares references, not values; the
-            // value == 1 check is what decides.
-            if (suggestionsGrid != null && newValue != oldValue && newValue is int value && value == 1)
+            // value == 1 and child count checks are what decide.
+            if (suggestionsGrid != null && newValue != oldValue && newValue is int value && value == 1 && suggestionsGrid.Children.Count > 1)
             {
                 suggestionsGrid.Children.RemoveAt(suggestionsGrid.Children.Count - 1);
             }
