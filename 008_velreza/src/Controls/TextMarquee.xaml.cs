@@ -199,6 +199,20 @@ namespace velreza.Controls
             }
         }
 
+        protected override void OnParentSet()
+        {
+            base.OnParentSet();
+
+            if (Parent == null)
+            {
+                StopAnimating();
+            }
+            else
+            {
+                StartAnimating();
+            }
+        }
+
         private void StartAnimating()
         {
             // Any running timer is disposed before the size check, so calling this again never
@@ -222,8 +236,7 @@ namespace velreza.Controls
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         // The duplicate label is removed rather than hidden so the first label can
-                        // fill and centre across the whole width. Nothing in this class adds it
-                        // back.
+                        // fill and centre across the whole width. Scrolling adds it back.
                         marqueeStackLayout.Children.Remove(MarqueeLabel2);
                         MarqueeLabel1.HorizontalTextAlignment = TextAlignment.Center;
                         MarqueeLabel1.HorizontalOptions = LayoutOptions.FillAndExpand;
@@ -237,6 +250,12 @@ namespace velreza.Controls
             // callbacks and layout events can arrive from other threads.
             Device.BeginInvokeOnMainThread(() =>
             {
+                if (!marqueeStackLayout.Children.Contains(MarqueeLabel2))
+                {
+                    marqueeStackLayout.Children.Add(MarqueeLabel2);
+                }
+                MarqueeLabel1.HorizontalTextAlignment = TextAlignment.Start;
+                MarqueeLabel1.HorizontalOptions = LayoutOptions.Fill;
                 MarqueeLabel2.IsVisible = true;
                 marqueeStackLayout.TranslationX = 0;
             });
