@@ -48,7 +48,7 @@ namespace velreza.Controls
             {
                 var animationView = new AnimationView
                 {
-                    Speed = 0.5f,
+                    Speed = (float) 1250 / LaneTimeLength,
                     Animation = "UppercutNote.json",
                     AnimationSource = AnimationSource.AssetOrBundle,
                     AutoPlay = false,
