@@ -21,10 +21,10 @@ namespace velreza.Controls
         public static BindableProperty IsPremiumProperty = BindableProperty.Create("IsPremium", typeof(bool), typeof(UserIdentityCard), false, BindingMode.OneWay, null, IsPremiumPropertyChanged);
         public static BindableProperty EditProfileCommandProperty = BindableProperty.Create("EditProfileCommand", typeof(ICommand), typeof(UserIdentityCard), null, BindingMode.OneWay, null, EditProfileCommandPropertyChanged);
         /// <summary>
-        /// With OneTime, a binding delivers only its first value, so later view-model changes never
-        /// show or hide the follow button.
+        /// With OneWay, a binding delivers every later value, so view-model changes show or hide
+        /// the follow button.
         /// </summary>
-        public static BindableProperty HasFollowButtonProperty = BindableProperty.Create("HasFollowButton", typeof(bool), typeof(UserIdentityCard), false, BindingMode.OneTime, null, HasFollowButtonPropertyChanged);
+        public static BindableProperty HasFollowButtonProperty = BindableProperty.Create("HasFollowButton", typeof(bool), typeof(UserIdentityCard), false, BindingMode.OneWay, null, HasFollowButtonPropertyChanged);
         /// <summary>
         /// Following defaults to false and its callback never runs for the default. That is why the
         /// XAML must already carry the "Follow" icon, text and colours.
