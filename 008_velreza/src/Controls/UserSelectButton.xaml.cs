@@ -166,10 +166,13 @@ namespace velreza.Controls
             // This subscribes to a static event, so each tap must be followed by Stop to
             // unsubscribe; without that the view model keeps this control alive and calls it again
             // on later stops.
+            UserSelectViewModel.StopAnimation -= Stop;
             UserSelectViewModel.StopAnimation += Stop;
 
-            // A new timer is created on every tap and the field is overwritten, so Stop only stops
-            // the most recent one.
+            // A new timer is created on every tap, so any earlier one is stopped and disposed
+            // before the field is overwritten.
+            animationTimer?.Stop();
+            animationTimer?.Dispose();
             animationTimer = new Timer(1000.0 / AnimationFPS) { Enabled = false };
             animationTimer.Elapsed += AnimationUpdate;
             animationTimer.Start();
