@@ -177,7 +177,7 @@ namespace velreza.Controls.VideoPlayer
             iOSPlayer.Pause();
             // Seeking to the reported position after pausing keeps the player and the snapshot
             // state in step, since SeekTo resets both.
-            this.SeekTo(this.Position);
+            this.SeekTo(iOSPlayer.Position);
         }
 
         public void Stop()
