@@ -262,13 +262,13 @@ namespace velreza.Controls
                     switch (difficulty.GetValueOrDefault())
                     {
                         case 0:
-                            control.difficultyLabel.Text = (string)newValue == "Punch Tracks" ? "EASY" : "BEGINNER";
+                            control.difficultyLabel.Text = (string)newValue == "SONG_CONTENT" ? "EASY" : "BEGINNER";
                             break;
                         case 1:
-                            control.difficultyLabel.Text = (string)newValue == "Punch Tracks" ? "MEDIUM" : "INTERMEDIATE";
+                            control.difficultyLabel.Text = (string)newValue == "SONG_CONTENT" ? "MEDIUM" : "INTERMEDIATE";
                             break;
                         case 2:
-                            control.difficultyLabel.Text = (string)newValue == "Punch Tracks" ? "HARD" : "ADVANCED";
+                            control.difficultyLabel.Text = (string)newValue == "SONG_CONTENT" ? "HARD" : "ADVANCED";
                             break;
                     }
                 }
