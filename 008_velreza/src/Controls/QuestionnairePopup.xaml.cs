@@ -37,6 +37,7 @@ namespace velreza.Controls
 
         private object previewLock = new object();
         private bool previewPlaying = false;
+        private double? titleRowBaseHeight;
         /// <summary>
         /// 15e3 milliseconds is 15 seconds, the length of an audio preview.
         /// </summary>
@@ -187,9 +188,13 @@ namespace velreza.Controls
                 {
                     var newContent = (Content)newValue;
 
-                    // Doubles the title row each time non-null content is assigned, so assigning
-                    // content twice makes it four times the XAML height.
-                    target.titleRow.Height = target.titleRow.Height.Value * 2;
+                    // Sets the title row to twice its XAML height whenever non-null content is
+                    // assigned.
+                    if (target.titleRowBaseHeight == null)
+                    {
+                        target.titleRowBaseHeight = target.titleRow.Height.Value;
+                    }
+                    target.titleRow.Height = target.titleRowBaseHeight.Value * 2;
 
                     target.messageLabel.IsVisible = false;
                     target.contentGrid.IsVisible = true;
@@ -292,13 +297,13 @@ namespace velreza.Controls
         }
 
         /// <summary>
-        /// Also runs from the timer on a worker thread, so the icon change here is not guaranteed
-        /// to happen on the UI thread.
+        /// Also runs from the timer on a worker thread, so the icon change here is posted to the
+        /// UI thread.
         /// </summary>
         private void OnPreviewTimeUp(object sender, EventArgs args)
         {
             CrossSimpleAudioPlayer.Current.Stop();
-            previewButton.ResourceId = "velreza.Images.Playback.PlayButton.svg";
+            Device.BeginInvokeOnMainThread(() => previewButton.ResourceId = "velreza.Images.Playback.PlayButton.svg");
             lock (previewLock)
             {
                 previewPlaying = false;
