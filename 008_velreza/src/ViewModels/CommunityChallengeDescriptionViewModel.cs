@@ -399,6 +399,8 @@ namespace velreza.ViewModels
             {
                 #region Round
                 case 1:
+                    if (PlaybackService.currentRound.content is null)
+                        break;
                     foreach (CommunityChallengeContent track in PlaybackService.currentRound.content)
                     {
                         // Tracks are looked up one at a time, in order, so the queue keeps the
