@@ -48,9 +48,10 @@ namespace velreza.ViewModels
         {
             this.userService = userService;
             this.contentService = contentService;
-            // Prefers the history song whenever it differs from the current one, so a result
-            // opened from history is shown instead of whatever is playing.
-            nextContentOnCreated = ContentSelection.CurrentSong != ContentSelection.HistorySong
+            // Prefers the history song whenever one is set and it differs from the current one, so
+            // a result opened from history is shown instead of whatever is playing.
+            nextContentOnCreated = ContentSelection.HistorySong != null &&
+                                   ContentSelection.CurrentSong != ContentSelection.HistorySong
                 ? ContentSelection.HistorySong
                 : ContentSelection.CurrentSong;
             
@@ -137,37 +138,44 @@ namespace velreza.ViewModels
 
         /// <summary>
         /// Async void: it runs unobserved from the constructor, so an exception from the following
-        /// lookup is not caught here.
+        /// lookup is caught here and the list is left as it is.
         /// </summary>
         private async void BuildList()
         {
-            var following = await userService.Account.GetUserFollowingFollowedBy()
-                .ConfigureAwait(false);
-
-            // ConfigureAwait(false) may resume off the UI thread, so the bound collection is
-            // changed back on the main thread.
-            await MainThread.InvokeOnMainThreadAsync(() =>
+            try
             {
-                Following.Clear();
-                foreach (var userData in following.Following)
-                    Following.Add(new UserListItem
-                    {
-                        uuid = userData.uuid,
-                        displayName = userData.displayName,
-                        imageUrl = userData.imageUrl,
-                        isFollowing = false
-                    });
-            });
+                var following = await userService.Account.GetUserFollowingFollowedBy()
+                    .ConfigureAwait(false);
 
-            LeaderboardTabText = new List<string>()
+                // ConfigureAwait(false) may resume off the UI thread, so the bound collection is
+                // changed back on the main thread.
+                await MainThread.InvokeOnMainThreadAsync(() =>
+                {
+                    Following.Clear();
+                    foreach (var userData in following.Following)
+                        Following.Add(new UserListItem
+                        {
+                            uuid = userData.uuid,
+                            displayName = userData.displayName,
+                            imageUrl = userData.imageUrl,
+                            isFollowing = false
+                        });
+                });
+
+                LeaderboardTabText = new List<string>()
+                {
+                    $"FOLLOWING ({following.Following.Count:n0})",
+                };
+                
+                // Shows the explainer when the user follows nobody or has not yet sent matches, since
+                // sending marks the prompt as shown.
+                if (Following.Count == 0 || !userService.Preferences.GetPromptShown("1v1MatchExplainer"))
+                    ShowExplainer = true;
+            }
+            catch (Exception e)
             {
-                $"FOLLOWING ({following.Following.Count:n0})",
-            };
-            
-            // Shows the explainer when the user follows nobody or has not yet sent matches, since
-            // sending marks the prompt as shown.
-            if (Following.Count == 0 || !userService.Preferences.GetPromptShown("1v1MatchExplainer"))
-                ShowExplainer = true;
+                Serilog.Log.Error(e, e.Message);
+            }
         }
 
         public List<string> LeaderboardTabText
