@@ -177,6 +177,7 @@ namespace velreza.ViewModels
         private void OnConnectionFailed(object sender, Exception ex) => OnConnectionFailed("Bluetooth Error", "Connection failed, please try again.");
         private async void OnConnectionFailed(string title, string message)
         {
+            stuckOnPairing = false;
             if (!showingFailPrompt)
             {
                 showingFailPrompt = true;
@@ -308,8 +309,8 @@ namespace velreza.ViewModels
             pairAnimTimer.Start();
 
             stuckOnPairing = true;
-            // Pairing must finish within 10 s. PairingSuccessScreen clears stuckOnPairing, which
-            // cancels this timeout.
+            // Pairing must finish within 10 s. PairingSuccessScreen or a reported failure
+            // (OnConnectionFailed) clears stuckOnPairing, which cancels this timeout.
             Task.Run(async () =>
             {
                 await Task.Delay(10000);
