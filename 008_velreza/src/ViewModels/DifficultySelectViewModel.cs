@@ -313,14 +313,13 @@ namespace velreza.ViewModels
             if (NotVideo && PlaybackService.currentMatch == null)
             {
                 // A saved difficulty above 2 is reset when PROD is set, when there is no
-                // MaxDifficulty, or when MaxDifficulty is below the saved value. Under PROD it
-                // drops to 2, otherwise to MaxDifficulty.
+                // MaxDifficulty, or when MaxDifficulty is below the saved value. Under PROD, or
+                // with no MaxDifficulty, it drops to 2, otherwise to MaxDifficulty.
                 if (userService.Preferences.LastDifficulty > 2 &&
                     (PROD || ContentSelection.MaxDifficulty == null || ContentSelection.MaxDifficulty < userService.Preferences.LastDifficulty))
                 {
-                    // MaxDifficulty.Value is only read when PROD is false. The condition above has
-                    // already ruled out a null MaxDifficulty in that case.
-                    userService.Preferences.LastDifficulty = PROD ? 2 : ContentSelection.MaxDifficulty.Value;
+                    // MaxDifficulty.Value is only read when PROD is false and MaxDifficulty is set.
+                    userService.Preferences.LastDifficulty = PROD || ContentSelection.MaxDifficulty == null ? 2 : ContentSelection.MaxDifficulty.Value;
                 }
 
                 SetAllDifficulties(userService.Preferences.LastDifficulty);
@@ -527,7 +526,8 @@ namespace velreza.ViewModels
                 catch (Exception e)
                 {
                     Log.Error(e, e.Message);
-                    // If the audio fails to load, navigation is skipped and Loading stays true.
+                    // If the audio fails to load, navigation is skipped and Loading is cleared.
+                    Loading = false;
                     return;
                 }
             }
