@@ -36,6 +36,9 @@ namespace velreza.ViewModels
             set { this.RaiseAndSetIfChanged(ref profilePic, value); }
         }
 
+        // The cropped image already applied to a screen, so it is not applied a second time.
+        static byte[] handledCrop;
+
         bool changesMade;
 
         public bool ChangesMade
@@ -69,12 +72,13 @@ namespace velreza.ViewModels
         {
             base.OnNavigatedTo(parameters);
 
-            if (CropService.CroppedImage != null)
+            if (CropService.CroppedImage != null && CropService.CroppedImage != handledCrop)
             {
                 // The factory opens a new stream over the cropped bytes each time the image is
                 // loaded, so the picture can be read more than once. This runs on every arrival at
-                // this screen, including the return from the iOS crop page, and any leftover
-                // cropped image counts as a pending change.
+                // this screen, including the return from the iOS crop page, and only a cropped
+                // image not yet applied counts as a pending change.
+                handledCrop = CropService.CroppedImage;
                 ProfilePic = ImageSource.FromStream(() => new MemoryStream(CropService.CroppedImage));
                 ChangesMade = true;
                 // A new crop overrides an earlier Remove, so the last choice made is the one that
@@ -99,6 +103,7 @@ namespace velreza.ViewModels
                     // On Android the crop is handled without leaving this screen, and the result
                     // comes back through this callback as a file path.
                     CropService.CropAndroid(croppedImage => {
+                        handledCrop = CropService.CroppedImage;
                         ProfilePic = ImageSource.FromFile(croppedImage);
                         ChangesMade = true;
                         remove = false;
@@ -120,6 +125,7 @@ namespace velreza.ViewModels
                 {
                     CropService.CropAndroid(croppedImage =>
                     {
+						handledCrop = CropService.CroppedImage;
 						ProfilePic = ImageSource.FromFile(croppedImage);
 						ChangesMade = true;
 						remove = false;
@@ -154,7 +160,15 @@ namespace velreza.ViewModels
                         // Remove uploads the generated picture as the new photo.
                         // GenerateUserImage's result is used here as the address to download it
                         // from.
-                        url = await userService.Account.PostProfilePicture(wc.DownloadData(userService.Account.CurrentUser.GenerateUserImage()));
+                        try
+                        {
+                            url = await userService.Account.PostProfilePicture(await wc.DownloadDataTaskAsync(userService.Account.CurrentUser.GenerateUserImage()));
+                        }
+                        catch (WebException)
+                        {
+                            // The picture could not be fetched; stay on this screen so it can be tried again.
+                            return;
+                        }
                     }
                 }
                 else
