@@ -383,8 +383,12 @@ namespace velreza.ViewModels
 			else if(PlaybackService.currentRound != null && PlaybackService.currentRound.InProgressIds.Count > 0)
 			{
 				CountingDown = true;
+				loadTrackCancel = new CancellationTokenSource();
 				Action action = async () => {
-					await Advance();
+					if (!loadTrackCancel.Token.IsCancellationRequested)
+					{
+						await Advance();
+					}
 				};
 				PlaylistTimer(action);
 			}
@@ -1243,7 +1247,7 @@ namespace velreza.ViewModels
             // happens only when something set it to true first.
             updateLeaderboard = await UpdateLeaderboards(updateLeaderboard);
 
-			Analytics.AnalyticsClient.CheckedLeaderboardToggleTab("Following", ScreenName, allLeaderboard.Count, followOnlyLeaderboard.Count);
+			Analytics.AnalyticsClient.CheckedLeaderboardToggleTab("Following", ScreenName, allLeaderboardTotal, followOnlyLeaderboardTotal);
 
             DisplayLeaderboard = FollowOnlyLeaderboard;
 			leaderboardMode = LeaderboardMode.Following;
@@ -1253,7 +1257,7 @@ namespace velreza.ViewModels
 		{
             updateLeaderboard = await UpdateLeaderboards(updateLeaderboard);
 
-			Analytics.AnalyticsClient.CheckedLeaderboardToggleTab("All", ScreenName, allLeaderboard.Count, followOnlyLeaderboard.Count);
+			Analytics.AnalyticsClient.CheckedLeaderboardToggleTab("All", ScreenName, allLeaderboardTotal, followOnlyLeaderboardTotal);
 
 			DisplayLeaderboard = AllLeaderboard;
 			leaderboardMode = LeaderboardMode.All;
@@ -1305,12 +1309,14 @@ namespace velreza.ViewModels
 				{
 					allLeaderboard = await contentService.GetLeaderboard(trackID, nextContentOnCreated.Difficulty, false, null, null);
 					followOnlyLeaderboard = await contentService.GetLeaderboard(trackID, nextContentOnCreated.Difficulty, true, null, userService.Account.CurrentUser.Uuid);
+					allLeaderboardTotal = allLeaderboard.Count;
+					followOnlyLeaderboardTotal = followOnlyLeaderboard.Count;
 					bool showingAll = DisplayLeaderboard == null || DisplayLeaderboard == AllLeaderboard;
 
 					AllLeaderboard = await contentService.GetLeaderboard(trackID, nextContentOnCreated.Difficulty, false, 7, null);
 					FollowOnlyLeaderboard = await contentService.GetLeaderboard(trackID, nextContentOnCreated.Difficulty, true, 7, userService.Account.CurrentUser.Uuid);
 
-					LeaderboardTabText = new List<string> { $"ALL ({allLeaderboard.Count:n0})", $"FOLLOWING ({followOnlyLeaderboard.Count:n0})" };
+					LeaderboardTabText = new List<string> { $"ALL ({allLeaderboardTotal:n0})", $"FOLLOWING ({followOnlyLeaderboardTotal:n0})" };
 					DisplayLeaderboard = showingAll ? AllLeaderboard : FollowOnlyLeaderboard;
 				}
 				return false;
@@ -1394,6 +1400,10 @@ namespace velreza.ViewModels
 		private bool loading = false;
 
 		private bool updateLeaderboard = false;
+
+		private int allLeaderboardTotal;
+
+		private int followOnlyLeaderboardTotal;
 
 		private Progress<LoadProgress> uploadProgress;
 
