@@ -160,7 +160,7 @@ namespace velreza.ViewModels
 
             // Not awaited, so the constructor returns before the lists fill. BuildLists clears and
             // refills the same collections, so bindings set up afterwards still see the items.
-            BuildLists(userService.Account.GetUserFollowingFollowedBy()).ConfigureAwait(false);
+            BuildLists(userService.Account.GetUserFollowingFollowedBy()).ContinueWith(t => Log.Error($"Follower list exception: {t.Exception?.GetBaseException().Message}"), TaskContinuationOptions.OnlyOnFaulted);
             // Tab 0 is Followers and tab 1 is Following. ShowList1 and ShowList2 must stay the
             // inverse of each other to match ShowTab.
             ShowTab = startTab;
@@ -218,6 +218,7 @@ namespace velreza.ViewModels
 
         private void BuildLists(FollowResponse followResponse)
         {
+            if (followResponse?.Following == null || followResponse.FollowedBy == null) { return; }
             Following.Clear();
             Followers.Clear();
 
