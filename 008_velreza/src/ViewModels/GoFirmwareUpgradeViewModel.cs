@@ -42,8 +42,8 @@ namespace velreza.ViewModels
 
             this.headUnitService = headUnitService;
 
-            // IsUpdating is true only while UpdateCommand is running, which covers the whole
-            // update; Updating stays true until the user goes back.
+            // IsUpdating is true only while UpdateCommand is running; Updating stays true from
+            // the start of the update until the user goes back.
             this.isUpdating = UpdateCommand.IsExecuting.ToProperty(this, x => x.IsUpdating, initialValue: false);
             DeviceFirmwareVersion leftVersion  = null;
             if (headUnitService.GOTransport?.ConnectedLeft != null)
@@ -128,7 +128,7 @@ namespace velreza.ViewModels
         {
             if (!Updating)
             {
-                await Update();
+                _ = Update();
             }
             else
             {
@@ -157,7 +157,7 @@ namespace velreza.ViewModels
             {
                 // The sensors are updated one at a time, left first, and a sensor that is already
                 // current shows as 100%.
-                if (await this.headUnitService.GOTransport.ConnectedLeft.NeedsUpdate())
+                if (this.headUnitService.GOTransport.ConnectedLeft != null && await this.headUnitService.GOTransport.ConnectedLeft.NeedsUpdate())
                 {
                     status = await this.headUnitService.GOTransport.UpdateFirmware(this.headUnitService.GOTransport.ConnectedLeft,
                                                                                    new Progress<int>((x) => ProgressLeft = x),
@@ -171,14 +171,18 @@ namespace velreza.ViewModels
 
                 BottomText = "Updating right sensor...";
 
-                // status keeps only the right sensor's result when it was updated, so a failure on
-                // the left side can be hidden by a later success.
+                // status keeps a failure on the left side; otherwise it takes the right sensor's
+                // result when it was updated.
                 if (await this.headUnitService.GOTransport.ConnectedRight.NeedsUpdate())
                 {
-                    status = await this.headUnitService.GOTransport.UpdateFirmware(this.headUnitService.GOTransport.ConnectedRight,
+                    DeviceResponse rightStatus = await this.headUnitService.GOTransport.UpdateFirmware(this.headUnitService.GOTransport.ConnectedRight,
                                                                                    new Progress<int>((x) => ProgressRight = x),
                                                                                    cancellationTokenSource.Token,
                                                                                    true);   
+                    if (status == null || status.State == DeviceResponse.States.Success)
+                    {
+                        status = rightStatus;
+                    }
                 }
                 else
                 {
@@ -204,7 +208,7 @@ namespace velreza.ViewModels
             if (!cancellationTokenSource.IsCancellationRequested)
             {
                 // When neither sensor needed an update, status is still null at this point.
-                if (status.State != DeviceResponse.States.Success)
+                if (status != null && status.State != DeviceResponse.States.Success)
                 {
                     AnalyticsClient.FirmwareUpdateFailed(currentVersion, newVersion, status.State == DeviceResponse.States.GATT_Error, "GO");
                     if (status.State == DeviceResponse.States.GATT_Error)
