@@ -177,7 +177,7 @@ namespace velreza.ViewModels
             this.contentService = contentService;
             this.userService = userService;
 
-            FeaturedTrackCommand = ReactiveCommand.CreateFromTask(() => PlayFeaturedTrack(FeaturedTrack));
+            FeaturedTrackCommand = ReactiveCommand.CreateFromTask(() => Mode == HomeMode.Normal && FeaturedTrack == null ? Task.CompletedTask : PlayFeaturedTrack(FeaturedTrack));
 
             PlayBucketItemCommand = ReactiveCommand.CreateFromTask<ContentBucketItem>(PlayCarouselTrack);
             ViewCommunityChallengeCommand = ReactiveCommand.CreateFromTask<CommunityChallenge>(ViewCommunityChallenge);
