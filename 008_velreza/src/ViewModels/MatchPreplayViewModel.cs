@@ -29,8 +29,11 @@ namespace velreza.ViewModels
                 var result = await userService.WorkoutHistory.GetWinLossRecord(PlaybackService.currentMatch.challengerUuid);
                 // Pluralises on exactly 1, so 1 gives "1 Win" and 0 gives "0 Wins"; the n0 format
                 // adds group separators, as in "1,250 Wins".
-                YourWins = string.Format("{0:n0} Win{1}", result.YourWins, result.YourWins == 1 ? string.Empty : "s");
-                TheirWins = string.Format("{0:n0} Win{1}", result.TheirWins, result.TheirWins == 1 ? string.Empty : "s");
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    YourWins = string.Format("{0:n0} Win{1}", result.YourWins, result.YourWins == 1 ? string.Empty : "s");
+                    TheirWins = string.Format("{0:n0} Win{1}", result.TheirWins, result.TheirWins == 1 ? string.Empty : "s");
+                });
             });
         }
 
