@@ -37,6 +37,7 @@ namespace velreza.ViewModels
         private IDisposable goUpdateSubscription;
         private float ppm;
         private bool started = false;
+        private int exiting = 0;
         private int timerSeconds = 0;
         private readonly ObservableAsPropertyHelper<bool> showStopwatch;
         private NoteCollection results;
@@ -82,7 +83,16 @@ namespace velreza.ViewModels
                             // runs once the remainder reaches zero.
                             Timer = TimeDisplay.SecondsToClockString(TimerSeconds - (int)time).Replace(":", " : ");
                             if (TimerSeconds - (int)time <= 0)
-                                await Exit();
+                            {
+                                try
+                                {
+                                    await Exit();
+                                }
+                                catch (Exception ex)
+                                {
+                                    Log.Error(ex, "Freestyle session could not be ended");
+                                }
+                            }
                         }
 
                         // Elapsed time is converted to minutes for the rate, for example 45
@@ -219,7 +229,14 @@ namespace velreza.ViewModels
                 .Where(x => x)
                 .Subscribe(async (_) =>
                 {
-                    await Exit();
+                    try
+                    {
+                        await Exit();
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex, "Freestyle session could not be ended");
+                    }
                 });
 
             start = DateTime.Now;
@@ -278,55 +295,65 @@ namespace velreza.ViewModels
         /// </summary>
         private async Task Exit()
         {
-            PlaybackService.gameType = Galnovik.Services.Content.ContentTypes.WorkoutTypes.Freestyle;
-            syncCancellation?.Cancel();
-            // Disposing the timer property stops further ticks, so a countdown reaching zero
-            // cannot call Exit again.
-            timeElapsed?.Dispose();
-            await headUnitService.HeadUnitTransport.Idle();
-            // Play time is whole seconds since start; if the session never started it keeps its
-            // previous value.
-            if (start != null)
-                dummyTrack.LengthSeconds = (int)(DateTime.Now - start.Value).TotalSeconds;
-
-            AnalyticsClient.FreestyleCompleted("Freestyle", dummyTrack.LengthSeconds, PunchCount, BestStreak, AverageForceRating);
-
-            var request = new AddFreestyleWorkoutRequest()
+            if (Interlocked.Exchange(ref exiting, 1) == 1) return;
+            try
             {
-                completedAt = DateTime.UtcNow.ToString("o"),
-                playTimeSeconds = dummyTrack.LengthSeconds,
-                punchesThrown = PunchCount,
-                deviceId = headUnitService.HeadUnitTransport.LastConnectedSerialNumber.GetValueOrDefault().ToString(),
-                forceRating = AverageForceRating,
-                velocity = AverageVelocity / 2.237f,
-                maxCombo = BestStreak,
-                punchData = PunchData,
-                deviceType = Galnovik.Api.Models.Workouts.DeviceType.GalnoVik.ToString()
-            };
+                PlaybackService.gameType = Galnovik.Services.Content.ContentTypes.WorkoutTypes.Freestyle;
+                syncCancellation?.Cancel();
+                // Disposing the timer property stops further ticks, so a countdown reaching zero
+                // cannot call Exit again.
+                timeElapsed?.Dispose();
+                await headUnitService.HeadUnitTransport.Idle();
+                // Play time is whole seconds since start; if the session never started it keeps its
+                // previous value.
+                if (start != null)
+                    dummyTrack.LengthSeconds = (int)(DateTime.Now - start.Value).TotalSeconds;
 
-            var response = await userService.WorkoutHistory.SaveFreestyleWorkout(request);
-            var navigationParams = new NavigationParameters();
+                AnalyticsClient.FreestyleCompleted("Freestyle", dummyTrack.LengthSeconds, PunchCount, BestStreak, AverageForceRating);
 
-            PlaybackService.currentResult = new SessionResult
+                var request = new AddFreestyleWorkoutRequest()
+                {
+                    completedAt = DateTime.UtcNow.ToString("o"),
+                    playTimeSeconds = dummyTrack.LengthSeconds,
+                    punchesThrown = PunchCount,
+                    deviceId = headUnitService.HeadUnitTransport.LastConnectedSerialNumber.GetValueOrDefault().ToString(),
+                    forceRating = AverageForceRating,
+                    velocity = AverageVelocity / 2.237f,
+                    maxCombo = BestStreak,
+                    punchData = PunchData,
+                    deviceType = Galnovik.Api.Models.Workouts.DeviceType.GalnoVik.ToString()
+                };
+
+                var response = await userService.WorkoutHistory.SaveFreestyleWorkout(request);
+                var navigationParams = new NavigationParameters();
+
+                PlaybackService.currentResult = new SessionResult
+                {
+                    PunchCount = PunchCount,
+                    CurrentStreak = CurrentStreak,
+                    BestStreak = BestStreak,
+                    AverageForceRating = AverageForceRating,
+                    Velocity = AverageVelocity,
+                    PlaytimeSeconds = dummyTrack.LengthSeconds,
+                    Difficulty = 0,
+                    ResultId = response?.workoutId ?? -1,
+                    SocialImages = response?.socialImages,
+                };
+
+                navigationParams.Add("workouttype", "Freestyle");
+
+                // if freestyle is more than 1 min, set flag for feedback popup
+                if (dummyTrack.LengthSeconds > 60)
+                    PlaybackService.completedContentThisSession = true;
+
+                await NavigateAsync("EndScreen_Freestyle", navigationParams);
+            }
+            catch
             {
-                PunchCount = PunchCount,
-                CurrentStreak = CurrentStreak,
-                BestStreak = BestStreak,
-                AverageForceRating = AverageForceRating,
-                Velocity = AverageVelocity,
-                PlaytimeSeconds = dummyTrack.LengthSeconds,
-                Difficulty = 0,
-                ResultId = response?.workoutId ?? -1,
-                SocialImages = response?.socialImages,
-            };
-
-            navigationParams.Add("workouttype", "Freestyle");
-
-            // if freestyle is more than 1 min, set flag for feedback popup
-            if (dummyTrack.LengthSeconds > 60)
-                PlaybackService.completedContentThisSession = true;
-
-            await NavigateAsync("EndScreen_Freestyle", navigationParams);
+                // A failed end leaves the session open, so END WORKOUT or back can try again.
+                Interlocked.Exchange(ref exiting, 0);
+                throw;
+            }
         }
 
         /// <summary>
