@@ -146,6 +146,7 @@ namespace velreza.ViewModels
 
         private IDisposable goIndicationSubscription;
         private IDisposable goDataSubscription;
+        private IDisposable nextNoteSubscription;
         List<Note> LoadingTrack;
 
         private const uint validPunchInterval = 20;//msec
@@ -210,9 +211,9 @@ namespace velreza.ViewModels
             timeElapsed = interval.Select(_ => TimeDisplay.MillisecondsToClockString(videoPlayer.Position.TotalMilliseconds)).ToProperty(this, x => x.TimeElapsed);
             timeRemaining = interval.Select(_ => TimeDisplay.MillisecondsToClockString(videoPlayer.Duration.TotalMilliseconds - videoPlayer.Position.TotalMilliseconds)).ToProperty(this, x => x.TimeRemaining);
             // Device time is the video position shifted back by the audio and casting delays. For
-            // example, 10000 ms with 150 ms audio and 50 ms casting delay gives 9800. The uint
-            // cast means a position smaller than the delays does not go negative.
-            frameClockTime = frameClock.Select(_ => (uint)(videoPlayer.Position.TotalMilliseconds - userService.Preferences.AudioDelay - userService.Preferences.CastingDelay));
+            // example, 10000 ms with 150 ms audio and 50 ms casting delay gives 9800. A position
+            // smaller than the delays is held at zero rather than going negative.
+            frameClockTime = frameClock.Select(_ => (uint)Math.Max(0d, videoPlayer.Position.TotalMilliseconds - userService.Preferences.AudioDelay - userService.Preferences.CastingDelay));
             currentDeviceTimeMS = frameClockTime.ToProperty(this, x => x.CurrentDeviceTimeMS, scheduler: RxApp.MainThreadScheduler);
             // Notes are pushed ahead of their time by GetNextNote, then split per pad below.
             // Pad.Six drives the duck lane and Pad.Seven the uppercut lane.
@@ -386,6 +387,7 @@ namespace velreza.ViewModels
             appSleepSubscription?.Dispose();
             goIndicationSubscription?.Dispose();
             goDataSubscription?.Dispose();
+            nextNoteSubscription?.Dispose();
 
             // iOs - disposing of player does not really stop it playing.
             // for now we just play silence to cover it
@@ -832,7 +834,7 @@ namespace velreza.ViewModels
         private IObservable<Note> GetNextNote(IObservable<uint> observable)
         {
             var processor = new Subject<Note>();
-            observable.Subscribe(time =>                                //Subscribe to RxClock
+            nextNoteSubscription = observable.Subscribe(time =>                                //Subscribe to RxClock
             {
                 // Drops the tick if the previous one is still running, rather than queueing it.
                 if (!Monitor.TryEnter(nextNoteLock))
