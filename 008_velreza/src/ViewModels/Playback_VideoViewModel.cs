@@ -78,9 +78,9 @@ namespace velreza.ViewModels
             base(navigationService, userService, headUnitService, contentService, volumeService)
         {
             this.ExitCommand = ReactiveCommand.CreateFromTask(this.Exit);
-            // The toggle runs on a pool thread, so any property changes it raises happen off the
-            // UI thread.
-            this.PauseButtonCommand = ReactiveCommand.CreateFromTask(() => { return Task.Run(async () => { await TogglePause(); }); });
+            // The toggle runs on the calling thread, so any property changes it raises happen on
+            // the UI thread.
+            this.PauseButtonCommand = ReactiveCommand.CreateFromTask(TogglePause);
             this.CountdownDoneCommand = ReactiveCommand.Create(StartPlayback);
             this.SliderDragStartedCommand = ReactiveCommand.CreateFromTask(SliderDragStarted);
             this.SliderDragCompletedCommand = ReactiveCommand.Create(SliderDragCompleted);
@@ -97,10 +97,12 @@ namespace velreza.ViewModels
                 .ToProperty(this, nameof(SliderValue), scheduler: null);
                 
             timeElapsed = interval
+                .Where(_ => videoPlayer != null)
                 .Select(_ => TimeDisplay.MillisecondsToClockString(videoPlayer.Position.TotalMilliseconds))
                 .ToProperty(this, nameof(TimeElapsed));
                 
             timeRemaining = interval
+                .Where(_ => videoPlayer != null)
                 .Select(_ => TimeDisplay.MillisecondsToClockString(videoPlayer.Duration.TotalMilliseconds - videoPlayer.Position.TotalMilliseconds))
                 .ToProperty(this, nameof(TimeRemaining));
             SongName = ContentSelection.CurrentSong?.Track.Name;
@@ -698,45 +700,50 @@ namespace velreza.ViewModels
                 pauseLoading = true;
             }
 
-            // Notes are reloaded in full on each resume, then trimmed and rebased below, so the
-            // device always receives a track that starts at the current video position.
-            var track = await ContentSelection.CurrentSong?.Track.GetNotes(userService.Preferences.SouthpawMode,
-                0, default,
-                true);
-            LoadingTrack = new List<Note>(track);
-            uint remainingPlaytime = (uint)videoPlayer.Position.TotalMilliseconds;
-            lock (loadingTrackLock)
+            try
             {
-                // Notes earlier than the current position are dropped. The index is stepped back
-                // after RemoveAt so the next note is not skipped. Kept notes are renumbered from 0
-                // and shifted so their times are relative to the resume point. Example: at 60000
-                // ms, a note at 61500 becomes index 0 at 1500.
-                for (var i = 0; i < LoadingTrack?.Count; i++)
+                // Notes are reloaded in full on each resume, then trimmed and rebased below, so the
+                // device always receives a track that starts at the current video position.
+                var track = await ContentSelection.CurrentSong?.Track.GetNotes(userService.Preferences.SouthpawMode,
+                    0, default,
+                    true);
+                LoadingTrack = new List<Note>(track);
+                uint remainingPlaytime = (uint)videoPlayer.Position.TotalMilliseconds;
+                lock (loadingTrackLock)
                 {
-                    if (LoadingTrack[i]?.TimeMS < remainingPlaytime)
+                    // Notes earlier than the current position are dropped. The index is stepped back
+                    // after RemoveAt so the next note is not skipped. Kept notes are renumbered from 0
+                    // and shifted so their times are relative to the resume point. Example: at 60000
+                    // ms, a note at 61500 becomes index 0 at 1500.
+                    for (var i = 0; i < LoadingTrack?.Count; i++)
                     {
-                        LoadingTrack.RemoveAt(i--);
-                    }
-                    else
-                    {
-                        LoadingTrack[i].Index = (ushort)i;
-                        LoadingTrack[i].TimeMS -= remainingPlaytime;
+                        if (LoadingTrack[i]?.TimeMS < remainingPlaytime)
+                        {
+                            LoadingTrack.RemoveAt(i--);
+                        }
+                        else
+                        {
+                            LoadingTrack[i].Index = (ushort)i;
+                            LoadingTrack[i].TimeMS -= remainingPlaytime;
+                        }
                     }
                 }
+                // This must be set to the same position the notes were rebased against. Otherwise
+                // GetGameplayMS drifts away from the uploaded note times.
+                AudioOffset = remainingPlaytime;
+
+                var uploadErrorResponse = await headUnitService.HeadUnitTransport.UploadTrack(LoadingTrack, new Progress<LoadProgress>());
+                // Any upload result other than Success is treated as a lost device, and the workout is
+                // exited.
+                if (uploadErrorResponse.State != DeviceResponse.States.Success)
+                    this.OnDeviceDisconnect();
             }
-            // This must be set to the same position the notes were rebased against. Otherwise
-            // GetGameplayMS drifts away from the uploaded note times.
-            AudioOffset = remainingPlaytime;
-
-            var uploadErrorResponse = await headUnitService.HeadUnitTransport.UploadTrack(LoadingTrack, new Progress<LoadProgress>());
-            // Any upload result other than Success is treated as a lost device, and the workout is
-            // exited.
-            if (uploadErrorResponse.State != DeviceResponse.States.Success)
-                this.OnDeviceDisconnect();
-
-            lock (pauseLogicLock)
+            finally
             {
-                pauseLoading = false;
+                lock (pauseLogicLock)
+                {
+                    pauseLoading = false;
+                }
             }
         }
 
