@@ -276,9 +276,8 @@ namespace velreza.ViewModels
                 // Pluralises the unit, so 1 gives "1 Week" and 3 gives "3 Weeks". Missing metrics
                 // show "0 Weeks".
                 LongestWeeklyStreak = profile.metrics == null ? "0 Weeks" : $"{profile.metrics.longestWeeklyStreak:n0} Week{(profile.metrics.longestWeeklyStreak == 1 ? string.Empty : "s")}";
-                // Only the first top activity is shown. An empty but non-null list is not checked
-                // before indexing.
-                TopActivity = profile.topActivities == null ? "None" : ContentTypes.ToString(profile.topActivities[0].WorkoutType, false);
+                // Only the first top activity is shown. A missing or empty list shows "None".
+                TopActivity = profile.topActivities == null || profile.topActivities.Count == 0 ? "None" : ContentTypes.ToString(profile.topActivities[0].WorkoutType, false);
                 TotalPunchesEver = profile.metrics == null ? "0" : profile.metrics.totalPunchesThrown.ToString("N0");
                 TopGenre = profile.mostPlayedGenres == null ? "None" : profile.mostPlayedGenres.Count > 0 ? profile.mostPlayedGenres[0].name : "None";
                 Followers = profile.followLists.FollowedBy.Count;
@@ -292,6 +291,7 @@ namespace velreza.ViewModels
                 MatchWins = profile.challenges?.totalWins?.ToString() ?? "0";
                 LeaderboardTopTens = profile.metrics?.topTenLeaderboards?.ToString("n0") ?? "0";
 
+                await Device.InvokeOnMainThreadAsync(() => CommunityChallenges.Clear());
                 if (profile?.challenges?.communityChallenges != null && profile.challenges.communityChallenges.Count > 0)
                 {
                     List<CommunityChallenge> CCList = new List<CommunityChallenge>(profile.challenges.communityChallenges);
@@ -325,6 +325,7 @@ namespace velreza.ViewModels
                 // those involving the profile's member.
                 var matchesResponse = await userService.WorkoutHistory.GetMatches(null, null, false, new List<ChallengeStatus>() { ChallengeStatus.ClosedFinalResults });
 
+                await Device.InvokeOnMainThreadAsync(() => Matches.Clear());
                 if (matchesResponse?.challenges?.Count > 0)
                 {
                     await Matches.AddRangeMainThread(matchesResponse.challenges.Where(x => x.Involves(UUID)));
