@@ -139,7 +139,14 @@ namespace velreza.ViewModels
                 {
                     // Each page or manage-mode change reloads Users for the current page; this
                     // runs alongside the colour update and does not delay it.
-                    Users = await GetUsers();
+                    try
+                    {
+                        Users = await GetUsers();
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error(e, e.Message);
+                    }
                 }).ToProperty(this, x => x.RightArrowColor);
 
             leftArrowColor = this.WhenAnyValue(v => v.CurrentProfilePage).Select(x =>
