@@ -44,6 +44,8 @@ namespace velreza.ViewModels
         private List<object> activeFilters = new List<object>();
         private readonly object filterButtonLock = new object();
         private object selectLock = new object();
+        private readonly object subscriptionLock = new object();
+        private int navigationVersion;
         public WorkoutSelectViewModel(INavigationService navigationService, IUserService userService, IContentService contentService) : base(navigationService)
         {
             this.contentService = contentService;
@@ -123,6 +125,12 @@ namespace velreza.ViewModels
 
             ContentSelection.Clear();
 
+            int version;
+            lock (subscriptionLock)
+            {
+                version = ++navigationVersion;
+            }
+
             // Loading runs off the UI thread; property changes raised inside come from a
             // background thread.
             Task.Run(async () =>
@@ -154,8 +162,14 @@ namespace velreza.ViewModels
                 // The first filter pass runs before the handlers are attached, so the list fills
                 // even if no filter or sort event ever fires.
                 UpdateFilters(null, null);
-                FilterService.OnFiltersChanged += UpdateFilters;
-                SortingService.OnSortingChanged += UpdateFilters;
+                lock (subscriptionLock)
+                {
+                    if (version == navigationVersion)
+                    {
+                        FilterService.OnFiltersChanged += UpdateFilters;
+                        SortingService.OnSortingChanged += UpdateFilters;
+                    }
+                }
             });
             // Attached outside the task, so sort changes are saved even while content is still
             // loading; each visit adds handlers that OnNavigatedFrom removes.
@@ -166,8 +180,12 @@ namespace velreza.ViewModels
         public override void OnNavigatedFrom(INavigationParameters parameters)
         {
             base.OnNavigatedFrom(parameters);
-            FilterService.OnFiltersChanged -= UpdateFilters;
-            SortingService.OnSortingChanged -= UpdateFilters;
+            lock (subscriptionLock)
+            {
+                navigationVersion++;
+                FilterService.OnFiltersChanged -= UpdateFilters;
+                SortingService.OnSortingChanged -= UpdateFilters;
+            }
             SortingService.OnSortingChanged -= SetSortingOption;
         }
 
