@@ -92,7 +92,6 @@ namespace velreza.Views
                                 HandlerColors[3] = Color.FromArgb(255, (int)(Data.Colors[3].R * 255), (int)(Data.Colors[3].G * 255), (int)(Data.Colors[3].B * 255));
                                 HandlerColors[4] = Color.FromArgb(255, (int)(Data.Colors[4].R * 255), (int)(Data.Colors[4].G * 255), (int)(Data.Colors[4].B * 255));
                                 CancellationToken.ThrowIfCancellationRequested();
-                                Task.Run(() => Start());
                                 Start();
                             }
                             else
