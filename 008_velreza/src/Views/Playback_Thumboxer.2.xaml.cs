@@ -49,11 +49,14 @@ namespace velreza.Views
             BindLane(BottomLeftLane, nameof(Playback_ThumboxerViewModel.Pad3NoteStream), nameof(Playback_ThumboxerViewModel.ResetLane3));
             BindLane(BottomRightLane, nameof(Playback_ThumboxerViewModel.Pad4NoteStream), nameof(Playback_ThumboxerViewModel.ResetLane4));
 
-            // BottomLane gets only the clock, pause and length bindings; it has no note stream,
-            // reset command or UseOnMomentStop binding here.
+            // BottomLane takes pad 5 with the same clock, pause, length, note stream, reset command
+            // and UseOnMomentStop bindings as the other lanes.
             BottomLane.SetBinding(ThumboxerLane.CurrentTimeProperty, nameof(Playback_ThumboxerViewModel.CurrentDeviceTimeMS));
             BottomLane.SetBinding(ThumboxerLane.IsPausedProperty, nameof(Playback_ThumboxerViewModel.IsPaused));
             BottomLane.SetBinding(ThumboxerLane.LaneTimeLengthProperty, nameof(Playback_ThumboxerViewModel.LaneTimeLegth));
+            BottomLane.SetBinding(ThumboxerLane.NotesProperty, nameof(Playback_ThumboxerViewModel.Pad5NoteStream));
+            BottomLane.SetBinding(ThumboxerLane.ResetQueueProperty, new Binding(nameof(Playback_ThumboxerViewModel.ResetLane5), BindingMode.OneWayToSource));
+            BottomLane.SetBinding(ThumboxerLane.UseOnMomentStopProperty, new Binding(nameof(Playback_ThumboxerViewModel.UseOnMomentStop), BindingMode.TwoWay));
         }
 
         /// <summary>
