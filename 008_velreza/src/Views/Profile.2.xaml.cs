@@ -104,9 +104,9 @@ namespace velreza.Views
                 // Delete and tap commands come from the nearest ancestor whose binding context is
                 // a ProfileViewModel and are read once, so each row shares the page's commands
                 // while ResultEntry is the row item itself.
-                resultView.SetBinding(ProfileResult.DeleteCommandProperty, new Binding("DeleteWorkoutCommand", BindingMode.OneTime, source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestor, typeof(ProfileViewModel))));
+                resultView.SetBinding(ProfileResult.DeleteCommandProperty, new Binding("DeleteWorkoutCommand", BindingMode.OneTime, source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestorBindingContext, typeof(ProfileViewModel))));
                 resultView.SetBinding(ProfileResult.ResultEntryProperty, new Binding("."));
-                resultView.SetBinding(ProfileResult.TapCommandProperty, new Binding("TapWorkoutCommand", BindingMode.OneTime, source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestor, typeof(ProfileViewModel))));
+                resultView.SetBinding(ProfileResult.TapCommandProperty, new Binding("TapWorkoutCommand", BindingMode.OneTime, source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestorBindingContext, typeof(ProfileViewModel))));
                 grid.Children.Add(resultView);
                 // A fixed row height lets the list skip measuring each row; it has to fit the
                 // result view plus its 24 bottom margin.
