@@ -54,8 +54,8 @@ namespace velreza.Droid
             // Common rerequesting code in use with EnsurePermissionAsync
             while (status != PermissionStatus.Granted)
             {
-                // For other statuses, such as Unknown or Restricted, the loop only checks the
-                // status again, with no dialog and no wait.
+                // For other statuses, such as Unknown or Restricted, the method returns with no
+                // dialog.
                 if (status == PermissionStatus.Denied || status == PermissionStatus.Disabled)
                 {
                     // Show a message to explain that it's necessary to proceed
@@ -73,6 +73,14 @@ namespace velreza.Droid
                         intent.AddFlags(ActivityFlags.NewTask);
                         Android.App.Application.Context.StartActivity(intent);
                     }
+                    else
+                    {
+                        return;
+                    }
+                }
+                else
+                {
+                    return;
                 }
                 status = await Xamarin.Essentials.Permissions.CheckStatusAsync<T>().ConfigureAwait(false);
             }
