@@ -20,6 +20,7 @@ namespace Galnovik.Services.HeadUnit
     {
         #region private_state
         private Plugin.BluetoothLE.IAdapter Adapter;
+        private readonly Task adapterReady;
         private IObservable<IScanResult> scanResults;
         private IDisposable scanSubscription;
         readonly BehaviorSubject<IGalnovikGO> connectedLeft = new BehaviorSubject<IGalnovikGO>(null);
@@ -51,8 +52,8 @@ namespace Galnovik.Services.HeadUnit
         public GOTransportBLE(IPermissionService permissionService)
         {
             // The adapter is set on a background task after permissions are granted, so Adapter
-            // stays null until that completes.
-            Task.Run(async () =>
+            // stays null until that completes and scans wait for that task first.
+            adapterReady = Task.Run(async () =>
             {
                 await permissionService.EnsureBluetoothPermissions();
 
@@ -83,7 +84,7 @@ namespace Galnovik.Services.HeadUnit
                 {
                     ScanConfig config = new ScanConfig();
                     config.ScanType = BleScanType.LowLatency;
-                    scanResults = Adapter.Scan(config);
+                    scanResults = Observable.FromAsync(() => adapterReady).SelectMany(_ => Adapter.Scan(config));
                     scanSubscription = scanResults.Subscribe(result =>
                     {
                         OnScanResultReceived(result);
@@ -98,7 +99,7 @@ namespace Galnovik.Services.HeadUnit
         {
             lock(scanStateLock)
             {
-                Adapter.StopScan();
+                Adapter?.StopScan();
                 scanSubscription?.Dispose();
                 IsScanning = false;
             }
