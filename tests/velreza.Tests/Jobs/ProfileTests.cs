@@ -393,6 +393,8 @@ namespace velreza.Tests.Jobs
             var board = await host.WaitForPage<InDepthLeaderboard>(p => Entry(p, other.Name) != null);
             var texts = string.Join(" | ", await host.Texts(board));
             Assert.Matches($@"{me.Name} \| 900 \| .*{rival.Name} \| 700 \| .*{other.Name} \| 500", texts);
+            // Only the member's own row is highlighted, with thicker separators; the others keep the layout's.
+            Assert.Equal((0.75 * 2.66, 0.75), (Entry(board, me.Name).FindByName<RowDefinition>("topSeperatorRow").Height.Value, Entry(board, rival.Name).FindByName<RowDefinition>("topSeperatorRow").Height.Value));
             await host.OnMain(() => Ui.Tap(Entry(board, rival.Name).FindByName<Button>("followButton")));
             await ServerUntil(async () => (await FollowingOf(me.Http)).Contains(rival.Uuid), "the follow");
             await host.OnMain(() => Ui.TapText(board, "FOLLOWING (0)"));
