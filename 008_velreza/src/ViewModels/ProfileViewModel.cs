@@ -492,6 +492,8 @@ namespace velreza.ViewModels
 
         private bool filterButtonHit;
         private readonly object filterButtonLock = new object();
+        private readonly object subscriptionLock = new object();
+        private int navigationVersion;
 
         /// <summary>
         /// Opens the filter page with the unfiltered history. The flag makes repeated taps while
@@ -887,6 +889,11 @@ namespace velreza.ViewModels
         /// </summary>
         public override async void OnNavigatedTo(INavigationParameters parameters)
         {
+            int version;
+            lock (subscriptionLock)
+            {
+                version = ++navigationVersion;
+            }
             await UpdateUI();
 
             if (userService.Account != null)
@@ -922,12 +929,19 @@ namespace velreza.ViewModels
                     SortingService.SortingMethod = SortingService.DatePlayedFilter;
                 CurrentSortingMethod = (int)SortingService.SortingMethod.SortFunction;
                 UpdateFilters(null, null);
-                // Subscribed again on every visit. The matching unsubscription in OnNavigatedFrom
-                // keeps one handler per visit.
-                FilterService.OnFiltersChanged += UpdateFilters;
-                SortingService.OnSortingChanged += UpdateFilters;
+                // Subscribed again on every visit still shown. The matching unsubscription in
+                // OnNavigatedFrom keeps one handler per visit.
+                lock (subscriptionLock)
+                {
+                    if (version == navigationVersion)
+                    {
+                        FilterService.OnFiltersChanged += UpdateFilters;
+                        SortingService.OnSortingChanged += UpdateFilters;
+                    }
+                }
             });
-            SortingService.OnSortingChanged += SetSortingOption;
+            if (version == navigationVersion)
+                SortingService.OnSortingChanged += SetSortingOption;
 
             base.OnNavigatedTo(parameters);
         }
@@ -943,8 +957,12 @@ namespace velreza.ViewModels
                 resultsChoice = string.Empty;
             }
 
-            FilterService.OnFiltersChanged -= UpdateFilters;
-            SortingService.OnSortingChanged -= UpdateFilters;
+            lock (subscriptionLock)
+            {
+                navigationVersion++;
+                FilterService.OnFiltersChanged -= UpdateFilters;
+                SortingService.OnSortingChanged -= UpdateFilters;
+            }
             SortingService.OnSortingChanged -= SetSortingOption;
         }
 

@@ -154,6 +154,7 @@ namespace velreza.ViewModels
 
         private bool filterButtonHit = false;
         private readonly object filterButtonLock = new object();
+        private int navigationVersion;
 
         /// <summary>
         /// The order matters. The full list must be loaded before UpdateFilters runs, because
@@ -162,6 +163,7 @@ namespace velreza.ViewModels
         /// </summary>
         public override async void OnNavigatedTo(INavigationParameters parameters)
         {
+            var version = ++navigationVersion;
             await UpdateUI();
 
             try
@@ -201,19 +203,25 @@ namespace velreza.ViewModels
             CurrentSortingMethod = (int)SortingService.SortingMethod.SortFunction;
 
             UpdateFilters(null, null);
-            FilterService.OnFiltersChanged += UpdateFilters;
-            SortingService.OnSortingChanged += UpdateFilters;
+            // A page left while the content loaded is not subscribed again.
+            if (version == navigationVersion)
+            {
+                FilterService.OnFiltersChanged += UpdateFilters;
+                SortingService.OnSortingChanged += UpdateFilters;
+            }
 
             base.OnNavigatedTo(parameters);
 
             // This is attached after the base navigation call and detached in OnNavigatedFrom.
             // Sort changes made while the page is shown are then saved per game type.
-            SortingService.OnSortingChanged += SetSortingOption;
+            if (version == navigationVersion)
+                SortingService.OnSortingChanged += SetSortingOption;
         }
 
         public override void OnNavigatedFrom(INavigationParameters parameters)
         {
             base.OnNavigatedFrom(parameters);
+            navigationVersion++;
             FilterService.OnFiltersChanged -= UpdateFilters;
             SortingService.OnSortingChanged -= UpdateFilters;
 
