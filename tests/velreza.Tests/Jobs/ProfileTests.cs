@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -368,7 +369,15 @@ namespace velreza.Tests.Jobs
             // The finished match opens my result of it.
             var card = await host.OnMain(() => Ui.Find<ChallengeCard>(page));
             await host.OnMain(() => Ui.Tap(Ui.Find<Button>(card, b => b.Command != null)));
-            await host.WaitForPage<EndScreen>(p => PageText.Texts(p).Contains("900"));
+            var result = await host.WaitForPage<EndScreen>(p => PageText.Texts(p).Contains("900"));
+
+            // Back on the profile its loading runs again and lists the finished match once.
+            var added = 0;
+            vm.Matches.CollectionChanged += (s, e) => { if (e.Action == NotifyCollectionChangedAction.Add) added++; };
+            await host.OnMain(() => Ui.Tap(Ui.Find<LBBackButton>(result)));
+            await host.WaitForPage<PublicProfile>();
+            await host.WaitUntil(() => added > 0, () => "the matches loaded again");
+            Assert.Single(vm.Matches);
         }
 
         /// <summary>J27: the full leaderboard from EndScreen and from DifficultySelect, all vs following, and a member's entry opening their public profile.</summary>
