@@ -493,41 +493,47 @@ namespace velreza.ViewModels
                 if (pauseLoading) return;
                 pauseLoading = true;
             }
-            uint currentPosInMs = (uint)(CrossSimpleAudioPlayer.Current.CurrentPosition * 1000);
-            lock (loadingTrackLock)
+            try
             {
-                for (int i = 0; i < LoadingTrack?.Count; i++)
+                uint currentPosInMs = (uint)(CrossSimpleAudioPlayer.Current.CurrentPosition * 1000);
+                lock (loadingTrackLock)
                 {
-                    uint? timeMS = LoadingTrack[i]?.TimeMS;
-                    // Notes already behind the current song position are dropped; the i-- keeps
-                    // the loop from skipping the element that shifts into the removed slot.
-                    if (timeMS < currentPosInMs - AudioOffset)
+                    for (int i = 0; i < LoadingTrack?.Count; i++)
                     {
-                        LoadingTrack.RemoveAt(i--);
-                    }
-                    else
-                    {
-                        // Remaining notes are renumbered from 0 and shifted so their times are
-                        // relative to the resume point, e.g. a note at 65000 ms with the position
-                        // at 60000 ms and offset 0 becomes 5000 ms.
-                        LoadingTrack[i].Index = (ushort)i;
-                        LoadingTrack[i].TimeMS -= currentPosInMs - AudioOffset;
+                        uint? timeMS = LoadingTrack[i]?.TimeMS;
+                        // Notes already behind the current song position are dropped; the i-- keeps
+                        // the loop from skipping the element that shifts into the removed slot.
+                        if (timeMS < currentPosInMs - AudioOffset)
+                        {
+                            LoadingTrack.RemoveAt(i--);
+                        }
+                        else
+                        {
+                            // Remaining notes are renumbered from 0 and shifted so their times are
+                            // relative to the resume point, e.g. a note at 65000 ms with the position
+                            // at 60000 ms and offset 0 becomes 5000 ms.
+                            LoadingTrack[i].Index = (ushort)i;
+                            LoadingTrack[i].TimeMS -= currentPosInMs - AudioOffset;
+                        }
                     }
                 }
+                // The offset must be updated after the shift, because the subtraction above uses the
+                // previous offset; resuming subtracts this value so device time restarts near 0.
+                AudioOffset = currentPosInMs;
+                // Load the current track, progress indicator not displayed
+                var response = await headUnitService.HeadUnitTransport.UploadTrack(LoadingTrack, new Progress<Galnovik.Services.HeadUnit.Data.LoadProgress>(), new System.Threading.CancellationToken(), ContentSelection.CurrentSong?.Difficulty ?? 0);
+                // A failed upload also ends the workout through the disconnect path.
+                if (response.State != DeviceResponse.States.OK)
+                {
+                    OnDeviceDisconnect();
+                }
             }
-            // The offset must be updated after the shift, because the subtraction above uses the
-            // previous offset; resuming subtracts this value so device time restarts near 0.
-            AudioOffset = currentPosInMs;
-            // Load the current track, progress indicator not displayed
-            var response = await headUnitService.HeadUnitTransport.UploadTrack(LoadingTrack, new Progress<Galnovik.Services.HeadUnit.Data.LoadProgress>(), new System.Threading.CancellationToken(), ContentSelection.CurrentSong?.Difficulty ?? 0);
-            // A failed upload also ends the workout through the disconnect path.
-            if (response.State != DeviceResponse.States.OK)
+            finally
             {
-                OnDeviceDisconnect();
-            }
-            lock (pauseLogicLock)
-            {
-                pauseLoading = false;
+                lock (pauseLogicLock)
+                {
+                    pauseLoading = false;
+                }
             }
         }
         void VolumeButton(object sender, EventArgs args)
