@@ -33,6 +33,7 @@ namespace velreza.ViewModels
     {
         IDisposable goIndicationSubscription;
         IDisposable goDataSubscription;
+        IDisposable nextNoteSubscription;
         /// <summary>
         /// A const is usable before its declaration, so fps is already 30 here. Integer division
         /// gives a frame time of 33 ms, not 33.3 ms.
@@ -240,7 +241,7 @@ namespace velreza.ViewModels
             // Ticks about 30 times a second, and only while Playing. The time is the audio position
             // in ms less the user's audio delay.
             frameClock = Observable.Interval(frameTime, RxApp.TaskpoolScheduler).Where(x => Playing);
-            frameClockTime = frameClock.Select(_ => (uint)(CrossSimpleAudioPlayer.Current.CurrentPosition * 1000 - userService.Preferences.AudioDelay));
+            frameClockTime = frameClock.Select(_ => (uint)Math.Max(0d, CrossSimpleAudioPlayer.Current.CurrentPosition * 1000 - userService.Preferences.AudioDelay));
             currentDeviceTimeMS = frameClockTime.ToProperty(this, nameof(CurrentDeviceTimeMS), scheduler: RxApp.MainThreadScheduler);
 
             // Progress only advances while playing and online; a tick while offline pauses.
@@ -387,6 +388,7 @@ namespace velreza.ViewModels
             currentDeviceTimeMS?.Dispose();
             goIndicationSubscription?.Dispose();
             goDataSubscription?.Dispose();
+            nextNoteSubscription?.Dispose();
 
             volumeService.ButtonClicked -= VolumeButton;
             Interupt -= PausePlayback;
@@ -619,7 +621,7 @@ namespace velreza.ViewModels
         {
             var processor = new Subject<Note>();
 
-            observable.Subscribe(time =>
+            nextNoteSubscription = observable.Subscribe(time =>
             {
                 // If another tick still holds the index, this tick is dropped rather than blocked,
                 // so a slow tick never queues up clock callbacks.
