@@ -197,7 +197,7 @@ namespace velreza.ViewModels
         public Playback_GO_VideoViewModel(INavigationService navigationService, IUserService userService, IBluetoothService headUnitService, IContentService contentService, IVolumeService volumeService) : base(navigationService, userService, headUnitService, contentService, volumeService)
         {
             ExitCommand = ReactiveCommand.CreateFromTask(Exit);
-            PauseButtonCommand = ReactiveCommand.CreateFromTask(() => Task.Run(async () => await TogglePause()));
+            PauseButtonCommand = ReactiveCommand.CreateFromTask(TogglePause);
             CountdownDoneCommand = ReactiveCommand.Create(StartPlayback);
             SliderDragStartedCommand = ReactiveCommand.CreateFromTask(SliderDragStarted);
             SliderDragCompletedCommand = ReactiveCommand.Create(SliderDragCompleted);
@@ -208,8 +208,8 @@ namespace velreza.ViewModels
             frameClock = Observable.Interval(frameTime, RxApp.TaskpoolScheduler).Where(x => Playing);
             // Slider position as a percentage of the video: 30 s into a 120 s video gives 25.
             sliderValue = frameClock.Where(x => videoPlayer != null).Select(x => videoPlayer.Position.TotalMilliseconds.Div(videoPlayer.Duration.TotalMilliseconds) * 100).ToProperty(this, x => x.SliderValue);
-            timeElapsed = interval.Select(_ => TimeDisplay.MillisecondsToClockString(videoPlayer.Position.TotalMilliseconds)).ToProperty(this, x => x.TimeElapsed);
-            timeRemaining = interval.Select(_ => TimeDisplay.MillisecondsToClockString(videoPlayer.Duration.TotalMilliseconds - videoPlayer.Position.TotalMilliseconds)).ToProperty(this, x => x.TimeRemaining);
+            timeElapsed = interval.Where(_ => videoPlayer != null).Select(_ => TimeDisplay.MillisecondsToClockString(videoPlayer.Position.TotalMilliseconds)).ToProperty(this, x => x.TimeElapsed);
+            timeRemaining = interval.Where(_ => videoPlayer != null).Select(_ => TimeDisplay.MillisecondsToClockString(videoPlayer.Duration.TotalMilliseconds - videoPlayer.Position.TotalMilliseconds)).ToProperty(this, x => x.TimeRemaining);
             // Device time is the video position shifted back by the audio and casting delays. For
             // example, 10000 ms with 150 ms audio and 50 ms casting delay gives 9800. A position
             // smaller than the delays is held at zero rather than going negative.
