@@ -20,6 +20,7 @@ namespace velreza.Views
             BindLane(TopRightLane, nameof(Playback_GOViewModel.Pad2NoteStream), nameof(Playback_GOViewModel.ResetLane2));
             BindLane(BottomLeftLane, nameof(Playback_GOViewModel.Pad3NoteStream), nameof(Playback_GOViewModel.ResetLane3));
             BindLane(BottomRightLane, nameof(Playback_GOViewModel.Pad4NoteStream), nameof(Playback_GOViewModel.ResetLane4));
+            BindLane(BottomLane, nameof(Playback_GOViewModel.Pad5NoteStream), nameof(Playback_GOViewModel.ResetLane5));
 
             // Pads need their lanes assigned after InitializeComponent, since both are created by
             // the XAML.

@@ -18,7 +18,7 @@ namespace velreza.Views
                 nameof(Playback_GO_VideoViewModel.IsTrainerLedWorkout));
 
             // Pad indexes map to lanes in this order: 0 top, 1 top left, 2 top right, 3 bottom
-            // left, 4 bottom right.
+            // left, 4 bottom right, 5 bottom.
             BindLane(TopLane,
                 nameof(Playback_GO_VideoViewModel.Pad0NoteStream),
                 nameof(Playback_GO_VideoViewModel.ResetLane0));
@@ -34,15 +34,9 @@ namespace velreza.Views
             BindLane(BottomRightLane,
                 nameof(Playback_GO_VideoViewModel.Pad4NoteStream),
                 nameof(Playback_GO_VideoViewModel.ResetLane4));
-
-            // BottomLane gets only time, pause and length. It has no note stream, pad stream,
-            // reset command or on-moment-stop binding.
-            BottomLane.SetBinding(ThumboxerLane.CurrentTimeProperty,
-                nameof(Playback_GO_VideoViewModel.CurrentDeviceTimeMS));
-            BottomLane.SetBinding(ThumboxerLane.IsPausedProperty,
-                nameof(Playback_GO_VideoViewModel.IsPaused));
-            BottomLane.SetBinding(ThumboxerLane.LaneTimeLengthProperty,
-                nameof(Playback_GO_VideoViewModel.LaneTimeLegth));
+            BindLane(BottomLane,
+                nameof(Playback_GO_VideoViewModel.Pad5NoteStream),
+                nameof(Playback_GO_VideoViewModel.ResetLane5));
         }
 
         /// <summary>
