@@ -280,8 +280,11 @@ namespace velreza.ViewModels
 						challengerUuid == userService.Account.CurrentUser.Uuid ?
 						winLoss.YourWins : winLoss.TheirWins;
 
-					YourWins = $"{yourWins} Win{(yourWins == 1 ? string.Empty : "s")}";
-					TheirWins = $"{theirWins} Win{(theirWins == 1 ? string.Empty : "s")}";
+					Device.BeginInvokeOnMainThread(() =>
+					{
+						YourWins = $"{yourWins} Win{(yourWins == 1 ? string.Empty : "s")}";
+						TheirWins = $"{theirWins} Win{(theirWins == 1 ? string.Empty : "s")}";
+					});
 				}
 			});
 
