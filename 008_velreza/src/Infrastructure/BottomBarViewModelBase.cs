@@ -131,9 +131,9 @@ namespace velreza.Infrastructure
         #region Events
         public event EventHandler<string> BottomButonHit;
 
-        protected virtual void OnBottomButonHit(string percentFull)
+        protected virtual void OnBottomButonHit(string destination)
         {
-            BottomButonHit?.Invoke(this, percentFull);
+            BottomButonHit?.Invoke(this, destination);
         }
         #endregion
 

@@ -7,7 +7,7 @@ namespace velreza.Views
 {
     public partial class DifficultySelect : TopBarPageBase
     {
-        private sealed partial class af
+        private sealed partial class SelectedSongTemplate
         {
             internal object[] parentValues;
 

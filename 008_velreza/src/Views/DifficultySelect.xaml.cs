@@ -20,7 +20,7 @@ namespace velreza.Views
         public DifficultySelect()
         {
             InitializeComponent();
-            selectedSongsList.ItemTemplate = new DataTemplate(new af { parentValues = new object[] { this } }.LoadDataTemplate);
+            selectedSongsList.ItemTemplate = new DataTemplate(new SelectedSongTemplate { parentValues = new object[] { this } }.LoadDataTemplate);
             // The spacer tracks the bottom bar's height plus a 12-unit gap. For example, a 60-unit
             // bar gives a 72-unit spacer, so content is not hidden behind the bar.
             bottomPillLayout.SizeChanged += (object sender, EventArgs e) => bottomPillSpacer.HeightRequest = bottomPillLayout.BottomLayoutHeight + 12.0;
