@@ -91,7 +91,7 @@ namespace velreza.Tests.Jobs
         }
 
         /// <summary>
-        /// Issue 6: from the start, a member signs up, then every registered page is opened, by the app's own path where it is
+        /// From the start, a member signs up, then every registered page is opened, by the app's own path where it is
         /// short and otherwise through the navigation wrapper from the showing page's view model with its callers' parameters
         /// and state. Each shows with its view model bound and no exception reaching the main loop's handler or the app's alert.
         /// </summary>

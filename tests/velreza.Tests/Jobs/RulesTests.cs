@@ -23,7 +23,7 @@ using Xunit;
 namespace velreza.Tests.Jobs
 {
     /// <summary>
-    /// Issue 5: the rules the jobs rest on — the navigation wrapper, the playlist, filters and sorting, past results.
+    /// The rules the jobs rest on — the navigation wrapper, the playlist, filters and sorting, past results.
     /// In the App collection: the app's state (playlist, filters, sort choice, playback state) is static.
     /// </summary>
     [Collection("App")]
