@@ -61,7 +61,7 @@ namespace velreza.Droid
                 Link = true,
                 TargetScreen = link.GetQueryParameter(nameof(DeepLinkInfo.TargetScreen)),
                 ContentId = link.GetQueryParameter(nameof(DeepLinkInfo.ContentId)),
-                ChallengeId = int.TryParse(link.GetQueryParameter(nameof(DeepLinkInfo.ChallengeId)), out var challengeId) ? challengeId : (int?)null,
+                ChallengeId = int.TryParse(link.GetQueryParameter(nameof(DeepLinkInfo.ChallengeId)), out var challengeId) ? challengeId : null,
                 GameType = Enum.TryParse(link.GetQueryParameter(nameof(DeepLinkInfo.GameType)), out WorkoutTypes gameType) ? gameType : WorkoutTypes.None,
             });
         }
