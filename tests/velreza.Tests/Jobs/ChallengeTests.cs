@@ -224,7 +224,7 @@ namespace velreza.Tests.Jobs
                 await host.WaitUntil(() => endVm.ShowCreateMatchButton);
                 await host.OnMain(() => Ui.Tap(Ui.Find<View>(end, v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any(t => t.Command == endVm.CreateMatchCommand))));
                 var create = await host.WaitForPage<CreateMatch>(p => PageText.Texts(p).Contains(b.Name));
-                await host.OnMain(() => Ui.Tap(((Element)Ui.ItemView(create, d => d is UserListItem u && u.uuid == b.Uuid)).FindByName<Button>("followButton")));
+                await host.OnMain(() => Ui.Tap(Ui.ItemView(create, d => d is UserListItem u && u.uuid == b.Uuid).FindByName<Button>("followButton")));
                 await host.WaitUntil(() => PageText.Texts(create).Contains("Send 1 Match"), () => "Send 1 Match");
                 await host.OnMain(() => Ui.TapText(create, "Send 1 Match"));
                 await host.WaitUntil(() => PageText.Texts(create).Contains("Matches Sent!"));

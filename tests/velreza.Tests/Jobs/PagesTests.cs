@@ -248,7 +248,7 @@ namespace velreza.Tests.Jobs
             await host.OnMain(() => Ui.Find<Picker>(users).SelectedItem = "Go");
             await host.WaitUntil(() => Ui.PageTo(users, name), () => name);
             await host.OnMain(() => Ui.TapText(users, name));
-            await Shows("Home", from: users, timeout: TimeSpan.FromSeconds(30));
+            await Shows("Home", from: users, timeout: AppHost.DefaultTimeout);
             SimulatedDevices.LeftGO.FirmwareVersion = new Version(1, 6, 0);
             var connect = await Open("DeviceSelect", new NavigationParameters { { "route", "Preferences" } }, shows: "GOConnect");
             await host.WaitUntil(() => Ui.WithText(connect, "Continue") != null, () => "the left tracker connected", Play);
@@ -295,7 +295,7 @@ namespace velreza.Tests.Jobs
         {
             var workout = await Open("Workout");
             await host.OnMain(() => Ui.TapText(workout, tile));
-            var list = await host.WaitForPage<Page>(p => p != workout && Ui.WithText(p, item) != null, TimeSpan.FromSeconds(30));
+            var list = await host.WaitForPage<Page>(p => p != workout && Ui.WithText(p, item) != null);
             await host.OnMain(() => Ui.TapText(list, item));
             if (list is TrackSelectGrid)
             {
