@@ -26,8 +26,6 @@ namespace velreza.Tests.Devices
             var go = Phone.GOTransport;
             go.Disconnect('L');
             go.Disconnect('R');
-            // The transport takes the adapter on a background task.
-            await Task.Delay(300);
             go.ScannedDevices.Clear();
             go.StartScan();
             foreach (var hand in new[] { 'L', 'R' })
