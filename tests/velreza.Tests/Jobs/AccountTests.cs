@@ -331,7 +331,7 @@ namespace velreza.Tests.Jobs
             await host.OnMain(() =>
             {
                 weight.FindByName<Picker>("heightFeetInput").SelectedItem = "5 ft";
-                weight.FindByName<Picker>("heightInchesInput").SelectedItem = "9 in";
+                weight.FindByName<Picker>("heightInchesInput").SelectedItem = "8 in";
             });
             await host.OnMain(() => Ui.Find<Entry>(weight).Text = "150");
             var genre = await Answer<Questionnaire_Genre>(weight);
@@ -350,7 +350,7 @@ namespace velreza.Tests.Jobs
             Assert.Equal(new DateTime(1990, 5, 17), DateTime.Parse(answers.dob).Date);
             Assert.Equal('F', answers.gender);
             Assert.Equal(68, answers.weightKg.Value, 0);
-            Assert.Equal(175, answers.heightCm.Value, 0);
+            Assert.Equal(173, answers.heightCm.Value, 0);
             Assert.Equal(new[] { "Hip Hop", "Latin" }, answers.music.Split(',').Select(m => m.Trim()).OrderBy(m => m));
             Assert.Equal(1, answers.boxingExperience);
             Assert.Equal(1, answers.usePlan);

@@ -168,6 +168,7 @@ namespace velreza.Tests.Jobs
             await host.WaitUntil(() => PageText.Texts(profile).Contains("Jab Street"), () => "the history");
             Assert.Equal(new[] { "FREESTYLE", "Opening Bell", "Jab Street" },
                 vm.ResultsDisplay.Select(r => r.TrackName ?? "FREESTYLE"));
+            Assert.False(vm.ShowNoHistory);
             await host.OnMain(() => Ui.Tap(Ui.Find<ChipFilter>(profile).FindByName<Button>("filterButton")));
             var filters = await host.WaitForPage<Filters>(p => PageText.Texts(p).Contains("Activity Type"));
             await host.OnMain(() => Ui.TapText(filters, "Activity Type"));
@@ -188,8 +189,17 @@ namespace velreza.Tests.Jobs
             await host.WaitUntil(() => Dialogs.Pending.LastOrDefault()?.Message == "Are you sure you'd like to delete this workout?", () => "the question");
             await host.Answer("Yes");
             await host.WaitUntil(() => !PageText.Texts(profile).Contains("FREESTYLE"), () => "the workout gone");
+            await host.WaitUntil(() => ((ProfileViewModel)profile.BindingContext).ShowNoHistory, () => "the empty history");
             var left = await me.Http.GetFromJsonAsync<JsonObject>(Api + "/workouts/freestyle");
             Assert.Empty(left["workouts"].AsArray());
+
+            // A workout with the zero date (it reads as no date) is listed after the dated ones.
+            (await me.Http.PostAsJsonAsync(Api + "/workouts/freestyle", new { completedAt = "0001-01-01T00:00:00", playTimeSeconds = 60, punchesThrown = 50, deviceType = "HS3200" })).EnsureSuccessStatusCode();
+            await host.OnMain(() => Ui.Tap(Ui.Find<Button>(profile, b => b.AutomationId == "HomeTabBtn")));
+            profile = await OpenProfile(await host.WaitForPage<Home>());
+            await host.OnMain(() => Ui.TapText(profile, "ACTIVITY"));
+            await host.WaitUntil(() => PageText.Texts(profile).Contains("FREESTYLE"), () => "the undated workout");
+            Assert.Equal(new[] { "Opening Bell", "Jab Street", "FREESTYLE" }, ((ProfileViewModel)profile.BindingContext).ResultsDisplay.Select(r => r.TrackName ?? "FREESTYLE"));
         }
 
         /// <summary>J23: a new daily punch goal is stored (with the settings on the server) and shown, the weekly goal 7 × daily, and kept at the next login.</summary>
@@ -223,25 +233,38 @@ namespace velreza.Tests.Jobs
         public async Task EditProfileStoresNameAndRejectsBadUserName()
         {
             var me = await Member("edit");
+            // A location saved elsewhere, in a state the app doesn't list.
+            (await me.Http.PutAsJsonAsync(Api + "/profiles", new { displayName = me.Name, location = "Toronto, Ontario" })).EnsureSuccessStatusCode();
             var profile = await OpenProfile(await LogIn(me.Email));
             await host.OnMain(() => Ui.TapText(profile, "Edit Profile"));
             var edit = await host.WaitForPage<EditProfile>(p => p.FindByName<Entry>("usernameInput").Text == me.Name);
 
             await host.OnMain(() => edit.FindByName<Entry>("usernameInput").Text = "no spaces!");
             await host.OnMain(() => Ui.TapText(edit, "Save Changes"));
+            // The stored city has no listed state, so the save asks for the state first.
+            await host.WaitUntil(() => Dialogs.Pending.LastOrDefault()?.Message == "Please select your state before your city.", () => "the state alert");
+            await host.Answer("OK");
+            var state = ((EditProfileViewModel)edit.BindingContext).States.First(s => !string.IsNullOrWhiteSpace(s));
+            var city = ContainerLocator.Container.Resolve<IUserService>().LocationDB.CitiesByState[state][0];
+            await host.OnMain(() => edit.FindByName<Picker>("stateInput").SelectedItem = state);
+            await host.OnMain(() => edit.FindByName<AutoSuggestBox>("citySuggester").Text = city);
+            await host.OnMain(() => Ui.TapText(edit, "Save Changes"));
             await host.WaitUntil(() => Dialogs.Pending.LastOrDefault()?.Title == "Select New Username", () => "the user name alert");
             await host.Answer("OK");
 
+            // Only inches chosen, no feet.
             var name = "ed" + me.Name.Substring(4);
             await host.OnMain(() =>
             {
                 edit.FindByName<Entry>("usernameInput").Text = name;
                 edit.FindByName<Entry>("firstNameInput").Text = "Robin";
+                edit.FindByName<Picker>("heightInchesInput").SelectedItem = "10 in";
             });
             await host.OnMain(() => Ui.TapText(edit, "Save Changes"));
             await host.WaitForPage<Profile>(p => PageText.Texts(p).Contains(name));
             var stored = await Stored(me.Http, "profiles");
-            Assert.Equal((name, "Robin"), ((string)stored["displayName"], (string)stored["firstName"]));
+            Assert.Equal((name, "Robin", 25.4, city + ", " + state),
+                ((string)stored["displayName"], (string)stored["firstName"], Math.Round(stored["heightCm"].GetValue<double>(), 1), (string)stored["location"]));
         }
 
         /// <summary>J24: a photo picked from the gallery is cropped, uploaded and shown; removing it uploads the generated avatar.</summary>

@@ -113,7 +113,7 @@ namespace velreza.Controls
                     TextColor = Color.White,
                     VerticalOptions = LayoutOptions.Center,
                     HorizontalOptions = LayoutOptions.Center,
-                    Text = $"{_dateOne.AddDays(i).Day}",
+                    Text = $"{i + 1}",
                     StyleId = "testId"
                 };
 
@@ -130,20 +130,20 @@ namespace velreza.Controls
                     Height = (GridLength)new GridLengthTypeConverter().ConvertFromInvariantString("4.5"),
                 };
 
-                // Only the first day uses the month's starting weekday for its column; later days
-                // use the Sunday column value.
+                // The first day takes the month's starting weekday for its column; each later day
+                // takes the next column, back to the first after the seventh.
                 if (skip == false)
                 {
                     columnTrack = Enq.ColumnChange(startDate);
                     skip = true;
                 }
-                else columnTrack = Enq.ColumnChange(DayOfWeek.Sunday);
+                else columnTrack = (columnTrack + 1) % 7;
 
                 grid.RowDefinitions.Add(row);
                 grid.Children.Add(Day, columnTrack, rowTrack);
-                // The row advances after day indices 0, 7, 14 and so on, so the first row change
-                // happens right after the first day.
-                if (i % 7 == 0) rowTrack += 1;
+                // The row advances after a day in the last column, so the next day starts a new
+                // week.
+                if (columnTrack == 6) rowTrack += 1;
             }
 
         }
@@ -237,6 +237,8 @@ namespace velreza.Controls
             _dateOne = DateTime.DaysInMonth(currentDate.Year, currentDate.Month).GetDateStart();
 
             subHead.ColumnDefinitions.Clear();
+            grid.Children.Clear();
+            grid.RowDefinitions.Clear();
 
             WeeklyMonthCalendar();
 
@@ -359,13 +361,13 @@ namespace velreza.Controls
             // becomes 62.5.
             trend = (float)Math.Round(trend * 100, 1);
 
-            // Any gain, including growth from a zero month, is capped at 100 and shown as an
-            // upward arrow.
+            // Any gain is shown as the share above last month with an upward arrow; growth from
+            // a zero month is shown as +100%.
             if (trend > 100 || float.IsInfinity(trend))
             {
-                trend = 100;
+                trend = float.IsInfinity(trend) ? 100 : trend - 100;
                 vsTrend.Rotation = -90;
-                vsLbl.Text =  "+100% vs Last month";
+                vsLbl.Text =  "+" + trend.ToString() + "% vs Last month";
                 return;
             }
 

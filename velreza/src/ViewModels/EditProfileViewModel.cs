@@ -136,9 +136,8 @@ namespace velreza.ViewModels
 			get
 			{
 				string combined = LocationState;
-				// Cities is null when LocationState is null or not a known key, so this throws if
-				// a city is set without a valid state.
-				if (!string.IsNullOrEmpty(LocationCity) && Cities.Contains(LocationCity))
+				// A city is kept only when it is in the chosen state's list (none without a state).
+				if (!string.IsNullOrEmpty(LocationCity) && Cities?.Contains(LocationCity) == true)
 				{
 					combined = LocationCity + ", " + LocationState;
 				}
@@ -259,11 +258,13 @@ namespace velreza.ViewModels
 			{
 				AnalyticsClient.SaveDiscard(true, "EditProfile");
 
-				// A city that is not in the selected state's list cancels the save with no
-				// message. Cities is null when no state or an unknown state is chosen, so a
-				// non-empty city then throws here.
-				if (!string.IsNullOrEmpty(LocationCity) && !Cities.Contains(LocationCity))
+				// A city that is not in the selected state's list (none when no state or an unknown
+				// state is chosen) cancels the save, and the user is told to pick the state first.
+				if (!string.IsNullOrEmpty(LocationCity) && Cities?.Contains(LocationCity) != true)
+				{
+					await Application.Current.MainPage.DisplayAlert(string.Empty, "Please select your state before your city.", "OK");
 					return;
+				}
 
 				var info = new QuestionnaireInfo
 				{
@@ -290,7 +291,7 @@ namespace velreza.ViewModels
 					info.dob = dateOfBirth.ToUniversalTime().ToString("o");
 				if (!string.IsNullOrEmpty(heightFeet) || !string.IsNullOrEmpty(heightInches))
 					info.heightCm = 12f * 2.54f *
-											(float.Parse(heightFeet.Trim(' ', 'f', 't')) + (string.IsNullOrEmpty(heightInches) ? 0f : float.Parse(heightInches.Trim(' ', 'i', 'n')) / 12f));
+											((string.IsNullOrEmpty(heightFeet) ? 0f : float.Parse(heightFeet.Trim(' ', 'f', 't'))) + (string.IsNullOrEmpty(heightInches) ? 0f : float.Parse(heightInches.Trim(' ', 'i', 'n')) / 12f));
 				if (!string.IsNullOrEmpty(weight))
 					info.weightKg = 0.453592f * float.Parse(weight.Trim(' ', 'l', 'b', 's'));
 
@@ -366,14 +367,12 @@ namespace velreza.ViewModels
 				FirstName = info == null ? string.Empty : info.firstName;
 				LastName = info == null ? string.Empty : info.lastName;
 
-				// info is dereferenced from here on without a null check, so a null userInfo stops
-				// the load here and only logs it.
-				SetGender(info.gender);
+				SetGender(info?.gender);
 				DateOfBirth = (info == null || info.dob == null) ? new DateTime(1900, 1, 1) : info.dob.Value;
-				SetHeight(info.heightCm);
-				SetWeight(info.weightKg);
+				SetHeight(info?.heightCm);
+				SetWeight(info?.weightKg);
 
-				if (!string.IsNullOrEmpty(info.location))
+				if (!string.IsNullOrEmpty(info?.location))
 				{
 					// Stored as "City, State". A value with no comma is taken as just a state. Any
 					// third part is ignored.
@@ -413,14 +412,13 @@ namespace velreza.ViewModels
 		{
 			if (aCM is not null)
 			{
-				// Whole feet are kept and the remainder is turned into inches, both truncated, so
-				// 177.8 cm shows as "5 ft" and "9 in" (5.833 ft, 9.99 in). Saving it back
-				// unchanged therefore lowers the stored height slightly.
-				var feetTotal = aCM.Value * 0.0328084f;
+				// The height is taken to the nearest whole inch, then split into whole feet and the
+				// inches left, so 177.8 cm shows as "5 ft" and "10 in" and saves back unchanged.
+				var feetTotal = (float)Math.Round(aCM.Value / 2.54f) / 12;
 				var feet = (int)feetTotal;
 				var inches = (feetTotal - feet) * 12;
 				HeightFeet = $"{feet} ft";
-				HeightInches = $"{(int)inches} in";
+				HeightInches = $"{(int)Math.Round(inches)} in";
 
 			}
 			else

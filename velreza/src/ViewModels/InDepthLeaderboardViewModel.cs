@@ -39,6 +39,7 @@ namespace velreza.ViewModels
         private List<string> leaderboardTabText = new List<string> {"ALL", "FOLLOWING"};
         private List<ICommand> leaderboardTabCommands;
         private EndScreenViewModel localEndScreen;
+        private Task firstLoad;
 
         #endregion
 
@@ -83,9 +84,9 @@ namespace velreza.ViewModels
                 $"FOLLOWING ({followOnlyLeaderboard.Count.ToString("n0")})"
             };
 
-            // Started on a worker thread and not awaited, so the constructor returns at once; the
-            // lists and tab text are replaced later from that thread.
-            Task.Run(async () =>
+            // Started on a worker thread, so the constructor returns at once; the navigation
+            // parameters' load waits for it, so a workout passed in is the one that stays shown.
+            firstLoad = Task.Run(async () =>
             {
                 await UpdateLeaderboards(true);
             });
@@ -305,6 +306,7 @@ namespace velreza.ViewModels
         /// </summary>
         private async void LeaderboardParamCheck(INavigationParameters parameters)
         {
+            await firstLoad;
             if (parameters.ContainsKey("EndScreen"))
             {
                 localEndScreen = (EndScreenViewModel)parameters["EndScreen"];

@@ -586,8 +586,8 @@ namespace velreza.ViewModels
                 onHistoryLoaded = () => ShowHistory();
             }
 
-            showNoHistory = this.WhenAnyValue(x => x.ShowingResults)
-                .Select(x => x && (ResultsDisplay == null || ResultsDisplay.Count == 0))
+            showNoHistory = this.WhenAnyValue(x => x.ShowingResults, x => x.ResultsDisplay.Count)
+                .Select(x => x.Item1 && (ResultsDisplay == null || ResultsDisplay.Count == 0))
                 .ToProperty(this, nameof(ShowNoHistory));
 
             // On the user-select page the saved history choice is cleared, so the next user does
@@ -997,10 +997,11 @@ namespace velreza.ViewModels
 
                     int qp = 0, tl = 0, spar = 0, br = 0, fs = 0;
                     // Each pass takes the newest head among the lists not yet used up. Ties keep
-                    // the type checked first, because the comparison is strict.
+                    // the type checked first, because the comparison is strict; with no date that
+                    // parses, the first list not used up is taken.
                     for (; qp < QuickplayWorkoutResults.Count || tl < TrainerWorkoutResults.Count || br < BuildRestoreWorkoutResults.Count || fs < FreestyleWorkoutResults.Count || spar < SparringSessionResults.Count;)
                     {
-                        string chosenType = "qp";
+                        string chosenType = qp < quickplayWorkoutResults.Count ? "qp" : tl < trainerWorkoutResults.Count ? "tl" : spar < sparringSessionResults.Count ? "spar" : br < buildRestoreWorkoutResults.Count ? "br" : "fs";
                         var chosenDate = default(DateTime);
                         var tempDate = default(DateTime);
                         if (qp < quickplayWorkoutResults.Count)

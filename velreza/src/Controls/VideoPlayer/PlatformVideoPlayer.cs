@@ -22,8 +22,8 @@ namespace velreza.Controls.VideoPlayer
             androidPlayer.VerticalOptions = LayoutOptions.FillAndExpand;
             // AutoPlay is on only for UWP; other platforms wait for an explicit Play.
             androidPlayer.AutoPlay = Device.RuntimePlatform == "UWP";
-            // The handler is attached to the process-wide media manager, so every instance
-            // receives every finished event.
+            // The handler is attached to the process-wide media manager until the player's last
+            // listener is removed, so a player that is left no longer reacts to finished events.
             MediaManager.CrossMediaManager.Current.MediaItemFinished += OnFinishedAndroid;
             MediaManager.CrossMediaManager.Current.Notification.Enabled = false;
         }
@@ -99,12 +99,17 @@ namespace velreza.Controls.VideoPlayer
         /// </summary>
         public void AddFinishedEvent(EventHandler e)
         {
+            // Attached once: again after the last listener was removed, and not twice.
+            MediaManager.CrossMediaManager.Current.MediaItemFinished -= OnFinishedAndroid;
+            MediaManager.CrossMediaManager.Current.MediaItemFinished += OnFinishedAndroid;
             finishedEvents.Add(e);
         }
 
         public void RemoveFinishedEvent(EventHandler e)
         {
             finishedEvents.Remove(e);
+            if (finishedEvents.Count == 0)
+                MediaManager.CrossMediaManager.Current.MediaItemFinished -= OnFinishedAndroid;
         }
 
         void OnFinishedAndroid(object sender, EventArgs e)
