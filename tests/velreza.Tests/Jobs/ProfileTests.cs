@@ -228,7 +228,7 @@ namespace velreza.Tests.Jobs
             Assert.Equal((1500, "2.5.275"), (stored["DailyPunchGoal"].GetValue<int>(), (string)stored["SavedAppVersion"]));
         }
 
-        /// <summary>J24: the user name and name are changed on the server and shown; a user name the server rejects shows the app's alert.</summary>
+        /// <summary>J24: the user name, name, height and location are changed on the server and shown; a user name the server rejects, or a city with no listed state, shows the app's alert.</summary>
         [Fact]
         public async Task EditProfileStoresNameAndRejectsBadUserName()
         {
