@@ -334,7 +334,7 @@ namespace velreza.Tests.Jobs
 
         /// <summary>J38 on the head unit: a link opens Calibration while the unit is connected; the unit's menu asks, the user
         /// accepts by punching its pad; ten punches on the beat, 120 ms late, store their median offset as the device delay;
-        /// Restore Default sets it back to 0.</summary>
+        /// Restore Default sets it back to 0 and goes back to Preferences, so no late back reaches the next test.</summary>
         [Fact]
         public async Task CalibrationStoresTheHeadUnitsDelay()
         {
@@ -348,6 +348,7 @@ namespace velreza.Tests.Jobs
 
             await host.OnMain(() => Ui.TapText(calibration, "Restore Default"));
             await host.WaitUntil(() => (int?)StoredPreferences()["DeviceDelay"] == 0, () => "the default delay on the server");
+            await host.WaitForPage<Preferences>();
         }
 
         /// <summary>J38 on GO: Calibration_GO plays the beat; ten taps 100 ms after it store their median offset as the audio
